@@ -12,7 +12,6 @@ using BepInEx.Bootstrap;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using OldMarketAutomation.UI;
 
 namespace OldMarketAutomation
 {

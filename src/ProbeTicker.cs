@@ -531,7 +531,7 @@ namespace OldMarketAutomation
             }
             else
             {
-                gm.BuyItemServerRpc(ModStorageChest.StorageChestItemId, 1000);
+                gm.BuyItemServerRpc(ModStorageChest.StorageChestId, 1000);
             }
 
             PlayerInventory inv = nm.LocalClient.PlayerObject.GetComponent<PlayerInventory>();
@@ -541,7 +541,7 @@ namespace OldMarketAutomation
             // nothing in the inventory, and the test stops after logging.
             for (int i = 0; i < inv.slots.Count; i++)
             {
-                if (inv.slots[i].itemId == ModStorageChest.StorageChestItemId) { slot = i; break; }
+                if (inv.slots[i].itemId == ModStorageChest.StorageChestId) { slot = i; break; }
             }
             ProbeHooks.Log.LogInfo("[ChestTest] after buy slot=" + slot + " amount=" + (slot >= 0 ? inv.slots[slot].amount : 0)
                 + " coins=" + ModEmployees.GetCoins(gm));
@@ -560,7 +560,7 @@ namespace OldMarketAutomation
             ProbeHooks.Log.LogInfo("[ChestTest] placing at " + placePos);
             // The chest slot is selected before the place RPC, and UseItem follows it.
             inv.SetCurrentSlot(slot);
-            inv.PlaceBlockServerRpc(ModStorageChest.StorageChestItemId, placePos, Quaternion.identity, 0);
+            inv.PlaceBlockServerRpc(ModStorageChest.StorageChestId, placePos, Quaternion.identity, 0);
             inv.UseItem();
 
             BlockChest placed = null;
@@ -568,7 +568,7 @@ namespace OldMarketAutomation
             for (int i = 0; i < chests.Length; i++)
             {
                 BlockChest c = chests[i];
-                if (c != null && c.blockSO != null && c.blockSO.id == ModStorageChest.StorageChestItemId) { placed = c; break; }
+                if (c != null && c.blockSO != null && c.blockSO.id == ModStorageChest.StorageChestId) { placed = c; break; }
             }
             ProbeHooks.Log.LogInfo("[ChestTest] placed chest=" + (placed != null ? placed.transform.position.ToString() : "null")
                 + " inst=" + (placed != null && ModStorageChest.IsStorageChestInstance(placed)) + " all=" + chests.Length);
@@ -584,7 +584,7 @@ namespace OldMarketAutomation
                 List<ItemSO> items = gm.itemDatabase;
                 for (int i = 0; i < items.Count; i++)
                 {
-                    if (items[i] != null && items[i].itemName == forced && items[i].id != ModStorageChest.StorageChestItemId)
+                    if (items[i] != null && items[i].itemName == forced && items[i].id != ModStorageChest.StorageChestId)
                     {
                         testItem = items[i];
                         break;
@@ -673,7 +673,7 @@ namespace OldMarketAutomation
             }
             // TryPlaceChestServer places the chest directly, without any inventory step. The chest
             // used is the storage chest instance nearest placePos, with a 999 m starting bound.
-            ModStorageChest.TryPlaceChestServer(ModStorageChest.StorageChestItemId, placePos, Quaternion.identity);
+            ModStorageChest.TryPlaceChestServer(ModStorageChest.StorageChestId, placePos, Quaternion.identity);
             BlockChest placed = null;
             BlockChest[] chests = UnityEngine.Object.FindObjectsOfType<BlockChest>(true);
             float best = 999f;
@@ -705,7 +705,7 @@ namespace OldMarketAutomation
             for (int i = 0; i < items.Count; i++)
             {
                 ItemSO item = items[i];
-                if (item == null || item.amount <= 1 || item.id == ModStorageChest.StorageChestItemId) continue;
+                if (item == null || item.amount <= 1 || item.id == ModStorageChest.StorageChestId) continue;
                 string name = (item.itemName ?? "").ToLowerInvariant();
                 if (item.boxedPrefab != null && (name.Contains("milk") || name.Contains("cheese"))) { boxed = item; break; }
             }
@@ -715,7 +715,7 @@ namespace OldMarketAutomation
                 for (int i = 0; i < items.Count; i++)
                 {
                     ItemSO item = items[i];
-                    if (item != null && item.amount > 1 && item.stackSize >= 5 && item.id != ModStorageChest.StorageChestItemId) { boxed = item; break; }
+                    if (item != null && item.amount > 1 && item.stackSize >= 5 && item.id != ModStorageChest.StorageChestId) { boxed = item; break; }
                 }
             }
             // Last pass: any multi-unit item at all. The test ends only if the database has none.
@@ -723,7 +723,7 @@ namespace OldMarketAutomation
             {
                 for (int i = 0; i < items.Count; i++)
                 {
-                    if (items[i] != null && items[i].amount > 1 && items[i].id != ModStorageChest.StorageChestItemId) { boxed = items[i]; break; }
+                    if (items[i] != null && items[i].amount > 1 && items[i].id != ModStorageChest.StorageChestId) { boxed = items[i]; break; }
                 }
             }
             if (boxed == null)
@@ -960,7 +960,7 @@ namespace OldMarketAutomation
             // The chest goes 1.5 m along x from the floor point, and the worker is later warped
             // 1.5 m back along x from the chest.
             pos.x += 1.5f;
-            ModStorageChest.TryPlaceChestServer(ModStorageChest.StorageChestItemId, pos, Quaternion.identity);
+            ModStorageChest.TryPlaceChestServer(ModStorageChest.StorageChestId, pos, Quaternion.identity);
 
             BlockChest chest = null;
             BlockChest[] chests = UnityEngine.Object.FindObjectsOfType<BlockChest>(true);
@@ -1151,7 +1151,7 @@ namespace OldMarketAutomation
             for (int i = 0; items != null && i < items.Count; i++)
             {
                 ItemSO item = items[i];
-                if (item == null || item.id == ModStorageChest.StorageChestItemId || item.amount <= 1) continue;
+                if (item == null || item.id == ModStorageChest.StorageChestId || item.amount <= 1) continue;
                 bool hasBoxed = item.boxedPrefab != null;
                 // Logs up to 20 boxed candidates from the database, so a failed or unexpected pick
                 // can be matched against what was available.
@@ -1175,7 +1175,7 @@ namespace OldMarketAutomation
             {
                 for (int i = 0; items != null && i < items.Count; i++)
                 {
-                    if (items[i] != null && items[i].itemName == name && items[i].id != ModStorageChest.StorageChestItemId) { target = items[i]; break; }
+                    if (items[i] != null && items[i].itemName == name && items[i].id != ModStorageChest.StorageChestId) { target = items[i]; break; }
                 }
             }
             if (target == null) { ProbeHooks.Log.LogWarning("[BoxedTest] no candidate ItemSO"); return; }
@@ -1186,11 +1186,11 @@ namespace OldMarketAutomation
             // Buy a storage chest and place it.
             gm.IncrementCoinsServer(5000, TransactionType.Other, "boxed test");
             // Unlike ChestTest, the chest is always bought through the buy RPC here.
-            gm.BuyItemServerRpc(ModStorageChest.StorageChestItemId, 1000);
+            gm.BuyItemServerRpc(ModStorageChest.StorageChestId, 1000);
             int slot = -1;
             for (int i = 0; i < inv.slots.Count; i++)
             {
-                if (inv.slots[i].itemId == ModStorageChest.StorageChestItemId) { slot = i; break; }
+                if (inv.slots[i].itemId == ModStorageChest.StorageChestId) { slot = i; break; }
             }
             if (slot < 0) { ProbeHooks.Log.LogWarning("[BoxedTest] no storage chest slot after buy"); return; }
             Transform player = nm.LocalClient.PlayerObject.transform;
@@ -1201,7 +1201,7 @@ namespace OldMarketAutomation
                 placePos = hit.point;
             }
             inv.SetCurrentSlot(slot);
-            inv.PlaceBlockServerRpc(ModStorageChest.StorageChestItemId, placePos, Quaternion.identity, 0);
+            inv.PlaceBlockServerRpc(ModStorageChest.StorageChestId, placePos, Quaternion.identity, 0);
             inv.UseItem();
             BlockChest chest = null;
             BlockChest[] chests = UnityEngine.Object.FindObjectsOfType<BlockChest>(true);
@@ -1339,7 +1339,7 @@ namespace OldMarketAutomation
             for (int i = 0; gm.employeeDatabase != null && i < gm.employeeDatabase.Count; i++)
             {
                 EmployeeSO conf = gm.employeeDatabase[i];
-                if (conf != null && conf.employeeType == EmployeeType.RESTOCK && conf.prefab != null) { restocker = conf; break; }
+                if (conf != null && conf.employeeType == EmployeeType.Restocker && conf.prefab != null) { restocker = conf; break; }
             }
             if (restocker == null)
             {
@@ -1357,7 +1357,7 @@ namespace OldMarketAutomation
             {
                 chestPos = hit.point;
             }
-            ModStorageChest.TryPlaceChestServer(ModStorageChest.StorageChestItemId, chestPos, Quaternion.identity);
+            ModStorageChest.TryPlaceChestServer(ModStorageChest.StorageChestId, chestPos, Quaternion.identity);
 
             BlockChest chest = null;
             BlockChest[] chests = UnityEngine.Object.FindObjectsOfType<BlockChest>(true);
@@ -1471,7 +1471,7 @@ namespace OldMarketAutomation
                 if (c == null) continue;
                 long so = c.blockSO != null ? c.blockSO.id : 0L;
                 bool inst = ModStorageChest.IsStorageChestInstance(c);
-                if (so != ModStorageChest.StorageChestItemId && !inst) continue;
+                if (so != ModStorageChest.StorageChestId && !inst) continue;
                 found++;
                 ProbeHooks.Log.LogInfo("[ChestCheck] chest#" + found + " pos=" + c.transform.position
                     + " so=" + (c.blockSO != null ? c.blockSO.itemName + "#" + so : "null")
