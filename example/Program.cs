@@ -1,7 +1,8 @@
 // The start: does BepInEx's part (creates the Plugin on a GameObject, which runs its Awake) and then
-// drives the stand-in game so the plug-in's hooks and Update loops run, printing what they log.
+// drives the stand-in game so the plug-in's hooks and Update loops run, printing what they did.
 using System;
 using System.IO;
+using System.Linq;
 using OldMarketAutomation;
 using UnityEngine;
 
@@ -11,22 +12,39 @@ internal static class Program
     {
         BepInEx.Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
         Application.persistentDataPath = Path.Combine(Directory.GetCurrentDirectory(), "saves");
+        UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = new UnityEngine.Localization.Locale { Identifier = { Code = "en" } };
 
-        var loader = new GameObject("BepInEx_Manager");
-        loader.AddComponent<Plugin>();
-
-        var menu = new GameObject("MainMenu").AddComponent<MainMenu>();
+        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        new GameObject("MainMenu").AddComponent<MainMenu>();
         StubEngine.RunFrame();
 
-        var game = new GameObject("GameManager").AddComponent<GameManager>();
-        game.LoadWorldServer();
-        for (int i = 0; i < 50; i++)
+        // A save slot with coins, the four modded workers hired, and cows, fields, apple trees, a fish trap and chests.
+        var save = new WorldSave { coins = 5000, employees = { ModEmployees.FeederId, ModEmployees.GrowerId, ModEmployees.OrchardId, ModEmployees.FisherId } };
+        for (int i = 0; i < 2; i++)
         {
-            StubEngine.RunFrame(0.1f);
+            save.blocks.Add(GameContent.At(GameContent.Cow, -3f + 6f * i, 0f));
+            save.blocks.Add(GameContent.At(GameContent.Field, 28f + 2f * i, 0f));
+            save.blocks.Add(GameContent.At(GameContent.AppleTree, 20f + 3f * i, 25f));
+            save.blocks.Add(GameContent.At(GameContent.ResourceChest, 10f + 2f * i, 20f));
         }
-        game.SleepServerRpc();
-        game.NextDayServer();
-        SaveManager.Instance.SaveGame();
-        Console.WriteLine("Done.");
+        save.blocks.Add(GameContent.At(GameContent.FishTrap, 40f, 30f));
+        GameContent.WriteSave("slot1", save);
+
+        GameManager game = GameContent.BuildScene();
+        game.LoadWorldServer();
+        for (int day = 0; day < 3; day++)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                StubEngine.RunFrame(0.1f);
+            }
+            game.SleepServerRpc();
+        }
+        bool saved = SaveManager.Instance.SaveGame();
+
+        Console.WriteLine("Hire list: " + string.Join(", ", game.employeeDatabase.Select(e => e.GetLocalizedName())));
+        Console.WriteLine("Workers: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ModWorker>().Select(w => w.name)));
+        Console.WriteLine("Coins: " + ModEmployees.GetCoins(game) + ", day " + game.Day);
+        Console.WriteLine("Saved: " + saved + ", slot files: " + string.Join(", ", Directory.GetFiles(Path.Combine(Application.persistentDataPath, "slot1")).Select(Path.GetFileName)));
     }
 }

@@ -99,7 +99,7 @@ namespace UnityEngine
             var found = new List<T>();
             foreach (GameObject go in GameObject.All.ToArray())
             {
-                if (!includeInactive && !go.activeInHierarchy)
+                if ((!includeInactive && !go.activeInHierarchy) || go.transform.root.gameObject.isAsset)
                 {
                     continue;
                 }
@@ -242,6 +242,9 @@ namespace UnityEngine
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         private bool _active = true;
+
+        /// <summary>A prefab asset: instantiated from, never found in the scene.</summary>
+        internal bool isAsset;
 
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
@@ -398,6 +401,8 @@ namespace UnityEngine
             get => _parent;
             set => SetParent(value);
         }
+
+        public Transform root => _parent == null ? this : _parent.root;
 
         public Vector3 position
         {
