@@ -102,12 +102,12 @@ namespace OldMarketAutomation
                 return null;
             }
 
-            // The kind is chosen by exact id match, and any id other than the first three falls
-            // through to Orchard.
-            var kind = so.id == 910000000000000001L ? WorkerKind.Grower
-                     : so.id == 910000000000000002L ? WorkerKind.Collector
-                     : so.id == 910000000000000003L ? WorkerKind.Fisher
-                     : WorkerKind.Orchard;
+            // The kind is chosen by exact id match, as in ModWorker.Initialize, and any id other
+            // than the first three falls through to Fisher.
+            var kind = so.id == 910000000000000001L ? WorkerKind.Feeder
+                     : so.id == 910000000000000002L ? WorkerKind.Grower
+                     : so.id == 910000000000000003L ? WorkerKind.Orchard
+                     : WorkerKind.Fisher;
 
             // The fisher works beside the fish vendor. If that anchor is unavailable,
             // keep the spawn/work area sensible instead of choosing a random developed cluster.

@@ -705,6 +705,15 @@ namespace UnityEngine
     {
         internal static readonly List<(float, Object)> Later = new List<(float, Object)>();
 
+        /// <summary>Unloads the scene but the kept objects, as a new game start would, and moves time on.</summary>
+        public static void Reset(params GameObject[] keep)
+        {
+            GameObject.All.RemoveAll(g => !keep.Contains(g.transform.root.gameObject));
+            Later.Clear();
+            Unity.Netcode.NetworkManager.Singleton = null;
+            Time.time += 60f;
+        }
+
         public static void RunFrame(float deltaTime = 0.02f)
         {
             Time.deltaTime = deltaTime;

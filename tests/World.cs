@@ -1,0 +1,40 @@
+using System.IO;
+using System.Linq;
+using OldMarketAutomation;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Loads the plug-in once, as BepInEx does, and starts the stand-in game on a fresh slot.</summary>
+internal static class World
+{
+    private static GameObject _loader;
+
+    public static GameManager Load(WorldSave save)
+    {
+        if (_loader == null)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "oma-tests-" + System.Guid.NewGuid().ToString("N"));
+            BepInEx.Paths.ConfigPath = Path.Combine(root, "config");
+            Application.persistentDataPath = Path.Combine(root, "saves");
+            UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = new UnityEngine.Localization.Locale { Identifier = { Code = "en" } };
+            _loader = new GameObject("BepInEx_Manager");
+            _loader.AddComponent<Plugin>();
+        }
+        StubEngine.Reset(_loader);
+        AutomationStore.ReplaceConfig(new AutomationConfig());
+        AutomationStore.InvalidateAreas();
+        GameContent.WriteSave("slot1", save);
+        GameManager gm = GameContent.BuildScene();
+        gm.LoadWorldServer();
+        return gm;
+    }
+
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) StubEngine.RunFrame(0.1f);
+    }
+
+    public static ModWorker Worker(long id) => Object.FindObjectsOfType<ModWorker>(true).FirstOrDefault(w => w.EmployeeId == id);
+}
