@@ -28,10 +28,13 @@ internal static class Program
             save.blocks.Add(GameContent.At(GameContent.ResourceChest, 10f + 2f * i, 20f));
         }
         save.blocks.Add(GameContent.At(GameContent.FishTrap, 40f, 30f));
+        save.blocks.Add(GameContent.At(GameContent.Shelf, 15f, 5f));
         GameContent.WriteSave("slot1", save);
 
         GameManager game = GameContent.BuildScene();
         game.LoadWorldServer();
+        // What the automation panel would set: two wheat fields in the farm's base area.
+        AutomationStore.ChangeCount(WorkerKind.Grower, AutomationStore.GetAreas(WorkerKind.Grower)[0].areaId, GameContent.WheatSeed, 2);
         for (int day = 0; day < 3; day++)
         {
             for (int i = 0; i < 300; i++)
@@ -44,6 +47,7 @@ internal static class Program
 
         Console.WriteLine("Hire list: " + string.Join(", ", game.employeeDatabase.Select(e => e.GetLocalizedName())));
         Console.WriteLine("Workers: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ModWorker>().Select(w => w.name)));
+        Console.WriteLine("On shelves: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<Item>().Where(i => i.onStand.Value).Select(i => i.itemSO.itemName + " x" + i.amount.Value)));
         Console.WriteLine("Coins: " + ModEmployees.GetCoins(game) + ", day " + game.Day);
         Console.WriteLine("Saved: " + saved + ", slot files: " + string.Join(", ", Directory.GetFiles(Path.Combine(Application.persistentDataPath, "slot1")).Select(Path.GetFileName)));
     }

@@ -34,7 +34,7 @@ public static class GameContent
         Add(new SeedSO { id = WheatSeed, itemName = "wheat_seed", basePrice = 20, amount = 4, productSO = wheat, daysToFullGrowth = 1 });
         ProductSO milk = Add(new ProductSO { id = Milk, itemName = "milk", basePrice = 6, stackSize = 10 });
         ToolSO feed = Add(new ToolSO { id = Feed, itemName = "animal_feed", basePrice = 16, amount = 8 });
-        AnimalSO cow = Add(new AnimalSO { id = Cow, itemName = "cow", basePrice = 200, productSO = milk, daysToGrowth = 1 });
+        AnimalSO cow = Add(new AnimalSO { id = Cow, itemName = "cow", basePrice = 200, productSO = milk, daysToGrowth = 1, daysToHarvestAfterGrowth = 2 });
         cow.prefab = BlockPrefab("Cow", typeof(BlockAnimal));
         cow.prefab.GetComponent<BlockAnimal>().feed = feed;
         ProductSO apple = Add(new ProductSO { id = Apple, itemName = "apple", basePrice = 5, stackSize = 10 });
@@ -50,11 +50,12 @@ public static class GameContent
         pickup.transform.SetParent(chest.prefab.transform);
         BlockSO field = Add(new BlockSO { id = Field, itemName = "field", basePrice = 10 });
         field.prefab = BlockPrefab("Field", typeof(BlockDirt));
-        Add(new BlockSO { id = Shelf, itemName = "shelf", basePrice = 40, isStand = true }).prefab = BlockPrefab("Shelf", typeof(Block));
+        GameObject shelf = Add(new BlockSO { id = Shelf, itemName = "shelf", basePrice = 40, isStand = true }).prefab = BlockPrefab("Shelf", typeof(Block));
+        shelf.GetComponent<BoxCollider>().size = new Vector3(3f, 1f, 1f);
         gm.itemDatabase.AddRange(Items.Values);
 
-        gm.employeeDatabase.Add(Employee(Cashier, "Cashier", EmployeeType.CheckoutEmployee, typeof(CheckoutEmployee), "Cashier", "Labourer"));
-        gm.employeeDatabase.Add(Employee(Restocker, "Restocker", EmployeeType.Restocker, typeof(RestockerController), "Restocker_A", "Restocker_B"));
+        gm.employeeDatabase.Add(Employee(Cashier, "Cashier", EmployeeType.CheckoutEmployee, typeof(CheckoutEmployee), "Cashier", "Labourer_A", "Labourer_B", "Labourer_C"));
+        gm.employeeDatabase.Add(Employee(Restocker, "Restocker", EmployeeType.Restocker, typeof(RestockerController), "Restocker_A", "Restocker_B", "Monk"));
         RestockerController rc = gm.employeeDatabase[1].prefab.GetComponent<RestockerController>();
         rc.agent = rc.gameObject.AddComponent<NavMeshAgent>();
         rc.startingState = rc.gameObject.AddComponent<RestockerWait>();
