@@ -162,6 +162,8 @@ namespace OldMarketAutomation
                             PendingInventories[mw.employeeId] = inv;
                         }
                     }
+                    // Workers respawned by the load itself are already in the scene: restore them now.
+                    foreach (ModWorker w in UnityEngine.Object.FindObjectsOfType<ModWorker>(true)) RestoreInventoryFor(w);
                     Plugin.Log.LogInfo($"[Save] loaded sidecar {path} (workers={(data.workers?.Count ?? 0)})");
                 }
                 else
