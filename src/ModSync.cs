@@ -80,9 +80,12 @@ namespace OldMarketAutomation
             if (nm.IsListening)
             {
                 // Registers on a new session or when the singleton is a different instance from
-                // the one the handlers were registered on.
+                // the one the handlers were registered on; the old instance is let go first.
                 if (!_registered || _nm != nm)
+                {
+                    if (_registered) Unregister();
                     Register(nm);
+                }
             }
             else if (_registered)
             {

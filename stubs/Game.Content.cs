@@ -6,6 +6,7 @@ using System.IO;
 using Newtonsoft.Json;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.AI;
 
 public static class GameContent
@@ -70,8 +71,10 @@ public static class GameContent
 
         GameObject player = new GameObject("Player", typeof(NetworkObject), typeof(PlayerInventory), typeof(PlayerInteraction), typeof(CustomPlayer));
         player.transform.position = new Vector3(15f, 0f, 15f);
+        player.GetComponent<PlayerInventory>().blockIgnoredLayerMask = 1 << FloorLayer;
         NetworkManager.Singleton.LocalClient.PlayerObject = player.GetComponent<NetworkObject>();
         gmGo.SetActive(true);
+        SceneManager.LoadScene("Game");
         return gm;
     }
 
@@ -101,7 +104,9 @@ public static class GameContent
 
     private static GameObject BlockPrefab(string name, System.Type block)
     {
-        return Prefab(name, block, typeof(NetworkObject), typeof(BoxCollider), typeof(MeshRenderer));
+        GameObject prefab = Prefab(name, block, typeof(NetworkObject), typeof(BoxCollider), typeof(MeshRenderer));
+        if (prefab.GetComponent<Block>() is Block b) b.blueprintTrigger = prefab.GetComponent<BoxCollider>();
+        return prefab;
     }
 
     private static EmployeeSO Employee(long id, string title, EmployeeType type, System.Type controller, params string[] meshes)
@@ -115,10 +120,14 @@ public static class GameContent
         return new EmployeeSO { id = id, title = title, price = 100, employeeType = type, prefab = prefab, initialPosition = new Vector3(15f, 0f, 10f) };
     }
 
+    /// <summary>The grounds' layer, which block placement ignores and animals stand on.</summary>
+    private const int FloorLayer = 8;
+
     private static void Ground(string name, Vector3 center, Vector3 size)
     {
-        GameObject go = new GameObject(name, typeof(MeshRenderer));
+        GameObject go = new GameObject(name, typeof(MeshRenderer), typeof(BoxCollider)) { layer = FloorLayer };
         go.transform.position = center;
         go.GetComponent<MeshRenderer>().size = size;
+        go.GetComponent<BoxCollider>().size = size;
     }
 }

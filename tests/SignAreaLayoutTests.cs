@@ -1,0 +1,64 @@
+using System.IO;
+using OldMarketAutomation;
+using UnityEngine;
+using Xunit;
+
+public class SignAreaLayoutTests
+{
+    [Fact]
+    public void SignsToggleTheirPanelWhichFreezesAndRestoresTheCursor()
+    {
+        World.Load(new WorldSave());
+        World.Frames(15);
+        Assert.NotNull(SignManager.FarmSign);
+        Cursor.lockState = CursorLockMode.Locked;
+        SignManager.BarnSign.GetComponentInChildren<ModSignInteractable>(true).Interact();
+        Assert.True(AutomationPanel.IsVisible);
+        Assert.Equal(WorkerKind.Feeder, AutomationPanel.CurrentKind);
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
+
+        SignManager.FarmSign.GetComponentInChildren<ModSignInteractable>(true).Interact();
+        Assert.Equal(WorkerKind.Grower, AutomationPanel.CurrentKind);
+        AutomationPanel.Toggle(WorkerKind.Grower);
+        Assert.False(AutomationPanel.IsVisible);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+    }
+
+    [Fact]
+    public void ScanGroupsFarBlocksApartAndWritesThePlan()
+    {
+        var save = new WorldSave();
+        save.blocks.Add(GameContent.At(GameContent.Field, 28f, 0f));
+        save.blocks.Add(GameContent.At(GameContent.Field, 30f, 0f));
+        save.blocks.Add(GameContent.At(GameContent.Field, 90f, 0f));
+        save.blocks.Add(GameContent.At(GameContent.Cow, -3f, 0f));
+        World.Load(save);
+        var areas = AreaScanner.Scan();
+        Assert.Equal(2, areas.FindAll(a => a.Kind == WorkerKind.Farmer).Count);
+        Assert.Equal(2, areas.Find(a => a.Kind == WorkerKind.Farmer).Count);
+        Assert.Contains("\"areas\"", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "OldMarketAutomation_plan.json")));
+        Assert.True(AreaScanner.TryGetStation(WorkerKind.Rancher, out _));
+        Assert.False(AreaScanner.TryGetStation(WorkerKind.Fisher, out _));
+    }
+
+    [Fact]
+    public void LayoutCountsExistingAnimalsAndPlansTheMissingOnes()
+    {
+        var save = new WorldSave();
+        save.blocks.Add(GameContent.At(GameContent.Cow, -3f, 0f));
+        GameManager gm = World.Load(save);
+        AreaDef barn = AutomationStore.GetAreas(WorkerKind.Feeder)[0];
+        Assert.False(AnimalLayout.GetStatus(barn, gm).hasAssignments);
+
+        AutomationStore.ChangeCount(WorkerKind.Feeder, barn.areaId, GameContent.Cow, 3);
+        AnimalConfigStatus status = AnimalLayout.GetStatus(barn, gm);
+        Assert.Equal(1, status.existingTotal);
+        Assert.Equal(2, status.planned.Count);
+        Assert.False(status.over);
+
+        AutomationStore.ChangeCount(WorkerKind.Feeder, barn.areaId, GameContent.Cow, 500);
+        status = AnimalLayout.GetStatus(barn, gm);
+        Assert.True(status.over);
+        Assert.Equal(503, status.satisfied + status.missingTotal);
+    }
+}
