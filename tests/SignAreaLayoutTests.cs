@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using UnityEngine.EventSystems;
 using OldMarketAutomation;
 using UnityEngine;
 using Xunit;
@@ -60,5 +62,24 @@ public class SignAreaLayoutTests
         status = AnimalLayout.GetStatus(barn, gm);
         Assert.True(status.over);
         Assert.Equal(503, status.satisfied + status.missingTotal);
+    }
+    [Fact]
+    public void DraggingASeedOntoAnAreaCardAssignsItAndAFullAreaRefuses()
+    {
+        World.Load(new WorldSave());
+        AutomationPanel.Open(WorkerKind.Grower);
+        long area = AutomationStore.GetAreas(WorkerKind.Grower)[0].areaId;
+        AutomationStore.ChangeCount(WorkerKind.Grower, area, GameContent.WheatSeed, 15);
+        for (int i = 0; i < 2; i++)
+        {
+            SpeciesDragCard seed = Object.FindObjectsOfType<SpeciesDragCard>().First(c => c.itemId == GameContent.WheatSeed);
+            AreaDropCard target = Object.FindObjectsOfType<AreaDropCard>().First(c => c.area.areaId == area);
+            var rt = (RectTransform)target.transform;
+            var drop = new PointerEventData(null) { position = rt.anchoredPosition + new Vector2((0.5f - rt.pivot.x) * rt.sizeDelta.x, (0.5f - rt.pivot.y) * rt.sizeDelta.y) };
+            seed.OnBeginDrag(drop);
+            seed.OnEndDrag(drop);
+        }
+        Assert.Equal(16, AutomationStore.GetCount(WorkerKind.Grower, area, GameContent.WheatSeed));
+        AutomationPanel.Close();
     }
 }
