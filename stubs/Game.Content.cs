@@ -59,8 +59,9 @@ public static class GameContent
         gm.employeeDatabase.Add(Employee(Restocker, "Restocker", EmployeeType.Restocker, typeof(RestockerController), "Restocker_A", "Restocker_B", "Monk"));
         RestockerController rc = gm.employeeDatabase[1].prefab.GetComponent<RestockerController>();
         rc.agent = rc.gameObject.AddComponent<NavMeshAgent>();
-        rc.startingState = rc.gameObject.AddComponent<RestockerWait>();
-        rc.stateRestockTarget = rc.gameObject.AddComponent<RestockerTakeSource>();
+        RestockerWait wait = rc.gameObject.AddComponent<RestockerWait>();
+        rc.startingState = wait;
+        rc.stateRestockTarget = wait.stateTakeSource = rc.gameObject.AddComponent<RestockerTakeSource>();
 
         Ground("Barn", new Vector3(0f, 0f, 0f), new Vector3(12f, 0.1f, 12f));
         Ground("Farm", new Vector3(30f, 0f, 0f), new Vector3(12f, 0.1f, 12f));

@@ -54,8 +54,6 @@ public class StorageChestTests
         var save = new WorldSave { employees = { GameContent.Restocker } };
         save.blocks.Add(new WorldSave.BlockEntry { itemId = Id, x = 18f, z = 10f, storedItemID = GameContent.Apple, storedItemAmount = 3 });
         GameManager gm = World.Load(save);
-        var rc = Object.FindObjectOfType<RestockerController>();
-        ((RestockerWait)rc.startingState).stateTakeSource = rc.gameObject.AddComponent<RestockerTakeSource>();
         Item shelf = Object.Instantiate(gm.item, new Vector3(15f, 0f, 13f), Quaternion.identity).GetComponent<Item>();
         shelf.ServerSetupItem(GameContent.Apple, false, 0, 0, 0, true, false, 0f);
 
