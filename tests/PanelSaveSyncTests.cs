@@ -29,7 +29,7 @@ public class SaveTests
         Assert.Equal(GameContent.Milk, (long)stack["itemId"]);
         Assert.Equal(3, (int)stack["amount"]);
 
-        World.Load(FeederHired());
+        World.Load(FeederHired(), reload: true);
         Assert.Equal(2, AutomationStore.Config.destination);
         Assert.False(AutomationStore.Config.fisherAutoHarvest);
         WorkerInventory.Stack back = World.Worker(ModEmployees.FeederId).SnapshotInventory().Stacks.Single();
@@ -43,7 +43,7 @@ public class SaveTests
         World.Load(FeederHired());
         File.WriteAllText(ModSave.SidecarPath, "{ \"config\": [broken");
         int from = Logger.Lines.Count;
-        World.Load(FeederHired());
+        World.Load(FeederHired(), reload: true);
         Assert.Contains(Logger.Lines.Skip(from), l => l.Contains("[Save] load sidecar failed"));
         Assert.NotNull(World.Worker(ModEmployees.FeederId));
         Assert.True(AutomationStore.Config.workersEnabled);

@@ -40,7 +40,7 @@ public class StorageChestTests
 
         Assert.True(SaveManager.Instance.SaveGame());
         string file = Path.Combine(SaveManager.Instance.GetSlotFolder("slot1"), "world.save");
-        World.Load(JsonConvert.DeserializeObject<WorldSave>(File.ReadAllText(file)));
+        World.Load(JsonConvert.DeserializeObject<WorldSave>(File.ReadAllText(file)), reload: true);
         chest = Chest();
         Assert.Equal(GameContent.Feed, ModStorageChest.GetStoredItemId(chest));
         Assert.Equal(1, chest.GetStoredItemAmountVariable());

@@ -6,12 +6,12 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Loads the plug-in once, as BepInEx does, and starts the stand-in game on a fresh slot.</summary>
+/// <summary>Loads the plug-in once, as BepInEx does, and starts the stand-in game on a fresh slot, or reloads the saved one.</summary>
 internal static class World
 {
     private static GameObject _loader;
 
-    public static GameManager Load(WorldSave save)
+    public static GameManager Load(WorldSave save, bool reload = false)
     {
         if (_loader == null)
         {
@@ -25,6 +25,13 @@ internal static class World
         StubEngine.Reset(_loader);
         AutomationStore.ReplaceConfig(new AutomationConfig());
         AutomationStore.InvalidateAreas();
+        Plugin.Settings.StorageChestCapacity.Value = Plugin.Settings.StorageChestCapacity.DefaultValue;
+        string slot = Path.Combine(Application.persistentDataPath, "slot1");
+        if (!reload)
+        {
+            if (Directory.Exists(slot)) Directory.Delete(slot, true);
+            File.Delete(Path.Combine(BepInEx.Paths.ConfigPath, "OldMarketAutomation_automation.json"));
+        }
         GameContent.WriteSave("slot1", save);
         GameManager gm = GameContent.BuildScene();
         gm.LoadWorldServer();
