@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using OldMarketAutomation;
+using UnityEngine;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
+using Xunit;
+using Log = BepInEx.Logging.Logger;
+
+public class LocConfigProbeTests
+{
+    private static void Lang(string c) => LocalizationSettings.SelectedLocale = c == null ? null : new Locale { Identifier = { Code = c } };
+
+    [Fact]
+    public void TextFollowsTheSelectedLocaleAndFallsBackWhenEmpty()
+    {
+        try
+        {
+            Lang("fr-FR"); Assert.Equal("Fermer", ModLoc.T("panel.close"));
+            Lang("zh-TW"); Assert.Equal("關閉", ModLoc.T("panel.close"));
+            Lang("nl"); Assert.Equal("Close", ModLoc.T("panel.close"));
+            Lang(null); Assert.Equal("关闭", ModLoc.T("panel.close"));
+            Lang("de"); Assert.StartsWith("Überkapazität: fehlen 3 (20 gesamt).", ModLoc.F("panel.overcap", 3, 20));
+            Assert.Contains("{1}", ModLoc.F("panel.overcap", 3)); // too few arguments: raw template
+            Assert.Equal("panel.nothing", ModLoc.T("panel.nothing")); // mistake: an unknown key shows as itself
+            Assert.True(ModLoc.MatchesAny("storage_chest.name", "Storage Chest"));
+            Assert.False(ModLoc.MatchesAny("storage_chest.name", "storage chest"));
+        }
+        finally { Lang("en"); }
+    }
+
+    [Fact]
+    public void ConfigFileValuesReachTheInjectedEmployeesWithFallbacks()
+    {
+        string path = Path.GetTempFileName();
+        File.WriteAllLines(path, new[] { "[Feeder]", "Price = -50", "AnimationSpeed = 0", "[Grower]", "Price = 777", "MeshIndex = -3", "Spawn = 1.5;0;-2" });
+        var cfg = new ModConfig(new ConfigFile(path));
+        Assert.Equal(777, cfg.GrowerPrice.Value);
+        Assert.Contains("RequiresFeedStock = True", File.ReadAllText(path)); // default written
+
+        World.Load(new WorldSave());
+        ModConfig kept = Plugin.Settings;
+        Plugin.Settings = cfg;
+        try
+        {
+            GameManager gm = World.Load(new WorldSave());
+            EmployeeSO feeder = gm.GetEmployeeById(ModEmployees.FeederId), grower = gm.GetEmployeeById(ModEmployees.GrowerId);
+            Assert.Equal(0, feeder.price);
+            Assert.Equal(1f, feeder.animationSpeed);
+            Assert.Equal(new Vector3(15f, 0f, 10f), feeder.initialPosition);
+            Assert.Equal("Feeder", feeder.title);
+            Assert.Equal(777, grower.price);
+            Assert.Equal(4, grower.meshIndex); // second donor model
+            Assert.Equal(new Vector3(1.5f, 0f, -2f), grower.initialPosition);
+        }
+        finally { Plugin.Settings = kept; File.Delete(path); }
+    }
+
+    [Fact]
+    public void SelfTestScenarioRunsOnceOnlyWhenSwitchedOn()
+    {
+        int from = Log.Lines.Count;
+        try
+        {
+            World.Load(new WorldSave());
+            Environment.SetEnvironmentVariable("OMA_SELFTEST", "yes");
+            World.Frames(15);
+            Assert.DoesNotContain(Log.Lines.Skip(from), l => l.Contains("[SelfTest]"));
+
+            Environment.SetEnvironmentVariable("OMA_SELFTEST", "1");
+            World.Frames(30);
+            string[] log = Log.Lines.Skip(from).Where(l => l.Contains("[SelfTest]")).ToArray();
+            Assert.Single(log, l => l.Contains("[SelfTest] scene=Game gm=True"));
+            Assert.Contains(log, l => l.Contains("emp id=" + ModEmployees.FisherId + " title=Fisher price=1200"));
+            Assert.Contains(log, l => l.Contains("active after toggle: " + ModEmployees.FeederId + "," + ModEmployees.GrowerId));
+        }
+        finally { Environment.SetEnvironmentVariable("OMA_SELFTEST", null); }
+    }
+}
