@@ -335,11 +335,12 @@ namespace OldMarketAutomation
             return false;
         }
 
-        static bool BrcSkipBlockChestPrefix(BlockChest __instance, ref bool __result)
+        static bool BrcSkipBlockChestPrefix(BlockChest __0, ref bool __result)
         {
             // For the storage chest this forces __result to true and skips the original; any other
-            // block, or a null instance, runs the original unchanged.
-            if (__instance == null || !ModStorageChest.IsStorageChestInstance(__instance)) return true;
+            // block, or a null instance, runs the original unchanged. The original is static, so its
+            // chest comes as the first argument; Harmony's __instance would always be null there.
+            if (__0 == null || !ModStorageChest.IsStorageChestInstance(__0)) return true;
             __result = true;
             return false;
         }

@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using BepInEx.Logging;
 using Newtonsoft.Json;
 using OldMarketAutomation;
 using Unity.Netcode;
@@ -59,5 +61,34 @@ public class StorageChestTests
 
         World.Frames(80);
         Assert.Equal(2, Chest().GetStoredItemAmountVariable());
+    }
+
+    [Fact]
+    public void AnotherRestockingModsChestHooksAreBypassedForStorageChestsOnly()
+    {
+        var save = new WorldSave();
+        save.blocks.Add(GameContent.At(Id, 18f, 10f));
+        save.blocks.Add(GameContent.At(GameContent.ResourceChest, 20f, 10f));
+        World.Load(save);
+        Assert.Contains(Logger.Lines, l => l.Contains("bypassed 2 prefix(es)"));
+        int from = Logger.Lines.Count;
+        World.Load(save);
+        Assert.DoesNotContain(Logger.Lines.Skip(from), l => l.Contains("compat")); // once per process
+        BlockChest[] chests = Object.FindObjectsOfType<BlockChest>();
+        Assert.True(BetterResourceChest.Patches.CheckoutPatch.Interact_Prefix(chests.Single(c => c.blockSO.id == Id)));
+        Assert.False(BetterResourceChest.Patches.CheckoutPatch.PlaceItemServerRpc_Prefix(chests.Single(c => c.blockSO.id == GameContent.ResourceChest)));
+    }
+}
+
+namespace BetterResourceChest.Patches
+{
+    /// <summary>Stands in for another restocking mod's hook class, which the plug-in finds by its full name; it refuses every chest.</summary>
+    public static class CheckoutPatch
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool Interact_Prefix(BlockChest __instance) => false;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool PlaceItemServerRpc_Prefix(BlockChest __instance) => false;
     }
 }
