@@ -12,8 +12,8 @@ namespace UnityEngine.InputSystem
         public bool isPressed { get; set; }
         internal int pressedFrame = -1;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        /// <summary>Presses the key in the current frame (the host's part).</summary>
-        public void Press() { pressedFrame = Time.frameCount; }
+        /// <summary>Presses the key for the next frame (the host's part).</summary>
+        public void Press() { pressedFrame = Time.frameCount + 1; }
     }
 
     public class Vector2Control

@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using OldMarketAutomation;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using Xunit;
@@ -77,5 +78,24 @@ public class LocConfigProbeTests
             Assert.Contains(log, l => l.Contains("active after toggle: " + ModEmployees.FeederId + "," + ModEmployees.GrowerId));
         }
         finally { Environment.SetEnvironmentVariable("OMA_SELFTEST", null); }
+    }
+
+    [Fact]
+    public void DebugKeysAddCoinsDumpTheUiAndFindNoMenuInTheGame()
+    {
+        GameManager gm = World.Load(new WorldSave { coins = 5 });
+        Keyboard kb = Keyboard.current = new Keyboard();
+        int from = Log.Lines.Count;
+        kb.f6Key.Press();
+        World.Frames(1);
+        Assert.Equal(10005, ModEmployees.GetCoins(gm));
+
+        kb.f9Key.Press();
+        World.Frames(1);
+        kb.f12Key.Press(); // mistake: there is no main menu in the game scene
+        World.Frames(1);
+        Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Tick] scene=Game"));
+        Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] MainMenu not found for F12"));
+        Keyboard.current = null;
     }
 }
