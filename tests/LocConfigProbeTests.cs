@@ -60,7 +60,7 @@ public class LocConfigProbeTests
     }
 
     [Fact]
-    public void SelfTestScenarioRunsOnceOnlyWhenSwitchedOn()
+    public void SelfTestAndDumpScenariosRunOnceOnlyWhenSwitchedOn()
     {
         int from = Log.Lines.Count;
         try
@@ -71,13 +71,15 @@ public class LocConfigProbeTests
             Assert.DoesNotContain(Log.Lines.Skip(from), l => l.Contains("[SelfTest]"));
 
             Environment.SetEnvironmentVariable("OMA_SELFTEST", "1");
+            Environment.SetEnvironmentVariable("OMA_DUMP", "1");
             World.Frames(30);
+            Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[SceneDump] === animals ==="));
             string[] log = Log.Lines.Skip(from).Where(l => l.Contains("[SelfTest]")).ToArray();
             Assert.Single(log, l => l.Contains("[SelfTest] scene=Game gm=True"));
             Assert.Contains(log, l => l.Contains("emp id=" + ModEmployees.FisherId + " title=Fisher price=1200"));
             Assert.Contains(log, l => l.Contains("active after toggle: " + ModEmployees.FeederId + "," + ModEmployees.GrowerId));
         }
-        finally { Environment.SetEnvironmentVariable("OMA_SELFTEST", null); }
+        finally { Environment.SetEnvironmentVariable("OMA_SELFTEST", null); Environment.SetEnvironmentVariable("OMA_DUMP", null); }
     }
 
     [Fact]
