@@ -51,7 +51,7 @@ public class StorageChestTests
     }
 
     [Fact]
-    public void RestockerRefillsAnEmptyShelfFromAStorageChest()
+    public void RestockerRefillsAnEmptyShelfFromAStorageChestThatADespawnedOneHadClaimed()
     {
         var save = new WorldSave { employees = { GameContent.Restocker } };
         save.blocks.Add(new WorldSave.BlockEntry { itemId = Id, x = 18f, z = 10f, storedItemID = GameContent.Apple, storedItemAmount = 3 });
@@ -59,6 +59,12 @@ public class StorageChestTests
         Item shelf = Object.Instantiate(gm.item, new Vector3(15f, 0f, 13f), Quaternion.identity).GetComponent<Item>();
         shelf.ServerSetupItem(GameContent.Apple, false, 0, 0, 0, true, false, 0f);
 
+        World.Frames(21); // after its 2 s wait the restocker claims the chest and heads for it
+        RestockerController first = Object.FindObjectOfType<RestockerController>();
+        first.OnNetworkDespawn(); // despawned mid-trip, as Netcode does: its claim goes too
+        Object.Destroy(first.gameObject);
+        World.Frames(1);
+        gm.NextDayServer(); // a new restocker is spawned
         World.Frames(80);
         Assert.Equal(2, Chest().GetStoredItemAmountVariable());
     }
