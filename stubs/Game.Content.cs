@@ -92,6 +92,7 @@ public static class GameContent
     private static T Add<T>(T so) where T : ItemSO
     {
         so.name = so.itemName;
+        so.sprite = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), Vector2.zero); // blank art
         Items[so.id] = so;
         return so;
     }

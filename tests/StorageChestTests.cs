@@ -35,6 +35,7 @@ public class StorageChestTests
         chest.PlaceItemServerRpc(); // nor when it reaches the server as a request
         Assert.Equal(2, chest.GetStoredItemAmountVariable());
         Assert.Equal(5, inv.GetCurrentInventorySlot().amount);
+        Assert.NotNull(GameObject.Find("OMA Storage Chest Icon"));
 
         chest.GetComponentInChildren<ChestPickup>().Interact();
         Assert.Equal(1, chest.GetStoredItemAmountVariable());
@@ -46,6 +47,7 @@ public class StorageChestTests
         chest = Chest();
         Assert.Equal(GameContent.Feed, ModStorageChest.GetStoredItemId(chest));
         Assert.Equal(1, chest.GetStoredItemAmountVariable());
+        Assert.NotNull(GameObject.Find("OMA Storage Chest Icon"));
         Assert.Equal(50, chest.maxCapacity);
         Assert.EndsWith("|" + chest.NetworkObjectId, ModStorageChest.BuildServerChestList());
     }
