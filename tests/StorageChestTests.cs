@@ -72,6 +72,22 @@ public class StorageChestTests
     }
 
     [Fact]
+    public void RestockerTakesFromAFreezerThatIsCloserThanTheStorageChest()
+    {
+        var save = new WorldSave { employees = { GameContent.Restocker } };
+        save.blocks.Add(new WorldSave.BlockEntry { itemId = Id, x = 18f, z = 10f, storedItemID = GameContent.Apple, storedItemAmount = 3 });
+        GameManager gm = World.Load(save);
+        Item shelf = Object.Instantiate(gm.item, new Vector3(15f, 0f, 13f), Quaternion.identity).GetComponent<Item>();
+        shelf.ServerSetupItem(GameContent.Apple, false, 0, 0, 0, true, false, 0f);
+        Item freezer = Object.Instantiate(gm.item, new Vector3(14f, 0f, 10f), Quaternion.identity).GetComponent<Item>();
+        freezer.ServerSetupItem(GameContent.Apple, false, 4, 0, 0, false, true, 0f);
+
+        World.Frames(80);
+        Assert.Equal(3, Chest().GetStoredItemAmountVariable());
+        Assert.Equal(0, freezer.amount.Value);
+    }
+
+    [Fact]
     public void AnotherRestockingModsChestHooksAreBypassedForStorageChestsOnly()
     {
         var save = new WorldSave();
