@@ -36,7 +36,7 @@ namespace OldMarketAutomation
 
         [HarmonyPatch(typeof(MainMenu), "Update")]
         [HarmonyPostfix]
-        static void MainMenuUpdatePostfix() { }
+        static void MainMenuUpdatePostfix() { MainMenuTrace.Tick(); }
 
         [HarmonyPatch(typeof(GameManager), "Awake")]
         [HarmonyPostfix]

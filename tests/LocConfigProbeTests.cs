@@ -83,7 +83,7 @@ public class LocConfigProbeTests
     }
 
     [Fact]
-    public void DebugKeysAddCoinsDumpTheUiAndFindNoMenuInTheGame()
+    public void DebugKeysAddCoinsDumpTheUiAndOpenTheMenuOnlyWhereThereIsOne()
     {
         GameManager gm = World.Load(new WorldSave { coins = 5 });
         Keyboard kb = Keyboard.current = new Keyboard();
@@ -98,6 +98,15 @@ public class LocConfigProbeTests
         World.Frames(1);
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Tick] scene=Game"));
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] MainMenu not found for F12"));
+
+        MainMenu menu = new GameObject("MainMenu").AddComponent<MainMenu>();
+        menu.panelSlots = new GameObject("Slots");
+        World.Frames(40);
+        kb.f12Key.Press();
+        World.Frames(1);
+        Assert.True(menu.panelSlots.activeSelf);
+        Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[MainMenuTick]"));
+        Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] MainMenu found at MainMenu"));
         Keyboard.current = null;
     }
 }
