@@ -60,7 +60,7 @@ public class LocConfigProbeTests
     }
 
     [Fact]
-    public void SelfTestAndDumpScenariosRunOnceOnlyWhenSwitchedOn()
+    public void SelfTestDumpAndTestSaveScenariosRunOnceOnlyWhenSwitchedOn()
     {
         int from = Log.Lines.Count;
         try
@@ -72,14 +72,16 @@ public class LocConfigProbeTests
 
             Environment.SetEnvironmentVariable("OMA_SELFTEST", "1");
             Environment.SetEnvironmentVariable("OMA_DUMP", "1");
+            Environment.SetEnvironmentVariable("OMA_TESTSAVE", "1");
             World.Frames(30);
             Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[SceneDump] === animals ==="));
+            Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[TestSave] saved=True"));
             string[] log = Log.Lines.Skip(from).Where(l => l.Contains("[SelfTest]")).ToArray();
             Assert.Single(log, l => l.Contains("[SelfTest] scene=Game gm=True"));
             Assert.Contains(log, l => l.Contains("emp id=" + ModEmployees.FisherId + " title=Fisher price=1200"));
             Assert.Contains(log, l => l.Contains("active after toggle: " + ModEmployees.FeederId + "," + ModEmployees.GrowerId));
         }
-        finally { Environment.SetEnvironmentVariable("OMA_SELFTEST", null); Environment.SetEnvironmentVariable("OMA_DUMP", null); }
+        finally { Environment.SetEnvironmentVariable("OMA_SELFTEST", null); Environment.SetEnvironmentVariable("OMA_DUMP", null); Environment.SetEnvironmentVariable("OMA_TESTSAVE", null); }
     }
 
     [Fact]
