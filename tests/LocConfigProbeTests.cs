@@ -60,7 +60,7 @@ public class LocConfigProbeTests
     }
 
     [Fact]
-    public void SelfTestDumpAndTestSaveScenariosRunOnceOnlyWhenSwitchedOn()
+    public void DiagnosticScenariosRunOnlyWhenSwitchedOnAndTheSelfTestOnce()
     {
         int from = Log.Lines.Count;
         try
@@ -73,15 +73,23 @@ public class LocConfigProbeTests
             Environment.SetEnvironmentVariable("OMA_SELFTEST", "1");
             Environment.SetEnvironmentVariable("OMA_DUMP", "1");
             Environment.SetEnvironmentVariable("OMA_TESTSAVE", "1");
-            World.Frames(30);
+            Environment.SetEnvironmentVariable("OMA_WORKERTEST", "1");
+            Environment.SetEnvironmentVariable("OMA_PANELTEST", "1");
+            World.Frames(40);
             Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[SceneDump] === animals ==="));
             Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[TestSave] saved=True"));
+            Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[WorkTest] phase2 workers="));
+            Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[PanelTest] cellarUnlocked=False requested=Cellar effective=Room"));
             string[] log = Log.Lines.Skip(from).Where(l => l.Contains("[SelfTest]")).ToArray();
             Assert.Single(log, l => l.Contains("[SelfTest] scene=Game gm=True"));
             Assert.Contains(log, l => l.Contains("emp id=" + ModEmployees.FisherId + " title=Fisher price=1200"));
             Assert.Contains(log, l => l.Contains("active after toggle: " + ModEmployees.FeederId + "," + ModEmployees.GrowerId));
         }
-        finally { Environment.SetEnvironmentVariable("OMA_SELFTEST", null); Environment.SetEnvironmentVariable("OMA_DUMP", null); Environment.SetEnvironmentVariable("OMA_TESTSAVE", null); }
+        finally
+        {
+            foreach (string v in new[] { "OMA_SELFTEST", "OMA_DUMP", "OMA_TESTSAVE", "OMA_WORKERTEST", "OMA_PANELTEST" }) Environment.SetEnvironmentVariable(v, null);
+            AutomationPanel.Close();
+        }
     }
 
     [Fact]
