@@ -5,6 +5,7 @@ using BepInEx.Configuration;
 using OldMarketAutomation;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using Xunit;
@@ -93,7 +94,7 @@ public class LocConfigProbeTests
     }
 
     [Fact]
-    public void DebugKeysAddCoinsDumpTheUiAndOpenTheMenuOnlyWhereThereIsOne()
+    public void DebugKeysAddCoinsDumpTheUiClickStartAndOpenTheMenuOnlyWhereThereIsOne()
     {
         GameManager gm = World.Load(new WorldSave { coins = 5 });
         Keyboard kb = Keyboard.current = new Keyboard();
@@ -115,6 +116,15 @@ public class LocConfigProbeTests
         kb.f12Key.Press();
         World.Frames(1);
         Assert.True(menu.panelSlots.activeSelf);
+        Button start = new GameObject("Play", typeof(Button)).GetComponent<Button>();
+        GameObject label = new GameObject("Label", typeof(TMPro.TextMeshProUGUI));
+        label.transform.SetParent(start.transform);
+        label.GetComponent<TMPro.TextMeshProUGUI>().text = "Start";
+        bool clicked = false;
+        start.onClick.AddListener(() => clicked = true);
+        kb.f11Key.Press();
+        World.Frames(1);
+        Assert.True(clicked);
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[MainMenuTick]"));
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] MainMenu found at MainMenu"));
         Keyboard.current = null;
