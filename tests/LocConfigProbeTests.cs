@@ -67,6 +67,9 @@ public class LocConfigProbeTests
         try
         {
             World.Load(new WorldSave());
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Game"); // a second scene load keeps the one ticker
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<ProbeTicker>());
+            Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] sceneLoaded name=Game"));
             Environment.SetEnvironmentVariable("OMA_SELFTEST", "yes");
             World.Frames(15);
             Assert.DoesNotContain(Log.Lines.Skip(from), l => l.Contains("[SelfTest]"));
