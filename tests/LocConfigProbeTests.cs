@@ -16,7 +16,7 @@ public class LocConfigProbeTests
     private static void Lang(string c) => LocalizationSettings.SelectedLocale = c == null ? null : new Locale { Identifier = { Code = c } };
 
     [Fact]
-    public void TextFollowsTheSelectedLocaleAndFallsBackWhenEmpty()
+    public void TextFollowsTheSelectedLocaleAndAnUnknownKeyShowsAsItself()
     {
         try
         {
