@@ -96,28 +96,30 @@ public class LocConfigProbeTests
         }
     }
 
+    private static void Press(KeyControl key)
+    {
+        key.Press();
+        World.Frames(1);
+    }
+
     [Fact]
     public void DebugKeysAddCoinsDumpTheUiClickStartAndOpenTheMenuOnlyWhereThereIsOne()
     {
         GameManager gm = World.Load(new WorldSave { coins = 5 });
         Keyboard kb = Keyboard.current = new Keyboard();
         int from = Log.Lines.Count;
-        kb.f6Key.Press();
-        World.Frames(1);
+        Press(kb.f6Key);
         Assert.Equal(10005, ModEmployees.GetCoins(gm));
 
-        kb.f9Key.Press();
-        World.Frames(1);
-        kb.f12Key.Press(); // mistake: there is no main menu in the game scene
-        World.Frames(1);
+        Press(kb.f9Key);
+        Press(kb.f12Key); // mistake: there is no main menu in the game scene
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Tick] scene=Game"));
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] MainMenu not found for F12"));
 
         MainMenu menu = new GameObject("MainMenu").AddComponent<MainMenu>();
         menu.panelSlots = new GameObject("Slots");
         World.Frames(40);
-        kb.f12Key.Press();
-        World.Frames(1);
+        Press(kb.f12Key);
         Assert.True(menu.panelSlots.activeSelf);
         Button start = new GameObject("Play", typeof(Button)).GetComponent<Button>();
         GameObject label = new GameObject("Label", typeof(TMPro.TextMeshProUGUI));
@@ -125,8 +127,7 @@ public class LocConfigProbeTests
         label.GetComponent<TMPro.TextMeshProUGUI>().text = "Start";
         bool clicked = false;
         start.onClick.AddListener(() => clicked = true);
-        kb.f11Key.Press();
-        World.Frames(1);
+        Press(kb.f11Key);
         Assert.True(clicked);
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[MainMenuTick]"));
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] MainMenu found at MainMenu"));

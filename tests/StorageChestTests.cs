@@ -14,6 +14,22 @@ public class StorageChestTests
 
     private static BlockChest Chest() => Object.FindObjectsOfType<BlockChest>().Single(c => c.blockSO.id == Id);
 
+    private static Item Apples(GameManager gm, Vector3 at, int amount, bool onStand, bool inFreezer)
+    {
+        Item item = Object.Instantiate(gm.item, at, Quaternion.identity).GetComponent<Item>();
+        item.ServerSetupItem(GameContent.Apple, false, amount, 0, 0, onStand, inFreezer, 0f);
+        return item;
+    }
+
+    private static GameManager RestockerWithAChestOfThreeApplesAndAnEmptyShelf()
+    {
+        var save = new WorldSave { employees = { GameContent.Restocker } };
+        save.blocks.Add(new WorldSave.BlockEntry { itemId = Id, x = 18f, z = 10f, storedItemID = GameContent.Apple, storedItemAmount = 3 });
+        GameManager gm = World.Load(save);
+        Apples(gm, new Vector3(15f, 0f, 13f), 0, onStand: true, inFreezer: false);
+        return gm;
+    }
+
     [Fact]
     public void ChestIsRegisteredPlacedFilledByTheBoxEmptiedAndRestoredOnLoad()
     {
@@ -55,11 +71,7 @@ public class StorageChestTests
     [Fact]
     public void RestockerRefillsAnEmptyShelfFromAStorageChestThatADespawnedOneHadClaimed()
     {
-        var save = new WorldSave { employees = { GameContent.Restocker } };
-        save.blocks.Add(new WorldSave.BlockEntry { itemId = Id, x = 18f, z = 10f, storedItemID = GameContent.Apple, storedItemAmount = 3 });
-        GameManager gm = World.Load(save);
-        Item shelf = Object.Instantiate(gm.item, new Vector3(15f, 0f, 13f), Quaternion.identity).GetComponent<Item>();
-        shelf.ServerSetupItem(GameContent.Apple, false, 0, 0, 0, true, false, 0f);
+        GameManager gm = RestockerWithAChestOfThreeApplesAndAnEmptyShelf();
 
         World.Frames(21); // after its 2 s wait the restocker claims the chest and heads for it
         RestockerController first = Object.FindObjectOfType<RestockerController>();
@@ -74,13 +86,8 @@ public class StorageChestTests
     [Fact]
     public void RestockerTakesFromAFreezerThatIsCloserThanTheStorageChest()
     {
-        var save = new WorldSave { employees = { GameContent.Restocker } };
-        save.blocks.Add(new WorldSave.BlockEntry { itemId = Id, x = 18f, z = 10f, storedItemID = GameContent.Apple, storedItemAmount = 3 });
-        GameManager gm = World.Load(save);
-        Item shelf = Object.Instantiate(gm.item, new Vector3(15f, 0f, 13f), Quaternion.identity).GetComponent<Item>();
-        shelf.ServerSetupItem(GameContent.Apple, false, 0, 0, 0, true, false, 0f);
-        Item freezer = Object.Instantiate(gm.item, new Vector3(14f, 0f, 10f), Quaternion.identity).GetComponent<Item>();
-        freezer.ServerSetupItem(GameContent.Apple, false, 4, 0, 0, false, true, 0f);
+        GameManager gm = RestockerWithAChestOfThreeApplesAndAnEmptyShelf();
+        Item freezer = Apples(gm, new Vector3(14f, 0f, 10f), 4, onStand: false, inFreezer: true);
 
         World.Frames(80);
         Assert.Equal(3, Chest().GetStoredItemAmountVariable());

@@ -26,9 +26,9 @@ internal static class World
         AutomationStore.ReplaceConfig(new AutomationConfig());
         AutomationStore.InvalidateAreas();
         Plugin.Settings.StorageChestCapacity.Value = Plugin.Settings.StorageChestCapacity.DefaultValue;
-        string slot = Path.Combine(Application.persistentDataPath, "slot1");
         if (!reload)
         {
+            string slot = Path.Combine(Application.persistentDataPath, "slot1");
             if (Directory.Exists(slot)) Directory.Delete(slot, true);
             File.Delete(Path.Combine(BepInEx.Paths.ConfigPath, "OldMarketAutomation_automation.json"));
         }
