@@ -31,9 +31,9 @@ namespace OldMarketAutomation
             // list stays empty, and Describe and TryGetStation rescan on every call.
             Areas.Clear();
             var dirts = Object.FindObjectsOfType<BlockDirt>();
-            AddCluster(WorkerKind.Farmer, ModLoc.T("tab.farm"), dirts);
+            AddCluster(WorkerKind.Grower, ModLoc.T("tab.farm"), dirts);
             var animals = Object.FindObjectsOfType<BlockAnimal>();
-            AddCluster(WorkerKind.Rancher, ModLoc.T("tab.barn"), animals);
+            AddCluster(WorkerKind.Feeder, ModLoc.T("tab.barn"), animals);
             WritePlan();
             return Areas;
         }

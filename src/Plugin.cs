@@ -59,6 +59,8 @@ namespace OldMarketAutomation
             ModEmployees.EnsureInjected();
             ModStorageChest.OnWorldLoadStarted();
             try { ModStorageChest.EnsureRegistered(); } catch { }
+            // The previous world's areas go, so this world's are built on first use.
+            AutomationStore.InvalidateAreas();
             // Do not charge here — GetSave() runs over and over. Only once at a fresh day start.
             ModWorkerSpawner.SuppressChargeOnce = true;
         }

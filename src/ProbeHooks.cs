@@ -133,6 +133,7 @@ namespace OldMarketAutomation
             var go = new GameObject("OMA.Ticker");
             UnityEngine.Object.DontDestroyOnLoad(go);
             go.AddComponent<ProbeTicker>();
+            go.AddComponent<DebugProbe>();
             Log.LogInfo("[Probe] ticker created");
         }
 

@@ -16,8 +16,8 @@ public static class GameContent
 
     public static readonly Dictionary<long, ItemSO> Items = new Dictionary<long, ItemSO>();
 
-    /// <summary>Builds the game scene (network host, managers, databases, grounds) and returns its manager.</summary>
-    public static GameManager BuildScene()
+    /// <summary>Builds the game scene (network host, managers, databases, grounds unless the map has none) and returns its manager.</summary>
+    public static GameManager BuildScene(bool grounds = true)
     {
         Items.Clear();
         new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
@@ -63,8 +63,11 @@ public static class GameContent
         rc.startingState = wait;
         rc.stateRestockTarget = wait.stateTakeSource = rc.gameObject.AddComponent<RestockerTakeSource>();
 
-        Ground("Barn", new Vector3(0f, 0f, 0f), new Vector3(12f, 0.1f, 12f));
-        Ground("Farm", new Vector3(30f, 0f, 0f), new Vector3(12f, 0.1f, 12f));
+        if (grounds)
+        {
+            Ground("Barn", new Vector3(0f, 0f, 0f), new Vector3(12f, 0.1f, 12f));
+            Ground("Farm", new Vector3(30f, 0f, 0f), new Vector3(12f, 0.1f, 12f));
+        }
         gm.expansionDatabase.Add(new ExpansionSO { id = 3, title = "cellar", price = 500 });
         GameObject counter = new GameObject("ShopCounter", typeof(Purchasable), typeof(BoxCollider));
         counter.transform.position = new Vector3(15f, 0f, 20f);

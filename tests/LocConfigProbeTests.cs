@@ -131,6 +131,7 @@ public class LocConfigProbeTests
         Assert.True(clicked);
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[MainMenuTick]"));
         Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] MainMenu found at MainMenu"));
+        Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] MainMenu detected, dumping UI state"));
         Keyboard.current = null;
     }
 }

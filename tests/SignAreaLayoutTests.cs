@@ -36,11 +36,26 @@ public class SignAreaLayoutTests
         save.blocks.Add(GameContent.At(GameContent.Cow, -3f, 0f));
         World.Load(save);
         var areas = AreaScanner.Scan();
-        Assert.Equal(2, areas.FindAll(a => a.Kind == WorkerKind.Farmer).Count);
-        Assert.Equal(2, areas.Find(a => a.Kind == WorkerKind.Farmer).Count);
+        Assert.Equal(2, areas.FindAll(a => a.Kind == WorkerKind.Grower).Count);
+        Assert.Equal(2, areas.Find(a => a.Kind == WorkerKind.Grower).Count);
         Assert.Contains("\"areas\"", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "OldMarketAutomation_plan.json")));
-        Assert.True(AreaScanner.TryGetStation(WorkerKind.Rancher, out _));
+        Assert.True(AreaScanner.TryGetStation(WorkerKind.Feeder, out _));
         Assert.False(AreaScanner.TryGetStation(WorkerKind.Fisher, out _));
+    }
+
+    [Fact]
+    public void AWorldWithoutGroundsLoadedAfterAnotherPlacesItsWorkersAtItsScannedClusters()
+    {
+        var hired = new WorldSave { coins = 5000, employees = { ModEmployees.FeederId, ModEmployees.GrowerId } };
+        World.Load(hired);
+        Vector3 barn = AutomationStore.GetAreas(WorkerKind.Feeder)[0].center;
+        Assert.True(Vector3.Distance(barn, World.Worker(ModEmployees.FeederId).transform.position) < 1f);
+
+        foreach (float x in new[] { 48f, 50f, 90f }) hired.blocks.Add(GameContent.At(GameContent.Field, x, 40f));
+        foreach (float x in new[] { -3f, 3f }) hired.blocks.Add(GameContent.At(GameContent.Cow, x, 40f));
+        World.Load(hired, grounds: false);
+        Assert.True(Vector3.Distance(new Vector3(0f, 0f, 40f), World.Worker(ModEmployees.FeederId).transform.position) < 1f);
+        Assert.True(Vector3.Distance(new Vector3(49f, 0f, 40f), World.Worker(ModEmployees.GrowerId).transform.position) < 1f);
     }
 
     [Fact]

@@ -11,7 +11,7 @@ internal static class World
 {
     private static GameObject _loader;
 
-    public static GameManager Load(WorldSave save, bool reload = false)
+    public static GameManager Load(WorldSave save, bool reload = false, bool grounds = true)
     {
         if (_loader == null)
         {
@@ -24,7 +24,6 @@ internal static class World
         }
         StubEngine.Reset(_loader);
         AutomationStore.ReplaceConfig(new AutomationConfig());
-        AutomationStore.InvalidateAreas();
         Plugin.Settings.StorageChestCapacity.Value = Plugin.Settings.StorageChestCapacity.DefaultValue;
         if (!reload)
         {
@@ -33,7 +32,7 @@ internal static class World
             File.Delete(Path.Combine(BepInEx.Paths.ConfigPath, "OldMarketAutomation_automation.json"));
         }
         GameContent.WriteSave("slot1", save);
-        GameManager gm = GameContent.BuildScene();
+        GameManager gm = GameContent.BuildScene(grounds);
         gm.LoadWorldServer();
         return gm;
     }
