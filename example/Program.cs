@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using OldMarketAutomation;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 internal static class Program
 {
@@ -14,15 +15,15 @@ internal static class Program
         Application.persistentDataPath = Path.Combine(Directory.GetCurrentDirectory(), "saves");
         UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = new UnityEngine.Localization.Locale { Identifier = { Code = "en" } };
 
-        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-        new GameObject("MainMenu").AddComponent<MainMenu>();
-        StubEngine.RunFrame();
+        GameObject bepInEx = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(bepInEx);
+        bepInEx.AddComponent<Plugin>();
 
         // A save slot with coins, the four modded workers hired, and cows, fields, apple trees, a fish trap and chests.
         var save = new WorldSave { coins = 5000, employees = { ModEmployees.FeederId, ModEmployees.GrowerId, ModEmployees.OrchardId, ModEmployees.FisherId } };
         for (int i = 0; i < 2; i++)
         {
-            save.blocks.Add(GameContent.At(GameContent.Cow, -3f + 6f * i, 0f));
+            save.blocks.Add(GameContent.At(GameContent.Cow, -13f + 6f * i, 0f));
             save.blocks.Add(GameContent.At(GameContent.Field, 28f + 2f * i, 0f));
             save.blocks.Add(GameContent.At(GameContent.AppleTree, 20f + 3f * i, 25f));
             save.blocks.Add(GameContent.At(GameContent.ResourceChest, 10f + 2f * i, 20f));
@@ -31,8 +32,21 @@ internal static class Program
         save.blocks.Add(GameContent.At(GameContent.Shelf, 15f, 5f));
         GameContent.WriteSave("slot1", save);
 
-        GameManager game = GameContent.BuildScene();
-        game.LoadWorldServer();
+        // The game starts in its main menu, where the plug-in's ticker and debug keys already run
+        // (OMA_AUTOSTART=1 starts the slot from there); else play solo and pick slot 1, as a player would.
+        GameContent.Install();
+        SceneManager.LoadScene("MainMenu");
+        for (int i = 0; i < 40; i++)
+        {
+            StubEngine.RunFrame(0.1f);
+        }
+        if (SceneManager.GetActiveScene().name == "MainMenu")
+        {
+            MainMenu menu = UnityEngine.Object.FindObjectOfType<MainMenu>();
+            menu.PlaySolo();
+            menu.buttonSlot1.onClick.Invoke();
+        }
+        GameManager game = GameManager.Instance;
         // What the automation panel would set: two wheat fields in the farm's base area.
         AutomationStore.ChangeCount(WorkerKind.Grower, AutomationStore.GetAreas(WorkerKind.Grower)[0].areaId, GameContent.WheatSeed, 2);
         for (int day = 0; day < 3; day++)

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -136,16 +137,14 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var lines = new List<string>();
-            string section = null;
-            foreach (ConfigEntryBase e in _entries)
+            foreach (IGrouping<string, ConfigEntryBase> section in _entries.GroupBy(e => e.Section))
             {
-                if (e.Section != section)
+                lines.Add("[" + section.Key + "]");
+                foreach (ConfigEntryBase e in section)
                 {
-                    section = e.Section;
-                    lines.Add("[" + section + "]");
+                    lines.Add("# " + e.Description);
+                    lines.Add(e.Key + " = " + e.Serialized);
                 }
-                lines.Add("# " + e.Description);
-                lines.Add(e.Key + " = " + e.Serialized);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
             File.WriteAllLines(ConfigFilePath, lines);

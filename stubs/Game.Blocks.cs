@@ -239,7 +239,7 @@ public partial class BlockAnimal
     public NetworkVariable<int> dayCounter = new NetworkVariable<int>(0);
     public NetworkVariable<int> harvestCount = new NetworkVariable<int>(0);
 
-    private AnimalSO animalSO;
+    internal AnimalSO animalSO;
     private NetworkVariable<bool> isFed = new NetworkVariable<bool>(false);
 
     public void FeedServerRpc(Vector3 position)
@@ -270,7 +270,7 @@ public partial class BlockAnimal
 
 public partial class BlockTree
 {
-    private TreeSO treeSO;
+    internal TreeSO treeSO;
     private NetworkVariable<int> dayCounter = new NetworkVariable<int>(0);
     private NetworkVariable<int> currentTotalHarvestAmount = new NetworkVariable<int>(0);
     private NetworkVariable<int> harvestCount = new NetworkVariable<int>(0);

@@ -1,6 +1,7 @@
-// Stand-in for the game's scene and assets: the managers, the item, employee and expansion
-// databases with their prefabs, the barn and farm grounds, a shop counter and a player, as the
-// game's scene would hold them. A few of each kind, enough for the plug-in to find and use.
+// Stand-in for the game's scenes and assets: item and employee definitions with their prefabs,
+// loaded once; the main menu; the map with the managers, the databases, the barn and farm grounds,
+// a shop counter, a resource-chest display and a player, as the game's scenes would hold them. A
+// few of each kind, enough for the plug-in to find and use.
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
@@ -8,6 +9,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.AI;
+using UnityEngine.UI;
 
 public static class GameContent
 {
@@ -15,13 +17,79 @@ public static class GameContent
         FishTrap = 108, Fish = 109, ResourceChest = 110, Field = 111, Shelf = 112, Restocker = 2, Cashier = 1;
 
     public static readonly Dictionary<long, ItemSO> Items = new Dictionary<long, ItemSO>();
+    private static readonly List<EmployeeSO> Employees = new List<EmployeeSO>();
+    private static readonly ExpansionSO Cellar = new ExpansionSO { id = 3, title = "cellar", price = 500 };
+    private static GameObject _itemPrefab;
 
-    /// <summary>Builds the game scene (network host, managers, databases, grounds unless the map has none) and returns its manager.</summary>
+    /// <summary>Registers the game's scenes: the main menu, and the map with its barn and farm grounds unless it has none.</summary>
+    public static void Install(bool grounds = true)
+    {
+        LoadAssets();
+        SceneManager.Contents["MainMenu"] = BuildMenu;
+        SceneManager.Contents["Game"] = () => BuildGame(grounds);
+    }
+
+    /// <summary>Loads the game scene (network host, managers, databases, grounds) and returns its manager.</summary>
     public static GameManager BuildScene(bool grounds = true)
     {
-        Items.Clear();
+        Install(grounds);
+        SceneManager.LoadScene("Game");
+        return GameManager.Instance;
+    }
+
+    /// <summary>The game's assets, loaded once: item definitions with their prefabs, employees and the dropped-item prefab.</summary>
+    private static void LoadAssets()
+    {
+        if (_itemPrefab != null) return;
+        _itemPrefab = Prefab("Item", typeof(Item), typeof(NetworkObject), typeof(BoxCollider));
+        ProductSO wheat = Add(new ProductSO { id = Wheat, itemName = "wheat", basePrice = 4, stackSize = 10 });
+        Add(new SeedSO { id = WheatSeed, itemName = "wheat_seed", basePrice = 20, amount = 4, productSO = wheat, daysToFullGrowth = 1 });
+        ProductSO milk = Add(new ProductSO { id = Milk, itemName = "milk", basePrice = 6, stackSize = 10 });
+        ToolSO feed = Add(new ToolSO { id = Feed, itemName = "animal_feed", basePrice = 16, amount = 8 });
+        AnimalSO cow = Add(new AnimalSO { id = Cow, itemName = "cow", basePrice = 200, productSO = milk, daysToGrowth = 1, daysToHarvestAfterGrowth = 2 });
+        BlockAnimal cowBlock = Block<BlockAnimal>(cow, "Cow");
+        cowBlock.animalSO = cow;
+        cowBlock.feed = feed;
+        ProductSO apple = Add(new ProductSO { id = Apple, itemName = "apple", basePrice = 5, stackSize = 10 });
+        TreeSO tree = Add(new TreeSO { id = AppleTree, itemName = "apple_tree", basePrice = 80, productSO = apple, daysToFullGrowth = 1 });
+        Block<BlockTree>(tree, "AppleTree").treeSO = tree;
+        ProductSO fish = Add(new ProductSO { id = Fish, itemName = "fish", basePrice = 9, stackSize = 10 });
+        Block<BlockFishTrap>(Add(new BlockSO { id = FishTrap, itemName = "fish_trap", basePrice = 50 }), "FishTrap").commonFishes.Add(fish);
+        BlockChest chest = Block<BlockChest>(Add(new BlockSO { id = ResourceChest, itemName = "resource_chest", basePrice = 60 }), "ResourceChest");
+        new GameObject("Pickup", typeof(ChestPickup), typeof(BoxCollider)).transform.SetParent(chest.transform);
+        Block<BlockDirt>(Add(new BlockSO { id = Field, itemName = "field", basePrice = 10 }), "Field");
+        Block<Block>(Add(new BlockSO { id = Shelf, itemName = "shelf", basePrice = 40, isStand = true }), "Shelf").GetComponent<BoxCollider>().size = new Vector3(3f, 1f, 1f);
+
+        Employees.Add(Employee(Cashier, "Cashier", EmployeeType.CheckoutEmployee, typeof(CheckoutEmployee), "Cashier", "Labourer_A", "Labourer_B", "Labourer_C"));
+        Employees.Add(Employee(Restocker, "Restocker", EmployeeType.Restocker, typeof(RestockerController), "Restocker_A", "Restocker_B", "Monk"));
+        RestockerController rc = Employees[1].prefab.GetComponent<RestockerController>();
+        rc.agent = rc.gameObject.AddComponent<NavMeshAgent>();
+        RestockerWait wait = rc.gameObject.AddComponent<RestockerWait>();
+        rc.startingState = wait;
+        rc.stateRestockTarget = wait.stateTakeSource = rc.gameObject.AddComponent<RestockerTakeSource>();
+    }
+
+    /// <summary>The main menu scene: the menu with its (hidden) save-slot panel and the first slot's button.</summary>
+    private static void BuildMenu()
+    {
+        KeepSaveManager();
+        MainMenu menu = new GameObject("MainMenu").AddComponent<MainMenu>();
+        menu.panelSlots = new GameObject("PanelSlots");
+        menu.panelSlots.transform.SetParent(menu.transform);
+        menu.buttonSlot1 = new GameObject("ButtonSlot1", typeof(Button)).GetComponent<Button>();
+        menu.buttonSlot1.transform.SetParent(menu.panelSlots.transform);
+    }
+
+    /// <summary>The save manager lives through scene loads, as the game's does.</summary>
+    private static void KeepSaveManager()
+    {
+        if (SaveManager.Instance == null) Object.DontDestroyOnLoad(new GameObject("SaveManager").AddComponent<SaveManager>());
+    }
+
+    private static void BuildGame(bool grounds)
+    {
         new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
-        new GameObject("SaveManager").AddComponent<SaveManager>();
+        KeepSaveManager();
         UIManager ui = new GameObject("UIManager").AddComponent<UIManager>();
         ui.listEmployees = new GameObject("ListEmployees").transform;
 
@@ -29,57 +97,33 @@ public static class GameContent
         gmGo.SetActive(false);
         GameManager gm = gmGo.AddComponent<GameManager>();
         gmGo.AddComponent<NetworkObject>();
-        gm.item = Prefab("Item", typeof(Item), typeof(NetworkObject), typeof(BoxCollider));
-
-        ProductSO wheat = Add(new ProductSO { id = Wheat, itemName = "wheat", basePrice = 4, stackSize = 10 });
-        Add(new SeedSO { id = WheatSeed, itemName = "wheat_seed", basePrice = 20, amount = 4, productSO = wheat, daysToFullGrowth = 1 });
-        ProductSO milk = Add(new ProductSO { id = Milk, itemName = "milk", basePrice = 6, stackSize = 10 });
-        ToolSO feed = Add(new ToolSO { id = Feed, itemName = "animal_feed", basePrice = 16, amount = 8 });
-        AnimalSO cow = Add(new AnimalSO { id = Cow, itemName = "cow", basePrice = 200, productSO = milk, daysToGrowth = 1, daysToHarvestAfterGrowth = 2 });
-        cow.prefab = BlockPrefab("Cow", typeof(BlockAnimal));
-        cow.prefab.GetComponent<BlockAnimal>().feed = feed;
-        ProductSO apple = Add(new ProductSO { id = Apple, itemName = "apple", basePrice = 5, stackSize = 10 });
-        TreeSO tree = Add(new TreeSO { id = AppleTree, itemName = "apple_tree", basePrice = 80, productSO = apple, daysToFullGrowth = 1 });
-        tree.prefab = BlockPrefab("AppleTree", typeof(BlockTree));
-        ProductSO fish = Add(new ProductSO { id = Fish, itemName = "fish", basePrice = 9, stackSize = 10 });
-        BlockSO trap = Add(new BlockSO { id = FishTrap, itemName = "fish_trap", basePrice = 50 });
-        trap.prefab = BlockPrefab("FishTrap", typeof(BlockFishTrap));
-        trap.prefab.GetComponent<BlockFishTrap>().commonFishes.Add(fish);
-        BlockSO chest = Add(new BlockSO { id = ResourceChest, itemName = "resource_chest", basePrice = 60 });
-        chest.prefab = BlockPrefab("ResourceChest", typeof(BlockChest));
-        GameObject pickup = new GameObject("Pickup", typeof(ChestPickup), typeof(BoxCollider));
-        pickup.transform.SetParent(chest.prefab.transform);
-        BlockSO field = Add(new BlockSO { id = Field, itemName = "field", basePrice = 10 });
-        field.prefab = BlockPrefab("Field", typeof(BlockDirt));
-        GameObject shelf = Add(new BlockSO { id = Shelf, itemName = "shelf", basePrice = 40, isStand = true }).prefab = BlockPrefab("Shelf", typeof(Block));
-        shelf.GetComponent<BoxCollider>().size = new Vector3(3f, 1f, 1f);
+        gm.item = _itemPrefab;
         gm.itemDatabase.AddRange(Items.Values);
-
-        gm.employeeDatabase.Add(Employee(Cashier, "Cashier", EmployeeType.CheckoutEmployee, typeof(CheckoutEmployee), "Cashier", "Labourer_A", "Labourer_B", "Labourer_C"));
-        gm.employeeDatabase.Add(Employee(Restocker, "Restocker", EmployeeType.Restocker, typeof(RestockerController), "Restocker_A", "Restocker_B", "Monk"));
-        RestockerController rc = gm.employeeDatabase[1].prefab.GetComponent<RestockerController>();
-        rc.agent = rc.gameObject.AddComponent<NavMeshAgent>();
-        RestockerWait wait = rc.gameObject.AddComponent<RestockerWait>();
-        rc.startingState = wait;
-        rc.stateRestockTarget = wait.stateTakeSource = rc.gameObject.AddComponent<RestockerTakeSource>();
+        gm.employeeDatabase.AddRange(Employees);
 
         if (grounds)
         {
-            Ground("Barn", new Vector3(0f, 0f, 0f), new Vector3(12f, 0.1f, 12f));
+            Ground("Barn", new Vector3(-10f, 0f, 0f), new Vector3(12f, 0.1f, 12f));
             Ground("Farm", new Vector3(30f, 0f, 0f), new Vector3(12f, 0.1f, 12f));
         }
-        gm.expansionDatabase.Add(new ExpansionSO { id = 3, title = "cellar", price = 500 });
-        GameObject counter = new GameObject("ShopCounter", typeof(Purchasable), typeof(BoxCollider));
-        counter.transform.position = new Vector3(15f, 0f, 20f);
-        counter.GetComponent<Purchasable>().itemSO = feed;
+        gm.expansionDatabase.Add(Cellar);
+        Ground("Shop", new Vector3(15f, 0f, 17f), new Vector3(14f, 0.1f, 12f));
+        Display("ShopCounter", Feed, new Vector3(15f, 0f, 20f));
+        Display("ResourceChestDisplay", ResourceChest, new Vector3(19f, 0.5f, 20f));
 
         GameObject player = new GameObject("Player", typeof(NetworkObject), typeof(PlayerInventory), typeof(PlayerInteraction), typeof(CustomPlayer));
         player.transform.position = new Vector3(15f, 0f, 15f);
         player.GetComponent<PlayerInventory>().blockIgnoredLayerMask = 1 << FloorLayer;
         NetworkManager.Singleton.LocalClient.PlayerObject = player.GetComponent<NetworkObject>();
         gmGo.SetActive(true);
-        SceneManager.LoadScene("Game");
-        return gm;
+    }
+
+    /// <summary>A shop display selling the item.</summary>
+    private static void Display(string name, long itemId, Vector3 at)
+    {
+        GameObject go = new GameObject(name, typeof(Purchasable), typeof(BoxCollider));
+        go.transform.position = at;
+        go.GetComponent<Purchasable>().itemSO = Items[itemId];
     }
 
     /// <summary>Writes a world.save into the slot folder: coins, hired employees and blocks at positions.</summary>
@@ -105,6 +149,15 @@ public static class GameContent
         GameObject go = new GameObject(name, components);
         go.isAsset = true;
         return go;
+    }
+
+    /// <summary>The block's prefab, carrying its definition as the game's prefabs do.</summary>
+    private static T Block<T>(BlockSO so, string name) where T : Block
+    {
+        so.prefab = BlockPrefab(name, typeof(T));
+        T block = so.prefab.GetComponent<T>();
+        block.blockSO = so;
+        return block;
     }
 
     private static GameObject BlockPrefab(string name, System.Type block)

@@ -165,6 +165,12 @@ public partial class Purchasable
     public bool networkAudio = true;
 
     public int GetPrice() => itemSO != null ? Mathf.RoundToInt(itemSO.basePrice * priceMultiplier) : 0;
+
+    /// <summary>Buys the displayed item at this display's price multiplier.</summary>
+    public override void Interact()
+    {
+        if (itemSO != null) GameManager.Instance?.BuyItemServerRpc(itemSO.id, Mathf.RoundToInt(priceMultiplier * 1000f));
+    }
 }
 
 public partial class Harvestable
@@ -332,12 +338,11 @@ public partial class GameManager
         itemDatabase.RemoveAll(i => i == null);
     }
 
-    /// <summary>Reads the current slot's save: coins, day, hired employees, expansions and blocks.</summary>
+    /// <summary>Reads the current slot's save (coins, day, hired employees, expansions and blocks); a slot with none starts a fresh world.</summary>
     public void LoadWorldServer()
     {
         SaveManager sm = SaveManager.Instance;
-        WorldSave save = sm != null ? sm.Read() : null;
-        if (save == null) return;
+        WorldSave save = (sm != null ? sm.Read() : null) ?? new WorldSave();
         coins.Value = save.coins;
         day.Value = save.day;
         employeeActives.Clear();
@@ -445,7 +450,7 @@ public partial class GameManager
         go.GetComponent<Item>()?.ServerSetupItem(itemId, boxed, amount, cost, dayCounter, false, false, 0f);
     }
 
-    /// <summary>Buys an item at its base price times the multiplier percentage and drops it by the first player.</summary>
+    /// <summary>Buys an item at its base price times the multiplier (in thousandths) into the first player's hotbar.</summary>
     public void BuyItemServerRpc(long itemId, int percent)
     {
         ItemSO so = GetItemById(itemId);
@@ -453,8 +458,7 @@ public partial class GameManager
         int price = so.basePrice * percent / 1000;
         if (coins.Value < price) return;
         IncrementCoinsServer(-price, TransactionType.Buy, so.itemName);
-        PlayerInventory p = UnityEngine.Object.FindObjectOfType<PlayerInventory>();
-        SpawnItemAtPositionServerRpc(itemId, p != null ? p.transform.position : Vector3.zero, true, so.amount, so.basePrice, 0);
+        UnityEngine.Object.FindObjectOfType<PlayerInventory>()?.GiveItemServerRpc(itemId, so.amount, so.basePrice, 0);
     }
 
     public void BuyExpansionServerRpc(long id)
@@ -576,10 +580,12 @@ public partial class MainMenu
 {
     public List<MapSO> maps = new List<MapSO>();
     public GameObject panelSlots;
+    public UnityEngine.UI.Button buttonSlot1;
 
     private void Start()
     {
         if (panelSlots != null) panelSlots.SetActive(false);
+        if (buttonSlot1 != null) buttonSlot1.onClick.AddListener(() => StartSlot("slot1"));
     }
 
     private void Update() { }

@@ -15,7 +15,18 @@ namespace UnityEngine
         private static int _nextId = 1;
         private int _id = _nextId++;
 
-        public string name { get; set; }
+        private string _name;
+
+        /// <summary>A component's name is its GameObject's, read and set.</summary>
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : _name;
+            set
+            {
+                if (this is Component c && c.gameObject != null) c.gameObject.name = value;
+                else _name = value;
+            }
+        }
 
         public HideFlags hideFlags { get; set; }
 
@@ -59,6 +70,7 @@ namespace UnityEngine
             }
             var clone = (T)original.MemberwiseClone();
             clone._id = _nextId++;
+            (clone as ScriptableObject)?.MarkLoaded();
             return clone;
         }
 
@@ -85,8 +97,14 @@ namespace UnityEngine
             StubEngine.Later.Add((Time.time + t, obj));
         }
 
+        /// <summary>Keeps the object's root through scene loads.</summary>
         public static void DontDestroyOnLoad(Object obj)
         {
+            GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
+            if (go != null)
+            {
+                go.transform.root.gameObject.kept = true;
+            }
         }
 
         public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object
@@ -234,6 +252,13 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
+        /// <summary>Every definition that exists, as the engine's loaded assets.</summary>
+        internal static readonly List<ScriptableObject> Loaded = new List<ScriptableObject>();
+
+        public ScriptableObject() => MarkLoaded();
+
+        internal void MarkLoaded() => Loaded.Add(this);
+
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
@@ -245,6 +270,9 @@ namespace UnityEngine
 
         /// <summary>A prefab asset: instantiated from, never found in the scene.</summary>
         internal bool isAsset;
+
+        /// <summary>Marked DontDestroyOnLoad: a scene load leaves it.</summary>
+        internal bool kept;
 
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
@@ -342,7 +370,6 @@ namespace UnityEngine
         internal void Attach(GameObject go)
         {
             gameObject = go;
-            name = go.name;
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -705,13 +732,22 @@ namespace UnityEngine
     {
         internal static readonly List<(float, Object)> Later = new List<(float, Object)>();
 
-        /// <summary>Unloads the scene but the kept objects, as a new game start would, and moves time on.</summary>
+        /// <summary>Destroys every object but the given ones and the assets, as a new game start would, and moves time on.</summary>
         public static void Reset(params GameObject[] keep)
         {
-            GameObject.All.RemoveAll(g => !keep.Contains(g.transform.root.gameObject));
+            Unload(g => keep.Contains(g));
             Later.Clear();
             Unity.Netcode.NetworkManager.Singleton = null;
             Time.time += 60f;
+        }
+
+        /// <summary>Destroys the scene's root objects but the assets and those kept.</summary>
+        internal static void Unload(Func<GameObject, bool> kept)
+        {
+            foreach (GameObject g in GameObject.All.Where(g => g.transform.parent == null && !g.isAsset && !kept(g)).ToArray())
+            {
+                Object.Destroy(g);
+            }
         }
 
         public static void RunFrame(float deltaTime = 0.02f)
@@ -798,7 +834,10 @@ namespace UnityEngine.Localization.Settings
     public static class LocalizationSettings
     {
         /// <summary>The languages the game ships.</summary>
-        public static LocalesProvider AvailableLocales { get; } = new LocalesProvider();
+        public static LocalesProvider AvailableLocales { get; } = new LocalesProvider
+        {
+            Locales = "zh-Hans zh-Hant en fr de it ja ko pt ru es tr uk".Split(' ').Select(c => new Locale { Identifier = { Code = c } }).ToList()
+        };
 
         /// <summary>The language chosen in the game's settings.</summary>
         public static Locale SelectedLocale { get; set; }

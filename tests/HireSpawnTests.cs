@@ -19,7 +19,7 @@ public class HireSpawnTests
     }
 
     [Fact]
-    public void HiringLaterChargesTheFeeAndTooFewCoinsSpawnsNothing()
+    public void HiringLaterChargesTheFeeAndANewSlotWithoutCoinsSpawnsNothing()
     {
         GameManager gm = World.Load(new WorldSave { coins = 5000 });
         int price = gm.GetEmployeeById(ModEmployees.GrowerId).price;
@@ -28,10 +28,10 @@ public class HireSpawnTests
         Assert.NotNull(World.Worker(ModEmployees.GrowerId));
         Assert.Equal(5000 - price, ModEmployees.GetCoins(gm));
 
-        gm = World.Load(new WorldSave { coins = 1 });
+        gm = World.Load(null); // a slot with no save yet
         gm.ToggleEmployeeStatusServerRpc(ModEmployees.OrchardId);
         gm.NextDayServer();
         Assert.Null(World.Worker(ModEmployees.OrchardId));
-        Assert.Equal(1, ModEmployees.GetCoins(gm));
+        Assert.Equal(0, ModEmployees.GetCoins(gm));
     }
 }

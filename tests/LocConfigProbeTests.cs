@@ -68,6 +68,7 @@ public class LocConfigProbeTests
         {
             World.Load(new WorldSave());
             UnityEngine.SceneManagement.SceneManager.LoadScene("Game"); // a second scene load keeps the one ticker
+            GameManager.Instance.LoadWorldServer();
             Assert.Single(UnityEngine.Object.FindObjectsOfType<ProbeTicker>());
             Assert.Contains(Log.Lines.Skip(from), l => l.Contains("[Probe] sceneLoaded name=Game"));
             Environment.SetEnvironmentVariable("OMA_SELFTEST", "yes");

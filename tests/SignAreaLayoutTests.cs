@@ -62,7 +62,7 @@ public class SignAreaLayoutTests
     public void LayoutCountsExistingAnimalsAndPlansTheMissingOnes()
     {
         var save = new WorldSave();
-        save.blocks.Add(GameContent.At(GameContent.Cow, -3f, 0f));
+        save.blocks.Add(GameContent.At(GameContent.Cow, -13f, 0f));
         GameManager gm = World.Load(save);
         AreaDef barn = AutomationStore.GetAreas(WorkerKind.Feeder)[0];
         Assert.False(AnimalLayout.GetStatus(barn, gm).hasAssignments);

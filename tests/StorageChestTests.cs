@@ -31,13 +31,18 @@ public class StorageChestTests
     }
 
     [Fact]
-    public void ChestIsRegisteredPlacedFilledByTheBoxEmptiedAndRestoredOnLoad()
+    public void ChestIsRegisteredBoughtAtItsSellerPlacedFilledByTheBoxEmptiedAndRestoredOnLoad()
     {
-        GameManager gm = World.Load(new WorldSave());
+        GameManager gm = World.Load(new WorldSave { coins = 100 });
         Assert.Equal("Storage Chest", gm.GetItemById(Id).GetLocalizedName());
 
         var inv = NetworkManager.Singleton.LocalClient.PlayerObject.GetComponent<PlayerInventory>();
-        inv.GiveItemServerRpc(Id, 1, 0, 0);
+        Purchasable seller = Object.FindObjectsOfType<Purchasable>().Single(p => p.name == "OMA Storage Chest Seller");
+        seller.Interact();
+        seller.Interact(); // mistake: 40 coins left, too few for a second one
+        Assert.Equal(100 - seller.GetPrice(), ModEmployees.GetCoins(gm));
+        Assert.Equal(Id, inv.GetCurrentInventorySlot().itemId);
+        Assert.Equal(1, inv.GetCurrentInventorySlot().amount);
         inv.UseItem();
         BlockChest chest = Chest();
         Assert.Equal(50, chest.maxCapacity);

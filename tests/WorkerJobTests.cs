@@ -10,7 +10,7 @@ public class WorkerJobTests
         var save = new WorldSave { coins = coins, employees = { ModEmployees.FeederId, ModEmployees.GrowerId, ModEmployees.OrchardId, ModEmployees.FisherId } };
         for (int i = 0; i < 2; i++)
         {
-            save.blocks.Add(GameContent.At(GameContent.Cow, -3f + 6f * i, 0f));
+            save.blocks.Add(GameContent.At(GameContent.Cow, -13f + 6f * i, 0f));
             save.blocks.Add(GameContent.At(GameContent.Field, 28f + 2f * i, 0f));
             save.blocks.Add(GameContent.At(GameContent.AppleTree, 20f + 3f * i, 25f));
             save.blocks.Add(GameContent.At(GameContent.ResourceChest, 10f + 2f * i, 20f));
@@ -42,6 +42,16 @@ public class WorkerJobTests
         gm.SleepServerRpc();
         Assert.All(CowDays(), d => Assert.True(d > 0));
         Assert.All(Object.FindObjectsOfType<ModWorker>(), w => Assert.True(w.SnapshotInventory().IsEmpty));
+    }
+
+    [Fact]
+    public void TheFeederBuysCowsUpToThePanelsTargetAndStops()
+    {
+        GameManager gm = World.Load(Farm(20000));
+        AutomationStore.ChangeCount(WorkerKind.Feeder, AutomationStore.GetAreas(WorkerKind.Feeder)[0].areaId, GameContent.Cow, 4);
+        World.Frames(600);
+        Assert.Equal(4, CowDays().Length);
+        Assert.True(ModEmployees.GetCoins(gm) > 20000 - 3 * 200);
     }
 
     [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Loads the plug-in once, as BepInEx does, and starts the stand-in game on a fresh slot, or reloads the saved one.</summary>
+/// <summary>Loads the plug-in once, as BepInEx does, and starts the stand-in game on a fresh slot holding the save (or none), or reloads the saved one.</summary>
 internal static class World
 {
     private static GameObject _loader;
@@ -20,6 +20,7 @@ internal static class World
             Application.persistentDataPath = Path.Combine(root, "saves");
             UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = new UnityEngine.Localization.Locale { Identifier = { Code = "en" } };
             _loader = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(_loader);
             _loader.AddComponent<Plugin>();
         }
         StubEngine.Reset(_loader);
@@ -31,7 +32,7 @@ internal static class World
             if (Directory.Exists(slot)) Directory.Delete(slot, true);
             File.Delete(Path.Combine(BepInEx.Paths.ConfigPath, "OldMarketAutomation_automation.json"));
         }
-        GameContent.WriteSave("slot1", save);
+        if (save != null) GameContent.WriteSave("slot1", save);
         GameManager gm = GameContent.BuildScene(grounds);
         gm.LoadWorldServer();
         return gm;
