@@ -439,10 +439,12 @@ public partial class RestockerController
         }
     }
 
+    /// <summary>Sends the worker walking to the target, resuming a stopped agent.</summary>
     public void SetDestination(Transform target)
     {
         if (agent != null && target != null)
         {
+            agent.isStopped = false;
             agent.SetDestination(target.position);
         }
     }
@@ -502,6 +504,18 @@ public partial class RestockerController
         sourceItem.amount.Value = 0;
         SetDestination(targetItem.transform);
         ChangeState(stateRestockTarget);
+    }
+
+    /// <summary>Puts what the worker carries onto the target shelf item, then waits again.</summary>
+    public void RestockTarget()
+    {
+        InventorySlot carried = inventorySlot.Value;
+        if (targetItem != null && targetItem.itemSO != null && targetItem.itemSO.id == carried.itemId && carried.amount > 0)
+        {
+            targetItem.amount.Value += carried.amount;
+        }
+        ClearItems();
+        ChangeState(startingState);
     }
 
     public void ClearItems()
@@ -567,6 +581,18 @@ public partial class RestockerWait
             rc.SetDestination(rc.sourceItem.transform);
             rc.ChangeAnimationState(walkAnimation, 0.05f);
             rc.ChangeState(stateTakeSource);
+        }
+    }
+}
+
+/// <summary>Walks the carried goods to the target shelf item and puts them there.</summary>
+public partial class RestockerRestockTarget
+{
+    public override void OnUpdate()
+    {
+        if (rc.HasReachedDestination(1f))
+        {
+            rc.RestockTarget();
         }
     }
 }

@@ -66,7 +66,8 @@ public static class GameContent
         rc.agent = rc.gameObject.AddComponent<NavMeshAgent>();
         RestockerWait wait = rc.gameObject.AddComponent<RestockerWait>();
         rc.startingState = wait;
-        rc.stateRestockTarget = wait.stateTakeSource = rc.gameObject.AddComponent<RestockerTakeSource>();
+        wait.stateTakeSource = rc.gameObject.AddComponent<RestockerTakeSource>();
+        rc.stateRestockTarget = rc.gameObject.AddComponent<RestockerRestockTarget>();
     }
 
     /// <summary>The main menu scene: the menu with its (hidden) save-slot panel and the first slot's button.</summary>

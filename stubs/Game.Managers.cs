@@ -399,14 +399,14 @@ public partial class GameManager
         CheckActiveEmployees();
     }
 
-    /// <summary>Spawns the prefab of each hired employee that has none, and removes fired ones.</summary>
+    /// <summary>Spawns the prefab of each hired employee that has none on the network, and despawns fired ones.</summary>
     private void CheckActiveEmployees()
     {
         spawnedEmployees.RemoveAll(g => g == null);
         foreach (GameObject g in spawnedEmployees.ToArray())
         {
             EmployeeGuy guy = g.GetComponent<EmployeeGuy>();
-            if (guy != null && !employeeActives.Contains(guy.EmployeeId)) { spawnedEmployees.Remove(g); UnityEngine.Object.Destroy(g); }
+            if (guy != null && !employeeActives.Contains(guy.EmployeeId)) { spawnedEmployees.Remove(g); g.GetComponent<NetworkObject>().Despawn(); }
         }
         foreach (long id in employeeActives)
         {
@@ -415,6 +415,7 @@ public partial class GameManager
             GameObject go = UnityEngine.Object.Instantiate(so.prefab, so.initialPosition, so.initialRotation);
             EmployeeGuy guy = go.GetComponent<EmployeeGuy>();
             if (guy != null) guy.EmployeeId = id;
+            go.GetComponent<NetworkObject>().Spawn();
             go.GetComponent<RestockerController>()?.SetupRestockerEmployee(so);
             spawnedEmployees.Add(go);
         }

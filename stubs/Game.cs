@@ -72,3 +72,4 @@ public partial class RestockerController : EmployeeGuy { }
 public abstract partial class RestockerState : MonoBehaviour { }
 public partial class RestockerWait : RestockerState { }
 public partial class RestockerTakeSource : RestockerState { }
+public partial class RestockerRestockTarget : RestockerState { }

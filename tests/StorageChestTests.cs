@@ -12,21 +12,25 @@ public class StorageChestTests
 {
     private const long Id = ModStorageChest.StorageChestId;
 
-    private static BlockChest Chest() => Object.FindObjectsOfType<BlockChest>().Single(c => c.blockSO.id == Id);
+    private static BlockChest Chest(float? x = null) => Object.FindObjectsOfType<BlockChest>().Single(c => x == null || c.transform.position.x == x);
 
-    private static Item Apples(GameManager gm, Vector3 at, int amount, bool onStand, bool inFreezer)
+    private static Item Stock(GameManager gm, long itemId, Vector3 at, int amount, bool onStand, bool inFreezer)
     {
         Item item = Object.Instantiate(gm.item, at, Quaternion.identity).GetComponent<Item>();
-        item.ServerSetupItem(GameContent.Apple, false, amount, 0, 0, onStand, inFreezer, 0f);
+        item.ServerSetupItem(itemId, false, amount, 0, 0, onStand, inFreezer, 0f);
         return item;
     }
 
-    private static GameManager RestockerWithAChestOfThreeApplesAndAnEmptyShelf()
+    /// <summary>A restocker; storage chests of 3 apples (x 18) and 2 milk (x 20), a resource chest of 5 apples (x 12); empty apple and milk shelf items.</summary>
+    private static GameManager RestockerWithChestsAndEmptyShelves(out Item appleShelf, out Item milkShelf)
     {
         var save = new WorldSave { employees = { GameContent.Restocker } };
         save.blocks.Add(new WorldSave.BlockEntry { itemId = Id, x = 18f, z = 10f, storedItemID = GameContent.Apple, storedItemAmount = 3 });
+        save.blocks.Add(new WorldSave.BlockEntry { itemId = Id, x = 20f, z = 12f, storedItemID = GameContent.Milk, storedItemAmount = 2 });
+        save.blocks.Add(new WorldSave.BlockEntry { itemId = GameContent.ResourceChest, x = 12f, z = 10f, storedItemID = GameContent.Apple, storedItemAmount = 5 });
         GameManager gm = World.Load(save);
-        Apples(gm, new Vector3(15f, 0f, 13f), 0, onStand: true, inFreezer: false);
+        appleShelf = Stock(gm, GameContent.Apple, new Vector3(15f, 0f, 13f), 0, onStand: true, inFreezer: false);
+        milkShelf = Stock(gm, GameContent.Milk, new Vector3(17f, 0f, 14f), 0, onStand: true, inFreezer: false);
         return gm;
     }
 
@@ -74,29 +78,33 @@ public class StorageChestTests
     }
 
     [Fact]
-    public void RestockerRefillsAnEmptyShelfFromAStorageChestThatADespawnedOneHadClaimed()
+    public void RestockerFillsEachShelfFromItsStorageChestAfterAFiredOnesClaimIsDropped()
     {
-        GameManager gm = RestockerWithAChestOfThreeApplesAndAnEmptyShelf();
+        GameManager gm = RestockerWithChestsAndEmptyShelves(out Item apples, out Item milk);
 
-        World.Frames(21); // after its 2 s wait the restocker claims the chest and heads for it
-        RestockerController first = Object.FindObjectOfType<RestockerController>();
-        first.OnNetworkDespawn(); // despawned mid-trip, as Netcode does: its claim goes too
-        Object.Destroy(first.gameObject);
-        World.Frames(1);
-        gm.NextDayServer(); // a new restocker is spawned
-        World.Frames(80);
-        Assert.Equal(2, Chest().GetStoredItemAmountVariable());
+        World.Frames(21); // after its 2 s wait the restocker claims a chest and heads for it
+        gm.ToggleEmployeeStatusServerRpc(GameContent.Restocker);
+        gm.NextDayServer(); // fired mid-trip: despawned, so its claim goes too
+        gm.ToggleEmployeeStatusServerRpc(GameContent.Restocker);
+        gm.NextDayServer(); // another one hired
+        World.Frames(200);
+        Assert.Equal(1, apples.amount.Value);
+        Assert.Equal(1, milk.amount.Value);
+        Assert.Equal(2, Chest(18f).GetStoredItemAmountVariable());
+        Assert.Equal(1, Chest(20f).GetStoredItemAmountVariable());
+        Assert.Equal(5, Chest(12f).GetStoredItemAmountVariable());
     }
 
     [Fact]
     public void RestockerTakesFromAFreezerThatIsCloserThanTheStorageChest()
     {
-        GameManager gm = RestockerWithAChestOfThreeApplesAndAnEmptyShelf();
-        Item freezer = Apples(gm, new Vector3(14f, 0f, 10f), 4, onStand: false, inFreezer: true);
+        GameManager gm = RestockerWithChestsAndEmptyShelves(out Item apples, out _);
+        Item freezer = Stock(gm, GameContent.Apple, new Vector3(14f, 0f, 10f), 4, onStand: false, inFreezer: true);
 
         World.Frames(80);
-        Assert.Equal(3, Chest().GetStoredItemAmountVariable());
+        Assert.Equal(3, Chest(18f).GetStoredItemAmountVariable());
         Assert.Equal(0, freezer.amount.Value);
+        Assert.Equal(4, apples.amount.Value);
     }
 
     [Fact]
