@@ -300,7 +300,7 @@ namespace OldMarketAutomation
 
         /// <summary>
         /// Areas of the kind, base area first and then expansions by id. The list is cached until
-        /// InvalidateAreas; only feeders and growers have areas.
+        /// InvalidateAreas, which each world load calls; only feeders and growers have areas.
         /// </summary>
         public static List<AreaDef> GetAreas(WorkerKind kind)
         {
