@@ -256,7 +256,6 @@ public partial class BlockAnimal
 
     internal override void Load(WorldSave.BlockEntry e)
     {
-        animalSO = blockSO as AnimalSO;
         dayCounter.Value = e.dayCounter;
         isFed.Value = e.isFed;
     }
@@ -290,7 +289,6 @@ public partial class BlockTree
 
     internal override void Load(WorldSave.BlockEntry e)
     {
-        treeSO = blockSO as TreeSO;
         dayCounter.Value = e.dayCounter;
         if (treeSO != null) currentTotalHarvestAmount.Value = treeSO.totalHarvestAmount;
     }
