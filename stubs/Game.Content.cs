@@ -14,7 +14,7 @@ using UnityEngine.UI;
 public static class GameContent
 {
     public const long Wheat = 101, WheatSeed = 102, Milk = 103, Cow = 104, Feed = 105, AppleTree = 106, Apple = 107,
-        FishTrap = 108, Fish = 109, ResourceChest = 110, Field = 111, Shelf = 112, Restocker = 2, Cashier = 1;
+        FishTrap = 108, Fish = 109, ResourceChest = 110, Field = 1712866550893, Shelf = 112, Restocker = 2, Cashier = 1;
 
     public static readonly Dictionary<long, ItemSO> Items = new Dictionary<long, ItemSO>();
     private static readonly List<EmployeeSO> Employees = new List<EmployeeSO>();
@@ -43,7 +43,7 @@ public static class GameContent
         if (_itemPrefab != null) return;
         _itemPrefab = Prefab("Item", typeof(Item), typeof(NetworkObject), typeof(BoxCollider));
         ProductSO wheat = Add(new ProductSO { id = Wheat, itemName = "wheat", basePrice = 4, stackSize = 10 });
-        Add(new SeedSO { id = WheatSeed, itemName = "wheat_seed", basePrice = 20, amount = 4, productSO = wheat, daysToFullGrowth = 1 });
+        Add(new SeedSO { id = WheatSeed, itemName = "wheat_seed", basePrice = 20, amount = 4, productSO = wheat, daysToFullGrowth = 1, prefab = _itemPrefab });
         ProductSO milk = Add(new ProductSO { id = Milk, itemName = "milk", basePrice = 6, stackSize = 10 });
         ToolSO feed = Add(new ToolSO { id = Feed, itemName = "animal_feed", basePrice = 16, amount = 8 });
         AnimalSO cow = Add(new AnimalSO { id = Cow, itemName = "cow", basePrice = 200, productSO = milk, daysToGrowth = 1, daysToHarvestAfterGrowth = 2 });
