@@ -1094,12 +1094,18 @@ namespace OldMarketAutomation
             }
 
             // Turns off every enabled collider on the animals being rearranged, so CheckBox does
-            // not reject spots because of animals that are about to move. Only the colliders
-            // turned off here are remembered, so the finally block re-enables exactly those.
-            // SyncTransforms pushes the change to the physics scene before any query runs.
+            // not reject spots because of animals that are about to move. Animals whose footprint
+            // can't be read never move, so their colliders stay on and keep the others clear of
+            // them. Only the colliders turned off here are remembered, so the finally block
+            // re-enables exactly those. SyncTransforms pushes the change to the physics scene
+            // before any query runs.
             List<Collider> ignored = new List<Collider>();
             for (int i = 0; i < anims.Count; i++)
             {
+                if (!GetFootprint(anims[i].Value).ok)
+                {
+                    continue;
+                }
                 Collider[] cols = anims[i].Key.GetComponentsInChildren<Collider>(true);
                 for (int j = 0; j < cols.Length; j++)
                 {
@@ -1129,8 +1135,14 @@ namespace OldMarketAutomation
                 List<KeyValuePair<BlockAnimal, AnimalPlacement>> plan =
                     new List<KeyValuePair<BlockAnimal, AnimalPlacement>>();
                 int unplaced = 0;
+                HashSet<BlockAnimal> staying = new HashSet<BlockAnimal>();
+                List<Box> stayBoxes = new List<Box>();
                 for (int i = 0; i < anims.Count; i++)
                 {
+                    if (staying.Contains(anims[i].Key))
+                    {
+                        continue;
+                    }
                     AnimalPlacement p;
                     // Every animal is planned before any is moved, so the plan depends only on the
                     // solver's rectangles and the scene without these animals' colliders.
@@ -1143,14 +1155,20 @@ namespace OldMarketAutomation
                         // 无处可去——保持原地不动并占用其足迹，因此没有其他
                         // 动物会重叠在其上。
                         unplaced++;
+                        staying.Add(anims[i].Key);
                         Box b;
                         AnimalSO so;
-                        // The unplaced animal's current rectangle is added, so animals planned
-                        // after it keep clear of it. Its colliders stay off until the finally
-                        // block.
+                        // The unplaced animal's current rectangle is reserved and planning starts
+                        // over, so the animals planned before it keep clear of it too. Its
+                        // colliders stay off until the finally block.
                         if (MakeExistingBox(anims[i].Key, out b, out so))
                         {
-                            solver.boxes.Add(b);
+                            stayBoxes.Add(b);
+                            solver = new Solver(domain.minX, domain.maxX, domain.minZ, domain.maxZ,
+                                domain.topY, inv, DefaultGap);
+                            solver.boxes.AddRange(stayBoxes);
+                            plan.Clear();
+                            i = -1;
                         }
                     }
                 }

@@ -1535,7 +1535,8 @@ namespace OldMarketAutomation
             int rowsPerCol = (items.Count + 1) / 2;
             float rowStep = 50f;
             float itemH = 44f;
-            float avail = 592f;                       // 列表可用高度
+            // 列表可用高度; the Feeder list ends above the mode heading at y 290.
+            float avail = kind == WorkerKind.Feeder ? 104f : 592f;
             if (rowsPerCol * rowStep > avail)
             {
                 rowStep = avail / rowsPerCol;

@@ -37,19 +37,19 @@ namespace OldMarketAutomation
         /// </summary>
         private bool dumped;
         /// <summary>
-        /// Unscaled time before which Update does nothing. Unscaled time is used so a timeScale of
-        /// zero does not stall the probe.
+        /// Unscaled time before which Update does not search for the menu again. Unscaled time is
+        /// used so a timeScale of zero does not stall the probe.
         /// </summary>
         private float nextCheck;
 
         void Update()
         {
-            if (Time.unscaledTime < nextCheck) return;
-            nextCheck = Time.unscaledTime + 1f;
             if (!dumped)
             {
+                if (Time.unscaledTime < nextCheck) return;
+                nextCheck = Time.unscaledTime + 1f;
                 // The scene is searched every second until the menu appears. Returning after the
-                // first dump means hotkeys are only read from the next tick on.
+                // first dump means hotkeys are only read from the next frame on, then every frame.
                 if (FindObjectOfType<MainMenu>() != null)
                 { dumped = true; Plugin.Log.LogInfo("[Probe] MainMenu detected, dumping UI state"); DumpUiState(); }
                 return;

@@ -408,11 +408,12 @@ namespace OldMarketAutomation
             try
             {
                 var msg = text ?? "";
-                // A null text is sent as an empty string. The extra 64 bytes cover the length
-                // prefix plus two bools and a float.
-                int n = System.Text.Encoding.UTF8.GetByteCount(msg) + 64;
+                // A null text is sent as an empty string, two bytes a char so that localized
+                // notices arrive whole. The extra 64 bytes cover the length prefix plus two bools
+                // and a float.
+                int n = msg.Length * sizeof(char) + 64;
                 using var w = new FastBufferWriter(n, Allocator.Temp);
-                w.WriteValueSafe(msg, true);
+                w.WriteValueSafe(msg);
                 w.WriteValueSafe(playAudio);
                 w.WriteValueSafe(duration);
                 w.WriteValueSafe(isPurchase);
@@ -434,7 +435,7 @@ namespace OldMarketAutomation
             {
                 // Reads happen in the order they were written: text, playAudio, duration,
                 // isPurchase. Changing the order on one side breaks decoding.
-                reader.ReadValueSafe(out string text, true);
+                reader.ReadValueSafe(out string text);
                 reader.ReadValueSafe(out bool playAudio);
                 reader.ReadValueSafe(out float duration);
                 reader.ReadValueSafe(out bool isPurchase);

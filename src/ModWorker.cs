@@ -651,9 +651,9 @@ public class ModWorker : MonoBehaviour {
     }
 
     /// <summary>
-    /// Arrival here is loose: a pending path, no path, or 0.6 m remaining all count. The agent is
-    /// then stopped and its velocity cleared so it does not drift. A walk that has not arrived
-    /// after 8 s gives up and idles.
+    /// Arrival here is loose: no path, or 0.6 m remaining, counts once no path is pending. The
+    /// agent is then stopped and its velocity cleared so it does not drift. A walk that has not
+    /// arrived after 8 s gives up and idles.
     /// </summary>
     private void UpdateWaiting(float dt) {
         if (_agent == null || !_agent.enabled) {
@@ -661,7 +661,7 @@ public class ModWorker : MonoBehaviour {
             _scanDelay = 0.5f;
             return;
         }
-        bool arrived = _agent.pathPending || !_agent.hasPath || _agent.remainingDistance <= 0.6f;
+        bool arrived = !_agent.pathPending && (!_agent.hasPath || _agent.remainingDistance <= 0.6f);
         if (arrived) {
             if (_agent.hasPath) _agent.ResetPath();
             if (_agent.velocity.sqrMagnitude > 0.01f) _agent.velocity = Vector3.zero;
@@ -2589,10 +2589,8 @@ public class ModWorker : MonoBehaviour {
     // ---- 入库 / 卸货 ----
     private bool TryStartUnload() {
         // With the cellar as destination, the cellar routine takes over. Otherwise non-full stacks
-        // of carried items on a stand or in a freezer are topped up first, and since this path
-        // always prefers stands, stands come before freezer stacks and the nearer stack wins
-        // within each group. Only when none exists does it look for a new shelf spot per carried
-        // stack.
+        // of carried items on a stand are topped up first, as DoUnload does, and the nearer stack
+        // wins. Only when none exists does it look for a new shelf spot per carried stack.
         ItemRegistry registry = ItemRegistry.Instance;
         if (registry == null || _inventory.IsEmpty) return false;
         // 刚找不到空位时,短冷却内直接跳过整轮扫描
@@ -2619,7 +2617,7 @@ public class ModWorker : MonoBehaviour {
                 if (it.amount.Value < 0 || it.amount.Value >= cap) continue;
                 bool freezer = it.IsInFreezer();
                 bool stand = it.onStand.Value && !freezer;
-                if (!freezer && !stand) continue;
+                if (wantCellar ? !freezer : !stand) continue;
                 int score = (wantCellar ? !freezer : !stand) ? 1 : 0;
                 float d = Vector3.Distance(transform.position, it.transform.position);
                 if (score < bestScore || (score == bestScore && d < bestDist)) {

@@ -76,10 +76,10 @@ namespace OldMarketAutomation
 
                 // load-restored workers are already paid for
                 int coins = ModEmployees.GetCoins(gm);
-                // Coins must strictly exceed the price: with a price of 100, 100 coins skips the
-                // worker and 101 spawns it. The check is skipped when suppress is set, so a
-                // restore never fails for lack of coins.
-                if (!suppress && coins <= so.price)
+                // Coins must cover the price: with a price of 100, 99 coins skips the worker and
+                // 100 spawns it. The check is skipped when suppress is set, so a restore never
+                // fails for lack of coins.
+                if (!suppress && coins < so.price)
                 {
                     Plugin.Log.LogWarning($"Not enough coins to spawn {so.title}: price={so.price}, coins={coins}");
                     continue;

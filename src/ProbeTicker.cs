@@ -2406,9 +2406,10 @@ namespace OldMarketAutomation
                         orchardTestPhase = 1;
                         try
                         {
-                            // Unlike the ground and fish tests, this toggles the orchard employee
-                            // without first checking for an existing orchard worker.
-                            gm.ToggleEmployeeStatusServerRpc(EmployeeFactory.OrchardId);
+                            // ToggleEmployeeStatusServerRpc flips the state, so the orchard employee
+                            // is toggled only when it is not already active.
+                            List<long> active = gm.GetActiveEmployees();
+                            if (active == null || !active.Contains(EmployeeFactory.OrchardId)) gm.ToggleEmployeeStatusServerRpc(EmployeeFactory.OrchardId);
                             ModWorkerSpawner.SpawnMissing(gm);
                             ModWorker[] ws = UnityEngine.Object.FindObjectsOfType<ModWorker>();
                             for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == EmployeeFactory.OrchardId) orchardWorker = ws[i];

@@ -181,23 +181,33 @@ namespace Unity.Netcode
         }
     }
 
-    /// <summary>Writes values into a growing byte buffer; strings carry a length prefix.</summary>
+    /// <summary>Writes values into a byte buffer of the size given (or maxSize, when larger); strings carry a length prefix.</summary>
     public struct FastBufferWriter : IDisposable
     {
         private MemoryStream _stream;
         private BinaryWriter _writer;
+        private int _max;
 
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
         {
             _stream = new MemoryStream(Math.Max(size, 0));
             _writer = new BinaryWriter(_stream, Encoding.UTF8);
+            _max = Math.Max(size, maxSize);
         }
 
         public int Length => (int)_stream.Length;
 
+        /// <summary>A uint length, then two bytes a char, or with oneByteChars only each char's low byte (ASCII alone survives).</summary>
         public void WriteValueSafe(string s, bool oneByteChars = false)
         {
-            _writer.Write(s ?? "");
+            s = s ?? "";
+            if (_stream.Length + sizeof(uint) + s.Length * (oneByteChars ? 1 : 2) > _max) throw new OverflowException("Writing past the end of the buffer");
+            _writer.Write((uint)s.Length);
+            foreach (char c in s)
+            {
+                if (oneByteChars) _writer.Write((byte)c);
+                else _writer.Write((ushort)c);
+            }
         }
 
         public void WriteValueSafe(bool value) => _writer.Write(value);
@@ -223,7 +233,12 @@ namespace Unity.Netcode
             _reader = new BinaryReader(new MemoryStream(data), Encoding.UTF8);
         }
 
-        public void ReadValueSafe(out string s, bool oneByteChars = false) => s = _reader.ReadString();
+        public void ReadValueSafe(out string s, bool oneByteChars = false)
+        {
+            char[] chars = new char[_reader.ReadUInt32()];
+            for (int i = 0; i < chars.Length; i++) chars[i] = oneByteChars ? (char)_reader.ReadByte() : (char)_reader.ReadUInt16();
+            s = new string(chars);
+        }
         public void ReadValueSafe(out bool value) => value = _reader.ReadBoolean();
         public void ReadValueSafe(out int value) => value = _reader.ReadInt32();
         public void ReadValueSafe(out long value) => value = _reader.ReadInt64();

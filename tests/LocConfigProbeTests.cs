@@ -122,6 +122,10 @@ public class LocConfigProbeTests
         World.Frames(40);
         Press(kb.f12Key);
         Assert.True(menu.panelSlots.activeSelf);
+        int dumped = Log.Lines.Count;
+        Press(kb.f9Key);
+        Press(kb.f9Key); // DebugProbe reads its keys in every frame once the menu was dumped
+        Assert.Equal(2, Log.Lines.Skip(dumped).Count(l => l.Contains("[Probe] MainMenu found at MainMenu")));
         Button start = new GameObject("Play", typeof(Button)).GetComponent<Button>();
         GameObject label = new GameObject("Label", typeof(TMPro.TextMeshProUGUI));
         label.transform.SetParent(start.transform);

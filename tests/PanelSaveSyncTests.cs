@@ -71,12 +71,16 @@ public class SyncTests
         // The client is a second process: capture what the host sends it on connect.
         NetworkManager client = new GameObject("ClientNM").AddComponent<NetworkManager>();
         client.StartClient();
-        string config = null, chests = null;
+        string config = null, chests = null, notice = null;
         client.CustomMessagingManager.RegisterNamedMessageHandler("OMA.Config", (s, r) => r.ReadValueSafe(out config, true));
         client.CustomMessagingManager.RegisterNamedMessageHandler("OMA.Chests", (s, r) => r.ReadValueSafe(out chests, true));
+        client.CustomMessagingManager.RegisterNamedMessageHandler("OMA.Notice", (s, r) => r.ReadValueSafe(out notice));
         host.Connect(client, 1);
         Assert.Equal(2, (int)JObject.Parse(config)["destination"]);
         Assert.StartsWith("77|", chests);
+        const string text = "Überkapazität: 畜棚";
+        ModSync.BroadcastNotice(text, false, 2f, false);
+        Assert.Equal(text, notice);
 
         // Now the plug-in runs as that client, with its own fresh config.
         AutomationStore.ReplaceConfig(new AutomationConfig());
@@ -97,6 +101,15 @@ public class SyncTests
         Send(host, "OMA.Chests", chests);
         Assert.Equal(2, AutomationStore.Config.destination);
         Assert.Equal(77, ModStorageChest.Capacity);
+        using (var w = new FastBufferWriter(64, Allocator.Temp))
+        {
+            w.WriteValueSafe(text);
+            w.WriteValueSafe(false);
+            w.WriteValueSafe(2f);
+            w.WriteValueSafe(false);
+            host.CustomMessagingManager.SendNamedMessage("OMA.Notice", 1, w); // as the host's BroadcastNotice sends it
+        }
+        Assert.Equal(new[] { text, text }, UIManager.Instance.Notices); // shown on the host, then on the client
         NetworkManager.Singleton = host;
     }
 }

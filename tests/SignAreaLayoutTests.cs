@@ -78,6 +78,49 @@ public class SignAreaLayoutTests
         Assert.True(status.over);
         Assert.Equal(503, status.satisfied + status.missingTotal);
     }
+
+    private static void Shed(float minX, float maxX, float minZ, float maxZ)
+    {
+        GameObject shed = new GameObject("Shed", typeof(BoxCollider));
+        shed.transform.position = new Vector3((minX + maxX) / 2f, 0.5f, (minZ + maxZ) / 2f);
+        shed.GetComponent<BoxCollider>().size = new Vector3(maxX - minX, 1f, maxZ - minZ);
+    }
+
+    [Fact]
+    public void RelayoutMovesNoAnimalOntoOneThatCannotMove()
+    {
+        foreach (bool unreadable in new[] { false, true })
+        {
+            var save = new WorldSave();
+            save.blocks.Add(GameContent.At(GameContent.Cow, -10f, 2f)); // planned first
+            save.blocks.Add(GameContent.At(GameContent.Cow, -15.4f, -5.4f));
+            GameManager gm = World.Load(save);
+            World.Frames(16); // the scans cached before the load have aged out
+            AreaDef barn = AutomationStore.GetAreas(WorkerKind.Feeder)[0];
+            // A shed fills the barn but for the corner where the second cow stands: room for one.
+            Shed(barn.min.x + 1.1f, barn.max.x, barn.min.z, barn.max.z);
+            Shed(barn.min.x, barn.max.x, barn.min.z + 1.1f, barn.max.z);
+            BlockAnimal[] cows = Object.FindObjectsOfType<BlockAnimal>();
+            if (unreadable) typeof(BlockAnimal).GetField("animalSO", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(cows.First(c => c.transform.position.x < -15f), new AnimalSO { id = 999, itemName = "goat" }); // no prefab: no footprint
+            AnimalLayout.TryRelayoutBarn(gm, out _);
+            Assert.True(Vector3.Distance(cows[0].transform.position, cows[1].transform.position) > 1f);
+        }
+    }
+
+    [Fact]
+    public void TheBarnTabListsFiveSpeciesAboveTheModeButtons()
+    {
+        GameManager gm = World.Load(new WorldSave());
+        for (int i = 0; i < 4; i++) gm.itemDatabase.Add(new AnimalSO { id = 900 + i, itemName = "animal" + i });
+        AutomationPanel.Open(WorkerKind.Feeder);
+        float heading = -((RectTransform)Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().First(t => t.text == ModLoc.T("panel.modes.title")).transform).anchoredPosition.y;
+        RectTransform[] cards = Object.FindObjectsOfType<SpeciesDragCard>().Select(c => (RectTransform)c.transform).ToArray();
+        Assert.Equal(5, cards.Length);
+        Assert.All(cards, c => Assert.True(-c.anchoredPosition.y + c.sizeDelta.y <= heading));
+        AutomationPanel.Close();
+    }
+
     [Fact]
     public void DraggingASeedOntoAnAreaCardAssignsItAndAFullAreaRefuses()
     {
