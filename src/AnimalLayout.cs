@@ -1164,8 +1164,7 @@ namespace OldMarketAutomation
                         if (MakeExistingBox(anims[i].Key, out b, out so))
                         {
                             stayBoxes.Add(b);
-                            solver = new Solver(domain.minX, domain.maxX, domain.minZ, domain.maxZ,
-                                domain.topY, inv, DefaultGap);
+                            solver.boxes.Clear();
                             solver.boxes.AddRange(stayBoxes);
                             plan.Clear();
                             i = -1;
