@@ -477,20 +477,20 @@ namespace OldMarketAutomation
         /// </summary>
         private static BlockSO FindSignSO()
         {
-            BlockSO god = null;
+            BlockSO fallback = null;
             try
             {
                 foreach (BlockSO b in Resources.FindObjectsOfTypeAll<BlockSO>())
                 {
                     if (b == null) continue;
                     if (b.id == FloorSignId) return b;
-                    if (god == null && b.prefab != null &&
+                    if (fallback == null && b.prefab != null &&
                         b.prefab.GetComponentInChildren<BlockSign>(true) != null)
-                        god = b;
+                        fallback = b;
                 }
             }
             catch { }
-            return god;
+            return fallback;
         }
 
         /// <summary>
