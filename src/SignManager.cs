@@ -386,12 +386,12 @@ namespace OldMarketAutomation
         private static Vector3 GetWorkerAnchor(WorkerKind kind)
         {
             long want = kind == WorkerKind.Feeder
-                ? 910000000000000001L
+                ? ModEmployees.FeederId
                 : kind == WorkerKind.Orchard
-                    ? 910000000000000003L
+                    ? ModEmployees.OrchardId
                     : kind == WorkerKind.Grower
-                        ? 910000000000000002L
-                        : 910000000000000004L;
+                        ? ModEmployees.GrowerId
+                        : ModEmployees.FisherId;
             try
             {
                 foreach (ModWorker w in WorldScan.Find<ModWorker>(1.5f))
