@@ -672,8 +672,7 @@ namespace OldMarketAutomation
             string extra = "";
             if (rr != null && rr.enabled && t.gameObject.activeInHierarchy)
             {
-                Bounds b = rr.bounds;
-                extra = " bounds=" + b.size.ToString("F2");
+                extra = " bounds=" + rr.bounds.size.ToString("F2");
             }
             Plugin.Log.LogInfo(string.Format(
                 "[Sign] hierarchy {0}{1} pos={2} euler={3} scale={4} active={5}{6}",
