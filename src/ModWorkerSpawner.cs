@@ -104,9 +104,9 @@ namespace OldMarketAutomation
 
             // The kind is chosen by exact id match, as in ModWorker.Initialize, and any id other
             // than the first three falls through to Fisher.
-            var kind = so.id == 910000000000000001L ? WorkerKind.Feeder
-                     : so.id == 910000000000000002L ? WorkerKind.Grower
-                     : so.id == 910000000000000003L ? WorkerKind.Orchard
+            var kind = so.id == ModEmployees.FeederId ? WorkerKind.Feeder
+                     : so.id == ModEmployees.GrowerId ? WorkerKind.Grower
+                     : so.id == ModEmployees.OrchardId ? WorkerKind.Orchard
                      : WorkerKind.Fisher;
 
             // The fisher works beside the fish vendor. If that anchor is unavailable,

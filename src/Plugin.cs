@@ -433,7 +433,7 @@ namespace OldMarketAutomation
             PatchApplier.ApplyAll(harmony);
             ProbeHooks.Install();
 
-            Log.LogInfo($"{PluginName} v{PluginVersion} loaded. FeederId={910000000000000001L}, GrowerId={910000000000000002L}");
+            Log.LogInfo($"{PluginName} v{PluginVersion} loaded. FeederId={ModEmployees.FeederId}, GrowerId={ModEmployees.GrowerId}");
         }
     }
 }
