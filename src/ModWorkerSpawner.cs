@@ -227,19 +227,19 @@ namespace OldMarketAutomation
             {
                 // Only active children of the mesh root are listed, as index:name; for example,
                 // active children 0 and 3 give "0:<name>,3:<name>".
-                var sb = new List<string>();
+                var activeModels = new List<string>();
                 for (int c = 0; c < rc.meshes.transform.childCount; c++)
                 {
                     var ch = rc.meshes.transform.GetChild(c);
                     if (ch.gameObject.activeSelf)
                     {
-                        sb.Add(c + ":" + ch.name);
+                        activeModels.Add(c + ":" + ch.name);
                     }
                 }
 
-                string mods = string.Join(",", sb);
+                string models = string.Join(",", activeModels);
                 var animDbg = go.GetComponent<Animator>();
-                Plugin.Log.LogInfo($"[Employees] {so.title} active models=[{mods}] avatar={(animDbg != null && animDbg.avatar != null ? animDbg.avatar.name : "null")}");
+                Plugin.Log.LogInfo($"[Employees] {so.title} active models=[{models}] avatar={(animDbg != null && animDbg.avatar != null ? animDbg.avatar.name : "null")}");
             }
 
             var worker = go.AddComponent<ModWorker>();
