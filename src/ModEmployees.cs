@@ -77,14 +77,14 @@ namespace OldMarketAutomation
             if (db == null || db.Count == 0) return;
 
             // Existing ids are collected first, so repeated calls add each employee at most once.
-            var hasF = false; var hasG = false; var hasO = false; var hasH = false;
+            var hasFeeder = false; var hasGrower = false; var hasOrchard = false; var hasFisher = false;
             foreach (var so in db)
             {
                 if (so == null) continue;
-                if (so.id == FeederId) hasF = true;
-                else if (so.id == GrowerId) hasG = true;
-                else if (so.id == OrchardId) hasO = true;
-                else if (so.id == FisherId) hasH = true;
+                if (so.id == FeederId) hasFeeder = true;
+                else if (so.id == GrowerId) hasGrower = true;
+                else if (so.id == OrchardId) hasOrchard = true;
+                else if (so.id == FisherId) hasFisher = true;
             }
 
             EmployeeSO template = null;
@@ -109,10 +109,10 @@ namespace OldMarketAutomation
 
             // Returns only after PrepareModels, so model preparation keeps being retried even when
             // all four entries already exist.
-            if (hasF && hasG && hasO && hasH) return;
+            if (hasFeeder && hasGrower && hasOrchard && hasFisher) return;
             var cfg = Plugin.Settings;
 
-            if (!hasF)
+            if (!hasFeeder)
             {
                 int mesh = cfg.FeederMeshIndex.Value;
                 // For example, config -1 with _feederDefaultMesh 4 gives 4. If the default is
@@ -121,21 +121,21 @@ namespace OldMarketAutomation
                 db.Add(Create(template, FeederId, Localized(cfg.FeederName.Value, "employee.feeder"), Localized(cfg.FeederDesc.Value, "employee.feeder.desc"), cfg.FeederPrice.Value, cfg.FeederSpawn.Value, mesh, cfg.FeederAnimationSpeed.Value));
             }
 
-            if (!hasG)
+            if (!hasGrower)
             {
                 int mesh = cfg.GrowerMeshIndex.Value;
                 if (mesh < 0) mesh = _growerDefaultMesh >= 0 ? _growerDefaultMesh : template.meshIndex;
                 db.Add(Create(template, GrowerId, Localized(cfg.GrowerName.Value, "employee.grower"), Localized(cfg.GrowerDesc.Value, "employee.grower.desc"), cfg.GrowerPrice.Value, cfg.GrowerSpawn.Value, mesh, cfg.GrowerAnimationSpeed.Value));
             }
 
-            if (!hasO)
+            if (!hasOrchard)
             {
                 int mesh = cfg.OrchardMeshIndex.Value;
                 if (mesh < 0) mesh = _orchardDefaultMesh >= 0 ? _orchardDefaultMesh : template.meshIndex;
                 db.Add(Create(template, OrchardId, Localized(cfg.OrchardName.Value, "employee.orchard"), Localized(cfg.OrchardDesc.Value, "employee.orchard.desc"), cfg.OrchardPrice.Value, cfg.OrchardSpawn.Value, mesh, cfg.OrchardAnimationSpeed.Value));
             }
 
-            if (!hasH)
+            if (!hasFisher)
             {
                 int mesh = cfg.FisherMeshIndex.Value;
                 if (mesh < 0) mesh = _fisherDefaultMesh >= 0 ? _fisherDefaultMesh : template.meshIndex;
@@ -163,8 +163,8 @@ namespace OldMarketAutomation
                 {
                     if (so == null || so.prefab == null) continue;
                     if (so.employeeType != EmployeeType.CheckoutEmployee) continue;
-                    var hc = so.prefab.GetComponent<CheckoutEmployee>();
-                    if (hc != null && hc.meshes != null) { labourerRoot = hc.meshes.transform; break; }
+                    var checkout = so.prefab.GetComponent<CheckoutEmployee>();
+                    if (checkout != null && checkout.meshes != null) { labourerRoot = checkout.meshes.transform; break; }
                 }
                 if (labourerRoot != null)
                 {
