@@ -245,8 +245,7 @@ namespace OldMarketAutomation
                 // at index 5. A meshIndex past the last donor stops once all donors are attached.
                 for (int i = 0; i < _donorModels.Count && root.childCount <= meshIndex; i++)
                 {
-                    int idx = root.childCount;
-                    AttachClone(_donorModels[i], root, "OMA_Labourer_0" + (idx - baseLen + 1));
+                    AttachClone(_donorModels[i], root, "OMA_Labourer_0" + (root.childCount - baseLen + 1));
                     attached++;
                 }
                 if (attached > 0)
@@ -307,8 +306,7 @@ namespace OldMarketAutomation
         {
             // Returns ModLoc.T(key) when ModLoc.MatchesAny(key, configured) is true, and otherwise
             // returns the configured text unchanged.
-            bool defaut = ModLoc.MatchesAny(key, configured);
-            return defaut ? ModLoc.T(key) : configured;
+            return ModLoc.MatchesAny(key, configured) ? ModLoc.T(key) : configured;
         }
 
         private static EmployeeSO Create(EmployeeSO template, long id, string title, string desc, int price, string spawn, int meshIndex, float animationSpeed)
