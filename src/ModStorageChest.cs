@@ -542,7 +542,7 @@ namespace OldMarketAutomation
             float floorY = chestB.min.y;
 
             float extent = Mathf.Max(chestB.extents.x, chestB.extents.z) + 0.35f;
-            Vector3 fallback = chest.transform.position;
+            Vector3 anchor = chest.transform.position;
             bool placed = false;
             float bestCenterDist = float.MaxValue;
             const int angleSteps = 12;
@@ -563,7 +563,7 @@ namespace OldMarketAutomation
                     if (centerDist < bestCenterDist)
                     {
                         bestCenterDist = centerDist;
-                        fallback = hit.point;
+                        anchor = hit.point;
                         placed = true;
                     }
                 }
@@ -576,9 +576,9 @@ namespace OldMarketAutomation
                 if (dir.sqrMagnitude < 0.01f) dir = Vector3.back;
                 dir.Normalize();
                 Vector3 guess = chest.transform.position + dir * (extent + 0.1f);
-                fallback = new Vector3(guess.x, floorY, guess.z);
+                anchor = new Vector3(guess.x, floorY, guess.z);
             }
-            return fallback;
+            return anchor;
         }
 
         public static void OnChestResourceUpdated(BlockChest chest)
@@ -1143,24 +1143,24 @@ namespace OldMarketAutomation
             try
             {
                 var all = UnityEngine.Object.FindObjectsOfType<Renderer>();
-                float r = 6f;
+                float radius = 6f;
                 for (int i = 0; i < all.Length; i++)
                 {
-                    var r2 = all[i];
-                    if (r2 == null || !r2.enabled) continue;
-                    if (r2 is SpriteRenderer) continue;
-                    if ((r2.bounds.center - tmpl).sqrMagnitude >= r * r) continue;
-                    nearbyRenderers.Add(r2);
+                    var rend = all[i];
+                    if (rend == null || !rend.enabled) continue;
+                    if (rend is SpriteRenderer) continue;
+                    if ((rend.bounds.center - tmpl).sqrMagnitude >= radius * radius) continue;
+                    nearbyRenderers.Add(rend);
                 }
             }
             catch { }
 
-            float bProj = Mathf.Abs(forward.x) * bounds.extents.x + Mathf.Abs(forward.z) * bounds.extents.z;
-            float aProj = Mathf.Abs(right.x) * bounds.extents.x + Mathf.Abs(right.z) * bounds.extents.z;
+            float forwardExtent = Mathf.Abs(forward.x) * bounds.extents.x + Mathf.Abs(forward.z) * bounds.extents.z;
+            float rightExtent = Mathf.Abs(right.x) * bounds.extents.x + Mathf.Abs(right.z) * bounds.extents.z;
 
-            float aStart = bProj * 2f + 0.02f;
+            float aStart = forwardExtent * 2f + 0.02f;
             float aEnd = Mathf.Max(depth, aStart + 1.2f);
-            float bEnd = Mathf.Max(width, aProj * 2f + 0.8f);
+            float bEnd = Mathf.Max(width, rightExtent * 2f + 0.8f);
 
             bool found = false;
             float bestA = float.MaxValue;
@@ -1177,8 +1177,8 @@ namespace OldMarketAutomation
                         float bi = sc == 0 ? bAbs : -bAbs;
                         float x = tmpl.x + forward.x * ai + right.x * bi;
                         float z = tmpl.z + forward.z * ai + right.z * bi;
-                        var d = new Vector3(x, tmpl.y, z);
-                        if (!IsSpotClear(template, d, bounds, baseY, nearbyRenderers, debug)) continue;
+                        var spot = new Vector3(x, tmpl.y, z);
+                        if (!IsSpotClear(template, spot, bounds, baseY, nearbyRenderers, debug)) continue;
 
                         if (ai < bestA - 0.001f || (Mathf.Abs(ai - bestA) <= 0.001f && Mathf.Abs(bi) < bestAbsB))
                         {
@@ -1186,7 +1186,7 @@ namespace OldMarketAutomation
                             bestA = ai;
                             bestAbsB = Mathf.Abs(bi);
                             bestB = bi;
-                            chosen = d;
+                            chosen = spot;
                         }
                     }
                 }
@@ -1231,7 +1231,7 @@ namespace OldMarketAutomation
                     if (debug) Plugin.Log.LogInfo("[Chest] spot fail at " + pos + ": floorY=" + groundHit.point.y.ToString("F3") + " baseY=" + baseY.ToString("F3") + " floor=" + groundHit.collider?.name);
                     return false;
                 }
-                var foundTransform = groundHit.collider != null ? groundHit.collider.transform : null;
+                var floorTransform = groundHit.collider != null ? groundHit.collider.transform : null;
 
                 float floorMaxY = baseY + 0.06f;
                 var testBounds = new Bounds(testCenter, halfExt * 2f);
@@ -1246,13 +1246,13 @@ namespace OldMarketAutomation
                 {
                     var c = cols[ci];
                     if (c == null) continue;
-                    var col = c.transform;
-                    if (col == template.transform || col.IsChildOf(template.transform)) continue;
-                    if (foundTransform != null && (col == foundTransform || col.IsChildOf(foundTransform) || foundTransform.IsChildOf(col))) continue;
+                    var ct = c.transform;
+                    if (ct == template.transform || ct.IsChildOf(template.transform)) continue;
+                    if (floorTransform != null && (ct == floorTransform || ct.IsChildOf(floorTransform) || floorTransform.IsChildOf(ct))) continue;
                     if (c.bounds.max.y <= floorMaxY) continue;
-                    string cpath = col.gameObject.name ?? "";
-                    if (cpath.IndexOf("Pickaxe", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-                    if (debug) Plugin.Log.LogInfo("[Chest] spot fail at " + pos + ": collider " + c.name + " maxY=" + c.bounds.max.y.ToString("F3") + " minY=" + floorMaxY.ToString("F3") + " bounds=" + c.bounds.min + ".." + c.bounds.max + " path=" + GetPath(col));
+                    string colName = ct.gameObject.name ?? "";
+                    if (colName.IndexOf("Pickaxe", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                    if (debug) Plugin.Log.LogInfo("[Chest] spot fail at " + pos + ": collider " + c.name + " maxY=" + c.bounds.max.y.ToString("F3") + " minY=" + floorMaxY.ToString("F3") + " bounds=" + c.bounds.min + ".." + c.bounds.max + " path=" + GetPath(ct));
                     return false;
                 }
 
@@ -1260,20 +1260,20 @@ namespace OldMarketAutomation
                 {
                     for (int ri = 0; ri < rends.Count; ri++)
                     {
-                        var r2 = rends[ri];
-                        if (r2 == null || !r2.enabled) continue;
-                        if (r2 is SpriteRenderer) continue;
-                        var rt = r2.transform;
+                        var rend = rends[ri];
+                        if (rend == null || !rend.enabled) continue;
+                        if (rend is SpriteRenderer) continue;
+                        var rt = rend.transform;
                         if (rt == template.transform || rt.IsChildOf(template.transform)) continue;
-                        if (foundTransform != null && (rt == foundTransform || rt.IsChildOf(foundTransform) || foundTransform.IsChildOf(rt))) continue;
-                        if (r2.bounds.max.y <= floorMaxY) continue;
-                        var sz = r2.bounds.size;
+                        if (floorTransform != null && (rt == floorTransform || rt.IsChildOf(floorTransform) || floorTransform.IsChildOf(rt))) continue;
+                        if (rend.bounds.max.y <= floorMaxY) continue;
+                        var sz = rend.bounds.size;
                         if (sz.x > 2f || sz.z > 2f || sz.y > 2f) continue;
-                        string path = rt.gameObject.name ?? "";
-                        if (path.IndexOf("Pickaxe", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-                        if (!r2.bounds.Intersects(testBounds)) continue;
-                        if (debug) Plugin.Log.LogInfo("[Chest] spot fail at " + pos + ": renderer " + r2.name
-                            + " maxY=" + r2.bounds.max.y.ToString("F3") + " bounds=" + r2.bounds.min.ToString() + ".." + r2.bounds.max.ToString()
+                        string rendName = rt.gameObject.name ?? "";
+                        if (rendName.IndexOf("Pickaxe", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                        if (!rend.bounds.Intersects(testBounds)) continue;
+                        if (debug) Plugin.Log.LogInfo("[Chest] spot fail at " + pos + ": renderer " + rend.name
+                            + " maxY=" + rend.bounds.max.y.ToString("F3") + " bounds=" + rend.bounds.min.ToString() + ".." + rend.bounds.max.ToString()
                             + " path=" + GetPath(rt));
                         return false;
                     }
