@@ -169,8 +169,7 @@ namespace OldMarketAutomation
         private static void ApplyCapacityToChest(BlockChest chest)
         {
             if (chest == null) return;
-            int cap = Capacity;
-            chest.maxCapacity = cap;
+            chest.maxCapacity = Capacity;
         }
 
         public static BlockSO EnsureRegistered()
