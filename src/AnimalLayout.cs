@@ -250,7 +250,7 @@ namespace OldMarketAutomation
                 }
 
                 int floorMask = fp.placementMask.value;
-                Vector3 half0 = fp.size * 0.5f;
+                Vector3 half = fp.size * 0.5f;
 
                 // bestZ and bestX carry across rotations. A later yaw wins only with a strictly
                 // smaller z, or an equal z and a smaller x; a full tie keeps the earlier yaw.
@@ -268,7 +268,7 @@ namespace OldMarketAutomation
                     Quaternion wR = r * fp.localRot;
                     Vector3 wCenter = r * fp.centerOffset;
                     float hx, hz;
-                    HalfExtents(wR, half0, out hx, out hz);
+                    HalfExtents(wR, half, out hx, out hz);
 
                     // Range allowed for the box center. For example, bounds 0 to 4 with hx 0.5
                     // allow a center x from 0.52 to 3.48.
@@ -366,10 +366,10 @@ namespace OldMarketAutomation
                             {
                                 for (int sz = -1; sz <= 1; sz += 2)
                                 {
-                                    float ex2 = cx + ex.x * sx + ez.x * sz;
-                                    float ez2 = cz + ex.z * sx + ez.z * sz;
+                                    float cornerX = cx + ex.x * sx + ez.x * sz;
+                                    float cornerZ = cz + ex.z * sx + ez.z * sz;
                                     RaycastHit eh;
-                                    if (!Physics.Raycast(new Vector3(ex2, topY + 2f, ez2), Vector3.down, out eh, 14f, floorMask, QueryTriggerInteraction.Ignore)
+                                    if (!Physics.Raycast(new Vector3(cornerX, topY + 2f, cornerZ), Vector3.down, out eh, 14f, floorMask, QueryTriggerInteraction.Ignore)
                                         || Mathf.Abs(eh.point.y - hitY) > 0.5f)
                                     {
                                         edgesOk = false;
@@ -385,7 +385,7 @@ namespace OldMarketAutomation
                             // Tests the whole oriented box at its final height, with its center at
                             // hitY + wCenter.y. Any solid collider, triggers included, rejects the
                             // spot.
-                            if (Physics.CheckBox(new Vector3(cx, hitY + wCenter.y, cz), half0, wR, solidMask, QueryTriggerInteraction.Collide))
+                            if (Physics.CheckBox(new Vector3(cx, hitY + wCenter.y, cz), half, wR, solidMask, QueryTriggerInteraction.Collide))
                             {
                                 continue;
                             }
@@ -599,9 +599,9 @@ namespace OldMarketAutomation
             {
                 return false;
             }
-            const float f = 0.02f;
-            return pos.x >= domain.minX - f && pos.x <= domain.maxX + f
-                && pos.z >= domain.minZ - f && pos.z <= domain.maxZ + f;
+            const float slack = 0.02f;
+            return pos.x >= domain.minX - slack && pos.x <= domain.maxX + slack
+                && pos.z >= domain.minZ - slack && pos.z <= domain.maxZ + slack;
         }
 
         // 畜棚域内所有现有动物的摆放信息。
@@ -655,15 +655,15 @@ namespace OldMarketAutomation
             // Adds up the configured counts per species across unlocked feeder areas, skipping
             // counts of zero or less and items that aren't AnimalSO. For example, two areas each
             // asking for 3 of the same id give 6.
-            Dictionary<long, int> t = new Dictionary<long, int>();
+            Dictionary<long, int> targets = new Dictionary<long, int>();
             if (gm == null)
             {
-                return t;
+                return targets;
             }
             List<AreaDef> areas = AutomationStore.GetAreas(WorkerKind.Feeder);
             if (areas == null)
             {
-                return t;
+                return targets;
             }
             for (int i = 0; i < areas.Count; i++)
             {
@@ -690,11 +690,11 @@ namespace OldMarketAutomation
                         continue;
                     }
                     int cur;
-                    t.TryGetValue(e.itemId, out cur);
-                    t[e.itemId] = cur + e.count;
+                    targets.TryGetValue(e.itemId, out cur);
+                    targets[e.itemId] = cur + e.count;
                 }
             }
-            return t;
+            return targets;
         }
 
 
@@ -877,7 +877,7 @@ namespace OldMarketAutomation
                 // missing is 1 and satisfied grows by min(5, 2) + 2 = 4. Animals beyond the target
                 // count only up to the target.
                 int need = Mathf.Max(0, target - exist);
-                int placedOne = 0;
+                int placedCount = 0;
                 for (int p = 0; p < need; p++)
                 {
                     AnimalPlacement placement;
@@ -885,13 +885,13 @@ namespace OldMarketAutomation
                     {
                         break;
                     }
-                    placedOne++;
+                    placedCount++;
                     // Each planned placement is also a rectangle inside the solver, so later,
                     // smaller species pack around it.
                     status.planned.Add(placement);
                 }
-                int missing = need - placedOne;
-                status.satisfied += Mathf.Min(target, exist) + placedOne;
+                int missing = need - placedCount;
+                status.satisfied += Mathf.Min(target, exist) + placedCount;
                 if (missing > 0)
                 {
                     status.missingBySpecies[itemId] = missing;
@@ -991,7 +991,7 @@ namespace OldMarketAutomation
                 int exist;
                 status.existingBySpecies.TryGetValue(e.itemId, out exist);
                 int need = Mathf.Max(0, e.count - exist);
-                int placedOne = 0;
+                int placedCount = 0;
                 for (int p = 0; p < need; p++)
                 {
                     AnimalPlacement placement;
@@ -999,11 +999,11 @@ namespace OldMarketAutomation
                     {
                         break;
                     }
-                    placedOne++;
+                    placedCount++;
                     status.planned.Add(placement);
                 }
-                int missing = need - placedOne;
-                status.satisfied += Mathf.Min(e.count, exist) + placedOne;
+                int missing = need - placedCount;
+                status.satisfied += Mathf.Min(e.count, exist) + placedCount;
                 if (missing > 0)
                 {
                     status.missingBySpecies[e.itemId] = missing;
