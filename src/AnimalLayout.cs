@@ -684,7 +684,7 @@ namespace OldMarketAutomation
                     {
                         continue;
                     }
-                    ItemSO item = gm.GetItemById(e.itemId) as ItemSO;
+                    ItemSO item = gm.GetItemById(e.itemId);
                     if (!(item is AnimalSO))
                     {
                         continue;
@@ -930,7 +930,7 @@ namespace OldMarketAutomation
                 {
                     continue;
                 }
-                ItemSO item = gm.GetItemById(e.itemId) as ItemSO;
+                ItemSO item = gm.GetItemById(e.itemId);
                 if (!(item is AnimalSO))
                 {
                     continue;
