@@ -735,8 +735,8 @@ namespace OldMarketAutomation
             // DepositWorkerChest receives unit * 20 units; for example, unit 4 deposits 80, which
             // is 20 boxes. The box count it reports through the out parameter is not used further.
             int unit = boxed.amount;
-            int storedDeposited = 0;
-            ModStorageChest.DepositWorkerChest(placed, boxed, unit * 20, out storedDeposited);
+            int boxesStored = 0;
+            ModStorageChest.DepositWorkerChest(placed, boxed, unit * 20, out boxesStored);
             // Each slot is read, blanked (id -1, amount 0, cost 0, day 0) and stored back through
             // the indexer, so the pickup starts from an empty inventory.
             for (int i = 0; i < inv.slots.Count; i++)
@@ -794,10 +794,10 @@ namespace OldMarketAutomation
                 }
                 if (brcTool != null)
                 {
-                    MethodInfo gff = brcTool.GetMethod("GetFreeSpace", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                    if (gff != null) brcFree = Convert.ToInt32(gff.Invoke(null, new object[] { inv, boxed }));
-                    MethodInfo gat = brcTool.GetMethod("GetActiveSlotCount", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                    if (gat != null) brcActive = Convert.ToInt32(gat.Invoke(null, new object[] { inv }));
+                    MethodInfo mFreeSpace = brcTool.GetMethod("GetFreeSpace", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                    if (mFreeSpace != null) brcFree = Convert.ToInt32(mFreeSpace.Invoke(null, new object[] { inv, boxed }));
+                    MethodInfo mActiveSlots = brcTool.GetMethod("GetActiveSlotCount", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                    if (mActiveSlots != null) brcActive = Convert.ToInt32(mActiveSlots.Invoke(null, new object[] { inv }));
                 }
                 // Lists the owners of every Harmony prefix on ChestPickup.Interact, so the log
                 // shows which patches will run before the pickup.
@@ -1228,13 +1228,13 @@ namespace OldMarketAutomation
                 if (slotPartial >= 0)
                 {
                     inv.SetCurrentSlot(slotPartial);
-                    bool ci = chest.CanInteract();
+                    bool canInteractPartial = chest.CanInteract();
                     // PlaceItemServerRpc is called even if CanInteract is false, so the
                     // server-side rejection is tested directly. The stored amount is logged to
                     // confirm it did not change.
                     chest.PlaceItemServerRpc();
                     ProbeHooks.Log.LogInfo("[BoxedTest] partial=" + partial + " slotAmt=" + inv.slots[slotPartial].amount
-                        + " canInteract=" + ci + " storedAmtAfterRpc=" + chest.GetStoredItemAmountVariable()
+                        + " canInteract=" + canInteractPartial + " storedAmtAfterRpc=" + chest.GetStoredItemAmountVariable()
                         + " storedId=" + GetNvLong(chest, "storedItemID") + " (expect rejected)");
                     inv.UseItem();
                 }
@@ -1249,9 +1249,9 @@ namespace OldMarketAutomation
             }
             if (slotFull < 0) { ProbeHooks.Log.LogWarning("[BoxedTest] full box give failed"); return; }
             inv.SetCurrentSlot(slotFull);
-            bool ciFull = chest.CanInteract();
+            bool canInteractFull = chest.CanInteract();
             chest.Interact();
-            ProbeHooks.Log.LogInfo("[BoxedTest] full unit=" + unit + " canInteract=" + ciFull
+            ProbeHooks.Log.LogInfo("[BoxedTest] full unit=" + unit + " canInteract=" + canInteractFull
                 + " afterStore storedAmt=" + chest.GetStoredItemAmountVariable() + " storedId=" + GetNvLong(chest, "storedItemID")
                 + " slotAmt=" + inv.slots[slotFull].amount + " (expect stored=1 slot=0)");
 
@@ -1274,15 +1274,15 @@ namespace OldMarketAutomation
             if (partial > 0)
             {
                 inv.GiveItemServerRpc(target.id, partial, 0, 0);
-                int slotP2 = -1;
+                int slotRemainder = -1;
                 for (int i = 0; i < inv.slots.Count; i++)
                 {
-                    if (inv.slots[i].itemId == target.id) { slotP2 = i; break; }
+                    if (inv.slots[i].itemId == target.id) { slotRemainder = i; break; }
                 }
-                if (slotP2 >= 0)
+                if (slotRemainder >= 0)
                 {
-                    inv.SetCurrentSlot(slotP2);
-                    ProbeHooks.Log.LogInfo("[BoxedTest] partialAfterBoxes canInteract=" + chest.CanInteract() + " (expect false) slotAmt=" + inv.slots[slotP2].amount);
+                    inv.SetCurrentSlot(slotRemainder);
+                    ProbeHooks.Log.LogInfo("[BoxedTest] partialAfterBoxes canInteract=" + chest.CanInteract() + " (expect false) slotAmt=" + inv.slots[slotRemainder].amount);
                     inv.UseItem();
                 }
             }
@@ -1384,10 +1384,10 @@ namespace OldMarketAutomation
 
             // shelf item 3.2 m in front.
             Vector3 shelfPos = player.position + forward * 3.2f;
-            RaycastHit hit2;
-            if (Physics.Raycast(new Vector3(shelfPos.x, player.position.y + 2f, shelfPos.z), Vector3.down, out hit2, 8f, ~0, QueryTriggerInteraction.Ignore))
+            RaycastHit shelfHit;
+            if (Physics.Raycast(new Vector3(shelfPos.x, player.position.y + 2f, shelfPos.z), Vector3.down, out shelfHit, 8f, ~0, QueryTriggerInteraction.Ignore))
             {
-                shelfPos = hit2.point;
+                shelfPos = shelfHit.point;
             }
             UnityEngine.AI.NavMeshHit nh;
             // The shelf point is snapped to the NavMesh within 4 m so the restocker can reach it.
@@ -1408,10 +1408,10 @@ namespace OldMarketAutomation
 
             // NPC, ~1.8 m to the side: prefab + Spawn + SetupRestockerEmployee.
             Vector3 npcPos = player.position + player.right * 1.8f;
-            UnityEngine.AI.NavMeshHit nh2;
+            UnityEngine.AI.NavMeshHit npcNavHit;
             // The NPC position is snapped to the NavMesh within 6 m before spawning, and
             // SetupRestockerEmployee runs only after Spawn.
-            if (UnityEngine.AI.NavMesh.SamplePosition(npcPos, out nh2, 6f, ~0)) npcPos = nh2.position;
+            if (UnityEngine.AI.NavMesh.SamplePosition(npcPos, out npcNavHit, 6f, ~0)) npcPos = npcNavHit.position;
             GameObject npcGo = UnityEngine.Object.Instantiate(restocker.prefab, npcPos, Quaternion.identity);
             Unity.Netcode.NetworkObject npcNetObj = npcGo.GetComponent<Unity.Netcode.NetworkObject>();
             if (npcNetObj == null)
@@ -2062,7 +2062,7 @@ namespace OldMarketAutomation
                             {
                                 // Collect every meat id and pick the species with the most meats.
                                 HashSet<long> meatIds = new HashSet<long>();
-                                AnimalSO crow = null;
+                                AnimalSO meatSpecies = null;
                                 if (gm.itemDatabase != null)
                                 {
                                     for (int i = 0; i < gm.itemDatabase.Count; i++)
@@ -2072,7 +2072,7 @@ namespace OldMarketAutomation
                                         // Picks the species with the most meat entries. On a tie
                                         // the first one found stays, because the comparison is
                                         // strictly greater.
-                                        if (crow == null || a.meats.Count > crow.meats.Count) crow = a;
+                                        if (meatSpecies == null || a.meats.Count > meatSpecies.meats.Count) meatSpecies = a;
                                         for (int j = 0; j < a.meats.Count; j++)
                                         {
                                             if (a.meats[j] != null) meatIds.Add(a.meats[j].id);
@@ -2082,12 +2082,12 @@ namespace OldMarketAutomation
                                 Vector3 home = feederWorker.HomePosition;
                                 // Fixture A: up to four distinct meats of that species.
                                 int spawnedMeats = 0;
-                                if (crow != null)
+                                if (meatSpecies != null)
                                 {
                                     HashSet<long> spawned = new HashSet<long>();
-                                    for (int m = 0; m < crow.meats.Count && spawned.Count < 4; m++)
+                                    for (int m = 0; m < meatSpecies.meats.Count && spawned.Count < 4; m++)
                                     {
-                                        ItemSO mt = crow.meats[m];
+                                        ItemSO mt = meatSpecies.meats[m];
                                         if (mt == null || !spawned.Add(mt.id)) continue;
                                         // spawned.Count already includes the meat just added, so
                                         // the x offsets are 2.5, 3.0, 3.5 and 4.0 m from home,
@@ -2139,7 +2139,7 @@ namespace OldMarketAutomation
                         try
                         {
                             // Report loose meats and decoys still lying in the world.
-                            HashSet<long> crowFoods = new HashSet<long>();
+                            HashSet<long> meatIds = new HashSet<long>();
                             if (gm.itemDatabase != null)
                             {
                                 for (int i = 0; i < gm.itemDatabase.Count; i++)
@@ -2148,7 +2148,7 @@ namespace OldMarketAutomation
                                     if (a == null || a.meats == null) continue;
                                     for (int j = 0; j < a.meats.Count; j++)
                                     {
-                                        if (a.meats[j] != null) crowFoods.Add(a.meats[j].id);
+                                        if (a.meats[j] != null) meatIds.Add(a.meats[j].id);
                                     }
                                 }
                             }
@@ -2167,7 +2167,7 @@ namespace OldMarketAutomation
                                     if (it.onStand.Value || it.IsInFreezer()) continue;
                                     // Counts item objects, not units. Two stacks of one meat count
                                     // as 2.
-                                    if (crowFoods.Contains(it.itemSO.id)) meatLeft++;
+                                    if (meatIds.Contains(it.itemSO.id)) meatLeft++;
                                     else if (groundDecoyId != 0 && it.itemSO.id == groundDecoyId) decoyLeft++;
                                 }
                             }
@@ -2335,7 +2335,7 @@ namespace OldMarketAutomation
                         FieldInfo fIsFed = typeof(BlockAnimal).GetField("isFed",
                             BindingFlags.Instance | BindingFlags.NonPublic);
                         BlockAnimal[] all = UnityEngine.Object.FindObjectsOfType<BlockAnimal>();
-                        int unfedFed = 0;
+                        int unconfigured = 0;
                         for (int i = 0; i < all.Length; i++)
                         {
                             BlockAnimal a = all[i];
@@ -2343,10 +2343,10 @@ namespace OldMarketAutomation
                             AnimalSO so = AnimalLayout.GetAnimalSo(a);
                             if (so == null) continue;
                             if (AutomationStore.IsConfigured(WorkerKind.Feeder, a.transform.position, so.id)) continue;
-                            // unfedFed counts every animal not configured for the feeder, before
+                            // unconfigured counts every animal not configured for the feeder, before
                             // the age and six-animal filters. It shows how many such animals exist
                             // in total.
-                            unfedFed++;
+                            unconfigured++;
                             // Animals at or past daysToHarvestAfterGrowth are left out.
                             if (a.dayCounter.Value >= so.daysToHarvestAfterGrowth) continue;
                             if (feedTestAnimals.Count >= 6) continue;
@@ -2358,7 +2358,7 @@ namespace OldMarketAutomation
                             feedTestAnimals.Add(a);
                         }
                         ProbeHooks.Log.LogInfo("[FeedTest] selected=" + feedTestAnimals.Count
-                            + " oldGateFalse=" + unfedFed + " total=" + all.Length);
+                            + " oldGateFalse=" + unconfigured + " total=" + all.Length);
                         for (int i = 0; i < feedTestAnimals.Count; i++)
                         {
                             BlockAnimal a = feedTestAnimals[i];
@@ -2586,20 +2586,20 @@ namespace OldMarketAutomation
                         bagTestPhase = 4;
                         // The tree's remaining harvest is logged at each checkpoint, with -1 when
                         // no tree was spawned.
-                        int stotal = bagTestTree != null ? GetNvInt(bagTestTree, "currentTotalHarvestAmount") : -1;
-                        ProbeHooks.Log.LogInfo("[BagTest] t45 treeTotal=" + stotal + " " + DescribeWorkerInventories());
+                        int treeTotal = bagTestTree != null ? GetNvInt(bagTestTree, "currentTotalHarvestAmount") : -1;
+                        ProbeHooks.Log.LogInfo("[BagTest] t45 treeTotal=" + treeTotal + " " + DescribeWorkerInventories());
                     }
                     else if (bagTestPhase == 4 && Time.unscaledTime > 75f)
                     {
                         bagTestPhase = 5;
-                        int stotal = bagTestTree != null ? GetNvInt(bagTestTree, "currentTotalHarvestAmount") : -1;
-                        ProbeHooks.Log.LogInfo("[BagTest] t75 treeTotal=" + stotal + " " + DescribeWorkerInventories());
+                        int treeTotal = bagTestTree != null ? GetNvInt(bagTestTree, "currentTotalHarvestAmount") : -1;
+                        ProbeHooks.Log.LogInfo("[BagTest] t75 treeTotal=" + treeTotal + " " + DescribeWorkerInventories());
                     }
                     else if (bagTestPhase == 5 && Time.unscaledTime > 100f)
                     {
                         bagTestPhase = 6;
-                        int stotal = bagTestTree != null ? GetNvInt(bagTestTree, "currentTotalHarvestAmount") : -1;
-                        ProbeHooks.Log.LogInfo("[BagTest] t100 treeTotal=" + stotal + " " + DescribeWorkerInventories());
+                        int treeTotal = bagTestTree != null ? GetNvInt(bagTestTree, "currentTotalHarvestAmount") : -1;
+                        ProbeHooks.Log.LogInfo("[BagTest] t100 treeTotal=" + treeTotal + " " + DescribeWorkerInventories());
                     }
                 }
             }
@@ -3195,7 +3195,7 @@ namespace OldMarketAutomation
             FieldInfo fTot = typeof(BlockTree).GetField("currentTotalHarvestAmount", BindingFlags.Instance | BindingFlags.NonPublic);
             FieldInfo fWat = typeof(BlockTree).GetField("isWatered", BindingFlags.Instance | BindingFlags.NonPublic);
             FieldInfo fHas = typeof(BlockBeeHive).GetField("hasBee", BindingFlags.Instance | BindingFlags.NonPublic);
-            FieldInfo fHD = typeof(BlockBeeHive).GetField("dayCounter", BindingFlags.Instance | BindingFlags.NonPublic);
+            FieldInfo fHiveDay = typeof(BlockBeeHive).GetField("dayCounter", BindingFlags.Instance | BindingFlags.NonPublic);
             if (orchardTreeA != null)
             {
                 Unity.Netcode.NetworkVariable<int> d = fDay.GetValue(orchardTreeA) as Unity.Netcode.NetworkVariable<int>;
@@ -3212,7 +3212,7 @@ namespace OldMarketAutomation
             if (orchardHive != null)
             {
                 Unity.Netcode.NetworkVariable<bool> h = fHas.GetValue(orchardHive) as Unity.Netcode.NetworkVariable<bool>;
-                Unity.Netcode.NetworkVariable<int> d = fHD.GetValue(orchardHive) as Unity.Netcode.NetworkVariable<int>;
+                Unity.Netcode.NetworkVariable<int> d = fHiveDay.GetValue(orchardHive) as Unity.Netcode.NetworkVariable<int>;
                 sb.Append("hive(hasBee=").Append(h != null && h.Value).Append(",day=").Append(d != null ? d.Value : -1).Append(") ");
             }
             sb.Append("workers=").Append(DescribeWorkerInventories());
