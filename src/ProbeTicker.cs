@@ -265,8 +265,8 @@ namespace OldMarketAutomation
             {
                 // Toggles two fixed employee ids directly through the reflected RPC method. The
                 // active lists logged before and after show whether the toggles changed anything.
-                mToggle.Invoke(gm, new object[] { 910000000000000001L });
-                mToggle.Invoke(gm, new object[] { 910000000000000002L });
+                mToggle.Invoke(gm, new object[] { EmployeeFactory.FeederId });
+                mToggle.Invoke(gm, new object[] { EmployeeFactory.GrowerId });
                 List<long> after = gm.GetActiveEmployees();
                 ProbeHooks.Log.LogInfo("[SelfTest] active after toggle: " + (after != null ? string.Join(",", after) : "-"));
             }
@@ -335,7 +335,7 @@ namespace OldMarketAutomation
                 bool savedBarn = cfg.barnAutoHarvest;
                 bool savedFarm = cfg.farmAutoHarvest;
                 int savedDest = cfg.destination;
-                cfg.destination = 1; // Cellar
+                cfg.destination = (int)HarvestDestination.Cellar;
                 ProbeHooks.Log.LogInfo("[PanelTest] cellarUnlocked=" + AutomationStore.IsCellarUnlocked(gm)
                     + " requested=Cellar effective=" + AutomationStore.EffectiveDestination);
                 cfg.barnAutoHarvest = false;
@@ -908,7 +908,7 @@ namespace OldMarketAutomation
             // The current destination is saved before it changes, so Update can restore it after
             // the finish step.
             workerChestTestOriginalDest = AutomationStore.Config.destination;
-            AutomationStore.Config.destination = 1;
+            AutomationStore.Config.destination = (int)HarvestDestination.Cellar;
 
             Bounds bounds = new Bounds();
             bool hasPos = false;
