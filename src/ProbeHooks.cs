@@ -105,9 +105,9 @@ namespace OldMarketAutomation
                 // returns null for an unpatched method, which prints as zero of each.
                 foreach (var name in new[] { "Start", "Update" })
                 {
-                    var mMethod = typeof(MainMenu).GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                    var info = mMethod != null ? Harmony.GetPatchInfo(mMethod) : null;
-                    Log.LogInfo($"[Probe] MainMenu.{name} method={mMethod != null} postfixes={(info != null ? info.Postfixes.Count : 0)} prefixes={(info != null ? info.Prefixes.Count : 0)}");
+                    var method = typeof(MainMenu).GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                    var info = method != null ? Harmony.GetPatchInfo(method) : null;
+                    Log.LogInfo($"[Probe] MainMenu.{name} method={method != null} postfixes={(info != null ? info.Postfixes.Count : 0)} prefixes={(info != null ? info.Prefixes.Count : 0)}");
                 }
 
                 // automation panel
@@ -157,14 +157,14 @@ namespace OldMarketAutomation
                   .Append(" scene=").Append(m.gameObject.scene.name);
                 // panelSlots is read by name; a missing field, or a value that is not a
                 // GameObject, prints as null, otherwise ACTIVE or inactive by hierarchy activity.
-                var fps = typeof(MainMenu).GetField("panelSlots", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                var ps = fps != null ? fps.GetValue(m) as GameObject : null;
-                sb.Append(" panelSlots=").Append(ps != null ? (ps.activeInHierarchy ? "ACTIVE" : "inactive") : "null");
+                var panelSlotsField = typeof(MainMenu).GetField("panelSlots", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                var panelSlots = panelSlotsField != null ? panelSlotsField.GetValue(m) as GameObject : null;
+                sb.Append(" panelSlots=").Append(panelSlots != null ? (panelSlots.activeInHierarchy ? "ACTIVE" : "inactive") : "null");
             }
             // Only active objects are returned here. The line prints the raw count and then the
             // subset that is also active in the hierarchy and interactable, e.g. buttons=12/5.
             var buttonsRaw = UnityEngine.Object.FindObjectsOfType<Button>();
-            var buttons = buttonsRaw.Count(b => b.gameObject.activeInHierarchy && b.interactable);
+            var usableCount = buttonsRaw.Count(b => b.gameObject.activeInHierarchy && b.interactable);
             // Vector3.zero stands in when no mouse device is present.
             var mouse = UnityEngine.InputSystem.Mouse.current != null ? (Vector3)UnityEngine.InputSystem.Mouse.current.position.ReadValue() : Vector3.zero;
             // slot button handler dump
@@ -190,7 +190,7 @@ namespace OldMarketAutomation
                     slotDump = $" slot1Calls={(rt != null ? rt.Count : -1)} persistent={btn.onClick.GetPersistentEventCount()}";
                 }
             }
-            Log.LogInfo($"[Tick] scene={SceneManager.GetActiveScene().name} t={Time.unscaledTime:F1} ts={Time.timeScale} frame={Time.frameCount} mouse={mouse} focused={Application.isFocused} menus={menus.Length}[{sb}]{slotDump} buttons={buttonsRaw.Length}/{buttons}");
+            Log.LogInfo($"[Tick] scene={SceneManager.GetActiveScene().name} t={Time.unscaledTime:F1} ts={Time.timeScale} frame={Time.frameCount} mouse={mouse} focused={Application.isFocused} menus={menus.Length}[{sb}]{slotDump} buttons={buttonsRaw.Length}/{usableCount}");
         }
 
         /// <summary>
@@ -406,21 +406,21 @@ namespace OldMarketAutomation
                 var all = c.GetComponentsInChildren<Transform>(true);
                 // GetComponentsInChildren includes the store transform itself and inactive
                 // descendants. The loop ends after 30 character entries, not after 30 transforms.
-                var ch2 = new StringBuilder();
-                int cn2 = 0;
-                for (int j = 0; j < all.Length && cn2 < 30; j++)
+                var characters = new StringBuilder();
+                int characterCount = 0;
+                for (int j = 0; j < all.Length && characterCount < 30; j++)
                 {
                     var t = all[j];
                     if (t == null) continue;
                     var an = t.GetComponent<Animator>();
                     var sk = t.GetComponent<SkinnedMeshRenderer>();
                     if (an == null && sk == null) continue;
-                    cn2++;
+                    characterCount++;
                     // anim shows the controller's name, none when the Animator has no controller,
                     // and - when there is no Animator.
-                    ch2.Append(PathOf(t) + "@" + t.position.ToString("F1") + "[anim=" + (an != null ? (an.runtimeAnimatorController != null ? an.runtimeAnimatorController.name : "none") : "-") + ",sk=" + (sk != null ? "y" : "n") + "]; ");
+                    characters.Append(PathOf(t) + "@" + t.position.ToString("F1") + "[anim=" + (an != null ? (an.runtimeAnimatorController != null ? an.runtimeAnimatorController.name : "none") : "-") + ",sk=" + (sk != null ? "y" : "n") + "]; ");
                 }
-                Log.LogInfo($"[Stores]   {c.name} characters({cn2})=[{ch2}]");
+                Log.LogInfo($"[Stores]   {c.name} characters({characterCount})=[{characters}]");
             }
         }
 
@@ -650,14 +650,14 @@ namespace OldMarketAutomation
                     // the union unless a collider covers it. With no colliders the output says
                     // none.
                     var b = new Bounds(z.transform.position, Vector3.zero);
-                    var first = false;
+                    var hasBounds = false;
                     foreach (var col in z.GetComponentsInChildren<Collider>(true))
                     {
                         if (col == null) continue;
-                        if (!first) { b = col.bounds; first = true; }
+                        if (!hasBounds) { b = col.bounds; hasBounds = true; }
                         else b.Encapsulate(col.bounds);
                     }
-                    Log.LogInfo($"[Diag] freezer zone {PathOf(z.transform)} pos={z.transform.position.ToString("F2")} active={z.activeInHierarchy} colliders={z.GetComponentsInChildren<Collider>(true).Length} bounds={(first ? (b.center.ToString("F2") + " size=" + b.size.ToString("F2")) : "none")}");
+                    Log.LogInfo($"[Diag] freezer zone {PathOf(z.transform)} pos={z.transform.position.ToString("F2")} active={z.activeInHierarchy} colliders={z.GetComponentsInChildren<Collider>(true).Length} bounds={(hasBounds ? (b.center.ToString("F2") + " size=" + b.size.ToString("F2")) : "none")}");
                 }
             }
             catch (Exception e) { Log.LogWarning("[Diag] cellar dump failed: " + e.Message); }
@@ -720,10 +720,10 @@ namespace OldMarketAutomation
                 foreach (var kind in new[] { WorkerKind.Feeder, WorkerKind.Grower })
                 {
                     if (kind != WorkerKind.Grower) continue;
-                    var gas = AutomationStore.GetAreas(kind);
-                    for (int ai = 0; ai < gas.Count; ai++)
+                    var areas = AutomationStore.GetAreas(kind);
+                    for (int ai = 0; ai < areas.Count; ai++)
                     {
-                        var a = gas[ai];
+                        var a = areas[ai];
                         if (a == null || !a.IsUnlocked(gm)) continue;
                         var lst = AutomationStore.GetAssignments(kind, a.areaId);
                         if (lst == null) continue;
@@ -776,8 +776,8 @@ namespace OldMarketAutomation
                 // CalculateTriangulation returns the whole baked navmesh as a vertex array and an
                 // index array with three indices per triangle; the component analysis further down
                 // works on this snapshot.
-                var triTotal = UnityEngine.AI.NavMesh.CalculateTriangulation();
-                Log.LogInfo($"[Diag] navmesh vertices={(triTotal.vertices != null ? triTotal.vertices.Length : 0)} indices={(triTotal.indices != null ? triTotal.indices.Length : 0)}");
+                var triangulation = UnityEngine.AI.NavMesh.CalculateTriangulation();
+                Log.LogInfo($"[Diag] navmesh vertices={(triangulation.vertices != null ? triangulation.vertices.Length : 0)} indices={(triangulation.indices != null ? triangulation.indices.Length : 0)}");
                 for (int i = 0; i < workers.Length; i++)
                 {
                     var w = workers[i];
@@ -816,9 +816,9 @@ namespace OldMarketAutomation
                 // are joined when they share an edge, keyed by vertex index, so pieces that touch
                 // only at a vertex, or along edges built from distinct duplicate vertices, stay
                 // separate. At least three indices are needed to form one triangle.
-                if (triTotal.vertices != null && triTotal.indices != null && triTotal.indices.Length >= 3)
+                if (triangulation.vertices != null && triangulation.indices != null && triangulation.indices.Length >= 3)
                 {
-                    int nt = triTotal.indices.Length / 3;
+                    int nt = triangulation.indices.Length / 3;
                     int[] parent = new int[nt];
                     for (int pi = 0; pi < nt; pi++) parent[pi] = pi;
                     Func<int, int> find = null;
@@ -830,11 +830,11 @@ namespace OldMarketAutomation
                     var edges = new Dictionary<long, int>();
                     for (int ti = 0; ti < nt; ti++)
                     {
-                        int a = triTotal.indices[ti * 3], b = triTotal.indices[ti * 3 + 1], c = triTotal.indices[ti * 3 + 2];
-                        int[] pairsA = { a, b, c };
+                        int a = triangulation.indices[ti * 3], b = triangulation.indices[ti * 3 + 1], c = triangulation.indices[ti * 3 + 2];
+                        int[] tri = { a, b, c };
                         for (int pi = 0; pi < 3; pi++)
                         {
-                            int e0 = pairsA[pi], e1 = pairsA[(pi + 1) % 3];
+                            int e0 = tri[pi], e1 = tri[(pi + 1) % 3];
                             // Each edge is ordered smaller index first so both triangles that
                             // share it build the same key, then packed into one long with the
                             // smaller index in the high 32 bits; e.g. indices 7 and 3 give
@@ -869,7 +869,7 @@ namespace OldMarketAutomation
                         ("barnHome", new Vector3(100f, 1f, 175.4f)),
                         ("cellarHome", new Vector3(97.6f, 0.9f, 163.7f))
                     };
-                    var targetTest = new (string, Vector3)[] {
+                    var targets = new (string, Vector3)[] {
                         ("farm1", new Vector3(86.29f,0.72f,209.61f)),
                         ("farm2", new Vector3(80.97f,0.74f,209.12f)),
                         ("greenhouse", new Vector3(107.34f,0.71f,210.75f)),
@@ -880,7 +880,7 @@ namespace OldMarketAutomation
                     foreach (var p in points)
                     {
                         if (!UnityEngine.AI.NavMesh.SamplePosition(p.Item2, out var srcHit, 2.0f, -1)) { Log.LogInfo($"[Diag] path {p.Item1}: no start nav"); continue; }
-                        foreach (var t in targetTest)
+                        foreach (var t in targets)
                         {
                             if (!UnityEngine.AI.NavMesh.SamplePosition(t.Item2, out var dstHit, 2.0f, -1)) { Log.LogInfo($"[Diag] path {p.Item1}->{t.Item1}: no end nav"); continue; }
                             var ok = UnityEngine.AI.NavMesh.CalculatePath(srcHit.position, dstHit.position, -1, path);
@@ -922,9 +922,9 @@ namespace OldMarketAutomation
                         int bestT = -1; float bestD = float.MaxValue;
                         for (int ti = 0; ti < nt; ti++)
                         {
-                            var aa = triTotal.vertices[triTotal.indices[ti * 3]];
-                            var bb = triTotal.vertices[triTotal.indices[ti * 3 + 1]];
-                            var cc = triTotal.vertices[triTotal.indices[ti * 3 + 2]];
+                            var aa = triangulation.vertices[triangulation.indices[ti * 3]];
+                            var bb = triangulation.vertices[triangulation.indices[ti * 3 + 1]];
+                            var cc = triangulation.vertices[triangulation.indices[ti * 3 + 2]];
                             var centroid = (aa + bb + cc) / 3f;
                             float d = (centroid.x - hit.position.x) * (centroid.x - hit.position.x) + (centroid.z - hit.position.z) * (centroid.z - hit.position.z);
                             if (d < bestD) { bestD = d; bestT = ti; }
@@ -932,8 +932,8 @@ namespace OldMarketAutomation
                         // The size printed is the triangle count of the chosen component, from the
                         // counts built above.
                         var comp = bestT >= 0 ? find(bestT) : -1;
-                        var sz = comps.TryGetValue(comp, out var sz0) ? sz0 : 0;
-                        Log.LogInfo($"[Diag] comp {q.Item1}: hit={hit.position.ToString("F1")} comp={comp} size={sz}");
+                        var size = comps.TryGetValue(comp, out var count) ? count : 0;
+                        Log.LogInfo($"[Diag] comp {q.Item1}: hit={hit.position.ToString("F1")} comp={comp} size={size}");
                     }
                 }
             }
@@ -982,16 +982,16 @@ namespace OldMarketAutomation
         /// </summary>
         private static void LogPrefabMeshes(GameObject prefab, string tag)
         {
-            GameObject last = null;
+            GameObject meshRoot = null;
             var rc = prefab.GetComponentInChildren<RestockerController>(true);
-            if (rc != null) last = rc.meshes;
-            if (last == null)
+            if (rc != null) meshRoot = rc.meshes;
+            if (meshRoot == null)
             {
                 var ce = prefab.GetComponentInChildren<CheckoutEmployee>(true);
-                if (ce != null) last = ce.meshes;
+                if (ce != null) meshRoot = ce.meshes;
             }
-            if (last == null) { Log.LogInfo($"{tag} no meshes"); return; }
-            var meshes = last.transform;
+            if (meshRoot == null) { Log.LogInfo($"{tag} no meshes"); return; }
+            var meshes = meshRoot.transform;
             Log.LogInfo($"{tag} meshes={meshes.name} childCount={meshes.childCount}");
             for (int i = 0; i < meshes.childCount; i++)
             {
@@ -1084,7 +1084,7 @@ namespace OldMarketAutomation
                 // (logged as strict) and margin 1.5 (logged as margin15). How the margin changes
                 // the test is decided inside AutomationStore.Contains.
                 int insideCount = 0;
-                int strictCount = 0;
+                int margin15Count = 0;
                 var sample = new StringBuilder();
                 for (int i = 0; i < animalsAll.Length; i++)
                 {
@@ -1101,9 +1101,9 @@ namespace OldMarketAutomation
                             .Append(p.x.ToString("F1")).Append(",").Append(p.z.ToString("F1")).Append(")")
                             .Append("yaw=").Append(Mathf.RoundToInt(b.transform.eulerAngles.y));
                     }
-                    if (AutomationStore.Contains(a, p, 1.5f)) strictCount++;
+                    if (AutomationStore.Contains(a, p, 1.5f)) margin15Count++;
                 }
-                Log.LogInfo($"[LayoutTest] area {a.label} id={a.areaId} min={a.min.ToString("F2")} max={a.max.ToString("F2")} size={a.Size.ToString("F2")} configured={st.configured} existing={st.existingTotal} satisfied={st.satisfied} missing={st.missingTotal} over={st.over} cfg=[{sb}] strict={insideCount} margin15={strictCount}");
+                Log.LogInfo($"[LayoutTest] area {a.label} id={a.areaId} min={a.min.ToString("F2")} max={a.max.ToString("F2")} size={a.Size.ToString("F2")} configured={st.configured} existing={st.existingTotal} satisfied={st.satisfied} missing={st.missingTotal} over={st.over} cfg=[{sb}] strict={insideCount} margin15={margin15Count}");
                 if (sample.Length > 0) Log.LogInfo($"[LayoutTest]   animals:" + sample);
                 if (st.planned.Count > 0)
                 {
@@ -1241,8 +1241,8 @@ namespace OldMarketAutomation
             int toolCount = 0;
             foreach (var item in gm.itemDatabase)
             {
-                var anims = item as AnimalSO;
-                if (anims != null) animals.Add(anims);
+                var animal = item as AnimalSO;
+                if (animal != null) animals.Add(animal);
                 if (item is ToolSO) toolCount++;
             }
             foreach (var a in animals)
@@ -1294,9 +1294,9 @@ namespace OldMarketAutomation
                 // A purchasable is listed when its lower-cased name contains either of the two
                 // fragments or its id is a known animal knife. The id set keeps each item to one
                 // line even when several shop copies exist.
-                bool look = nm.Contains("knife") || nm.Contains("刀");
+                bool knifeName = nm.Contains("knife") || nm.Contains("刀");
                 bool isKnifeSO = knives.Contains(p.itemSO.id);
-                if (!look && !isKnifeSO) continue;
+                if (!knifeName && !isKnifeSO) continue;
                 if (!seenPurch.Add(p.itemSO.id)) continue;
                 Log.LogInfo($"[ItemProbe] purch {p.itemSO.itemName}#{p.itemSO.id} type={p.itemSO.GetType().Name} price={p.GetPrice()} pos={p.transform.position} root={PathOf(p.transform)}");
             }
@@ -1325,11 +1325,11 @@ namespace OldMarketAutomation
                     // Only the first 25 items that are in a freezer, on a stand, or hold a
                     // positive amount are printed.
                     var fz = it.IsInFreezer();
-                    var ch = it.onStand.Value && !fz;
+                    var standing = it.onStand.Value && !fz;
                     if (fz) inFreezer++;
-                    else if (ch) onStand++;
+                    else if (standing) onStand++;
                     else elsewhere++;
-                    if (logged < 25 && it.itemSO != null && (fz || ch || it.amount.Value > 0))
+                    if (logged < 25 && it.itemSO != null && (fz || standing || it.amount.Value > 0))
                     {
                         Log.LogInfo($"[ItemProbe] item {it.itemSO.itemName}#{it.itemSO.id} x{it.amount.Value} cost={it.cost} onStand={it.onStand.Value} freezer={fz} pos={it.transform.position} parent={(it.transform.parent != null ? it.transform.parent.name : "null")}");
                         logged++;
@@ -1460,7 +1460,7 @@ namespace OldMarketAutomation
             }
             // Purchasables: traps / fish rod
             var buys = UnityEngine.Object.FindObjectsOfType<Purchasable>(true);
-            int pi2 = 0;
+            int purchCount = 0;
             foreach (var p in buys)
             {
                 if (p == null || p.itemSO == null) continue;
@@ -1472,17 +1472,17 @@ namespace OldMarketAutomation
                 bool fishy = nm.Contains("fish") || nm.Contains("trap") || nm.Contains("rod") || nm.Contains("bait") || nm.Contains("鱼") || nm.Contains("笼") || nm.Contains("钓") || nm.Contains("饵");
                 if (!isTrap && !fishy) continue;
                 Log.LogInfo($"[FishProbe] purch {p.itemSO.itemName}#{p.itemSO.id} type={p.itemSO.GetType().Name} price={p.GetPrice()} pos={p.transform.position} root={PathOf(p.transform)}");
-                pi2++;
-                if (pi2 >= 30) break;
+                purchCount++;
+                if (purchCount >= 30) break;
             }
             // Vendor NPCs: anything under each store in current scene.
             try
             {
-                var st = GameObject.Find("Stores");
-                if (st != null)
+                var stores = GameObject.Find("Stores");
+                if (stores != null)
                 {
-                    Log.LogInfo($"[FishProbe] stores at {st.transform.position}");
-                    foreach (Transform c in st.transform)
+                    Log.LogInfo($"[FishProbe] stores at {stores.transform.position}");
+                    foreach (Transform c in stores.transform)
                     {
                         Log.LogInfo($"[FishProbe] store {c.name} pos={c.position} children={c.childCount}");
                         int n = 0;
@@ -1497,8 +1497,8 @@ namespace OldMarketAutomation
                             bool isPurch = false;
                             // The walk up the parents stops at the store transform, so a
                             // Purchasables node above the store is not considered.
-                            for (var p2 = an.transform; p2 != null && p2 != c; p2 = p2.parent)
-                                if (p2.name == "Purchasables") { isPurch = true; break; }
+                            for (var t = an.transform; t != null && t != c; t = t.parent)
+                                if (t.name == "Purchasables") { isPurch = true; break; }
                             if (isPurch) continue;
                             if (an.GetComponentInChildren<SkinnedMeshRenderer>(true) == null) continue;
                             Log.LogWarning($"[FishProbe] npc store={c.name} path={PathOf(an.transform)} pos={an.transform.position}");
