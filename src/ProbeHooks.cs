@@ -201,8 +201,7 @@ namespace OldMarketAutomation
         /// </summary>
         internal static void TryClickLocalized(params string[] needles)
         {
-            var buttons = UnityEngine.Object.FindObjectsOfType<Button>();
-            foreach (var b in buttons)
+            foreach (var b in UnityEngine.Object.FindObjectsOfType<Button>())
             {
                 if (!b.gameObject.activeInHierarchy || !b.interactable) continue;
                 var txt = b.GetComponentInChildren<TMP_Text>();

@@ -86,8 +86,7 @@ namespace OldMarketAutomation
 
             sb.AppendLine("[SceneDump] === scene roots matching keywords ===");
             var s = SceneManager.GetActiveScene();
-            var roots = s.GetRootGameObjects();
-            foreach (var go in roots)
+            foreach (var go in s.GetRootGameObjects())
             {
                 var n = go.name;
                 // This is a case-insensitive substring match on root names only, so "Storeroom" is
