@@ -274,9 +274,9 @@ public class ModWorker : MonoBehaviour {
         EmployeeId = so.id;
         Controller = rc;
         _originalStartState = originalStart;
-        _kind = so.id == 910000000000000001L ? WorkerKind.Feeder
-            : so.id == 910000000000000002L ? WorkerKind.Grower
-            : so.id == 910000000000000003L ? WorkerKind.Orchard
+        _kind = so.id == ModEmployees.FeederId ? WorkerKind.Feeder
+            : so.id == ModEmployees.GrowerId ? WorkerKind.Grower
+            : so.id == ModEmployees.OrchardId ? WorkerKind.Orchard
             : WorkerKind.Fisher;
         _agent = rc != null ? rc.agent : null;
         name = "ModWorker_" + so.title;
