@@ -1940,9 +1940,9 @@ public class ModWorker : MonoBehaviour {
         // 占地大的物种先放
         var ordered = new List<KeyValuePair<long, int>>(targets);
         // The comparison is reversed (y against x), so the order is descending by footprint area.
-        ordered.Sort(new Comparison<KeyValuePair<long, int>>((x, y) =>
+        ordered.Sort((x, y) =>
             AnimalLayout.FootprintArea(gm.GetItemById(y.Key) as AnimalSO)
-                .CompareTo(AnimalLayout.FootprintArea(gm.GetItemById(x.Key) as AnimalSO))));
+                .CompareTo(AnimalLayout.FootprintArea(gm.GetItemById(x.Key) as AnimalSO)));
 
         for (int ti = 0; ti < ordered.Count; ti++) {
             long speciesId = ordered[ti].Key;
@@ -2111,7 +2111,7 @@ public class ModWorker : MonoBehaviour {
         if (seed == null) return 0;
         // For example, a pack priced 25 with 4 seeds costs 7 per seed (6.25 rounded up). A
         // negative base price counts as 0.
-        return Mathf.CeilToInt((float)Mathf.Max(0, seed.basePrice) / (float)Mathf.Max(1, seed.amount));
+        return Mathf.CeilToInt((float)Mathf.Max(0, seed.basePrice) / Mathf.Max(1, seed.amount));
     }
 
     /// <summary>
@@ -2167,7 +2167,7 @@ public class ModWorker : MonoBehaviour {
     private static int GetFeedUnitPrice(ItemSO feed) {
         if (feed == null) return 0;
         // For example, a 50-coin pack of 8 costs 7 per unit (6.25 rounded up).
-        return Mathf.CeilToInt((float)GetFeedPackPrice(feed) / (float)Mathf.Max(1, feed.amount));
+        return Mathf.CeilToInt((float)GetFeedPackPrice(feed) / Mathf.Max(1, feed.amount));
     }
 
     // 金币不足时 5 秒后重试: 挣到钱后自动恢复工作
