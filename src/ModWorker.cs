@@ -1459,8 +1459,8 @@ public class ModWorker : MonoBehaviour {
                             BlockDirt od = blocks[k];
                             if (od == null) continue;
                             if (!AutomationStore.Contains(area, od.transform.position, eps)) continue;
-                            var othSNv = NvLong(od, DirtSeedField);
-                            if (othSNv != null && othSNv.Value == old.itemId) { existsOld = true; break; }
+                            var otherSeedNv = NvLong(od, DirtSeedField);
+                            if (otherSeedNv != null && otherSeedNv.Value == old.itemId) { existsOld = true; break; }
                         }
                         if (!existsOld) {
                             AutomationStore.ChangeCount(WorkerKind.Grower, area.areaId, old.itemId, -old.count);
@@ -1533,8 +1533,8 @@ public class ModWorker : MonoBehaviour {
         // 没传就自己取(带短时缓存),传进来就复用上面同一次快照
         if (dirts == null) dirts = WorldScan.Find<BlockDirt>(1.5f);
 
-        var dirtsL = WorldScan.Find<Dirt>(1.5f);
-        if (dirtsL == null || dirtsL.Length == 0) return false;
+        var wildDirts = WorldScan.Find<Dirt>(1.5f);
+        if (wildDirts == null || wildDirts.Length == 0) return false;
 
         AreaDef bestArea = null;
         Dirt bestDirt = null;
@@ -1565,7 +1565,7 @@ public class ModWorker : MonoBehaviour {
             }
             if (current >= targetCount) continue;
 
-            var t = FindTillable(a, dirts, dirtsL);
+            var t = FindTillable(a, dirts, wildDirts);
             if (t == null) continue;
             float dist = Vector3.Distance(pos, t.transform.position);
             if (dist < bestDist) {
@@ -2248,9 +2248,9 @@ public class ModWorker : MonoBehaviour {
             }
             return;
         }
-        var d2 = _dirt;
-        if (d2 == null) return;
-        var seedNv = NvLong(d2, DirtSeedField);
+        var plot = _dirt;
+        if (plot == null) return;
+        var seedNv = NvLong(plot, DirtSeedField);
         if (seedNv == null) return;
 
         // Every condition is checked again on arrival: the plot must still be empty, the area
@@ -2259,35 +2259,35 @@ public class ModWorker : MonoBehaviour {
         if (_action == 5) {
             // plant
             if (seedNv.Value != -1) return;
-            var act = _plantArea != null ? _plantArea : AutomationStore.FindAreaAt(WorkerKind.Grower, d2.transform.position);
+            var act = _plantArea != null ? _plantArea : AutomationStore.FindAreaAt(WorkerKind.Grower, plot.transform.position);
             if (act == null || !act.IsUnlocked(GameManager.Instance) || !AutomationStore.IsAssigned(WorkerKind.Grower, act.areaId, _plantSpecies)) return;
             var seed = GameManager.Instance.GetItemById(_plantSpecies) as SeedSO;
             if (seed == null) return;
             if (!ConsumeOrBuySeed(seed)) return;
             seedNv.Value = seed.id;
-            var dayNv = NvInt(d2, DirtDayField);
+            var dayNv = NvInt(plot, DirtDayField);
             if (dayNv != null) dayNv.Value = 0;
-            InvokePrivate(d2, "PlantEffectsClientRpc");
-            Plugin.Log.LogInfo("[" + EmployeeSO.title + "] planted " + NameOf(seed) + " at " + d2.transform.position + " (area " + act.label + ")");
+            InvokePrivate(plot, "PlantEffectsClientRpc");
+            Plugin.Log.LogInfo("[" + EmployeeSO.title + "] planted " + NameOf(seed) + " at " + plot.transform.position + " (area " + act.label + ")");
         } else {
             var seed = GameManager.Instance.GetItemById(seedNv.Value) as SeedSO;
             if (seed == null) return;
             if (_action == 1) {
                 // water
-                var wNv = NvBool(d2, DirtWateredField);
+                var wNv = NvBool(plot, DirtWateredField);
                 if (wNv != null && !wNv.Value) {
-                    d2.WaterServerRpc(d2.transform.position, false);
-                    Plugin.Log.LogInfo("[" + EmployeeSO.title + "] watered plot at " + d2.transform.position);
+                    plot.WaterServerRpc(plot.transform.position, false);
+                    Plugin.Log.LogInfo("[" + EmployeeSO.title + "] watered plot at " + plot.transform.position);
                 }
             } else if (_action == 2) {
                 // harvest
                 if (!AutomationStore.Config.farmAutoHarvest) return;
-                var dayNv = NvInt(d2, DirtDayField);
+                var dayNv = NvInt(plot, DirtDayField);
                 if (dayNv == null || dayNv.Value < seed.daysToFullGrowth) return;
                 int totalPrice = Mathf.Max(1, seed.basePrice / Mathf.Max(1, seed.amount) / Mathf.Max(1, seed.harvestAmount));
                 int total = seed.harvestAmount;
                 var prod = seed.productSO;
-                var speciesNv = NvLong(d2, DirtSeedField);
+                var speciesNv = NvLong(plot, DirtSeedField);
                 if (prod == null) return;
                 // 先落到工人背包,回去再卸货
                 if (!_inventory.Add(prod, total, totalPrice, 0)) {
@@ -2298,15 +2298,15 @@ public class ModWorker : MonoBehaviour {
                     if (Plugin.Settings.AutoReplant.Value && ConsumeOrBuySeed(seed)) {
                         speciesNv.Value = seed.id;
                         dayNv.Value = 0;
-                        InvokePrivate(d2, "PlantEffectsClientRpc");
-                        Plugin.Log.LogInfo("[" + EmployeeSO.title + "] auto-replanted " + NameOf(seed) + " at " + d2.transform.position);
+                        InvokePrivate(plot, "PlantEffectsClientRpc");
+                        Plugin.Log.LogInfo("[" + EmployeeSO.title + "] auto-replanted " + NameOf(seed) + " at " + plot.transform.position);
                     } else {
                         speciesNv.Value = -1;
                         dayNv.Value = 0;
                     }
                 }
-                InvokePrivate(d2, "HarvestEffectsClientRpc");
-                Plugin.Log.LogInfo("[" + EmployeeSO.title + "] harvested " + prod.itemName + " x" + total + " at " + d2.transform.position);
+                InvokePrivate(plot, "HarvestEffectsClientRpc");
+                Plugin.Log.LogInfo("[" + EmployeeSO.title + "] harvested " + prod.itemName + " x" + total + " at " + plot.transform.position);
             }
         }
     }
@@ -2378,11 +2378,11 @@ public class ModWorker : MonoBehaviour {
             if (fedNv != null && fedNv.Value) return;
             if (!ConsumeOneFeed(a)) {
                 ToolSO feed = a.feed;
-                GameManager gmf = GameManager.Instance;
-                if (feed == null || gmf == null) { WarnMoney("[" + EmployeeSO.title + "] 没有可用的饲料，暂停喂养。"); return; }
+                GameManager gm = GameManager.Instance;
+                if (feed == null || gm == null) { WarnMoney("[" + EmployeeSO.title + "] 没有可用的饲料，暂停喂养。"); return; }
                 int unit = GetFeedUnitPrice(feed);
-                if (ModEmployees.GetCoins(gmf) < unit) { WarnMoney("[" + EmployeeSO.title + "] 金币不足，无法购买 " + NameOf(feed) + "（需要 " + unit + " C），暂停喂养。"); return; }
-                if (unit > 0) { SpendCoins(gmf, -unit, NameOf(feed)); }
+                if (ModEmployees.GetCoins(gm) < unit) { WarnMoney("[" + EmployeeSO.title + "] 金币不足，无法购买 " + NameOf(feed) + "（需要 " + unit + " C），暂停喂养。"); return; }
+                if (unit > 0) { SpendCoins(gm, -unit, NameOf(feed)); }
                 Plugin.Log.LogInfo("[" + EmployeeSO.title + "] bought " + NameOf(feed) + " for " + unit + " C (feed auto purchase for feeding)");
             }
             a.FeedServerRpc(a.transform.position);
@@ -2580,8 +2580,8 @@ public class ModWorker : MonoBehaviour {
         InvokePrivate(a, "ButcherEffectsClientRpc");
         Plugin.Log.LogInfo("[" + EmployeeSO.title + "] slaughtered " + NameOf(so) + " at " + a.transform.position + " (meats=" + meatCount + ", knifeUsesLeft=" + _knifeUses + ")");
 
-        var so_nv = a.GetComponent<Unity.Netcode.NetworkObject>();
-        if (so_nv != null) so_nv.Despawn(true);
+        var nobj = a.GetComponent<Unity.Netcode.NetworkObject>();
+        if (nobj != null) nobj.Despawn(true);
         else UnityEngine.Object.Destroy(a.gameObject);
         WorldScan.Invalidate<BlockAnimal>();
     }
@@ -2605,12 +2605,12 @@ public class ModWorker : MonoBehaviour {
         int bestScore = int.MaxValue;
         float bestDist = float.MaxValue;
         for (int si = 0; si < _inventory.Stacks.Count; si++) {
-            var st2 = _inventory.Stacks[si];
-            if (st2 == null || st2.so == null) continue;
-            int cap = Mathf.Max(1, st2.so.amount);
+            var st = _inventory.Stacks[si];
+            if (st == null || st.so == null) continue;
+            int cap = Mathf.Max(1, st.so.amount);
             for (int i = 0; i < all.Count; i++) {
                 Item it = all[i];
-                if (it == null || it.itemSO != st2.so) continue;
+                if (it == null || it.itemSO != st.so) continue;
                 if (IsTargetSkipped(it.gameObject)) continue;
                 // A stack at or above one pack amount (at least 1) is treated as full. Negative
                 // amounts are excluded.
@@ -2638,13 +2638,13 @@ public class ModWorker : MonoBehaviour {
         }
 
         for (int si = 0; si < _inventory.Stacks.Count; si++) {
-            var st2 = _inventory.Stacks[si];
-            if (st2 == null || st2.so == null) continue;
+            var st = _inventory.Stacks[si];
+            if (st == null || st.so == null) continue;
             if (wantCellar) {
                 Vector3 dropSpot;
-                if (TryFindFreezerSpot(st2.so, out dropSpot)) {
+                if (TryFindFreezerSpot(st.so, out dropSpot)) {
                     _unloadItem = null;
-                    _unloadProduct = st2.so;
+                    _unloadProduct = st.so;
                     _unloadSpot = dropSpot;
                     _unloadOnStand = false;
                     _unloadInFreezer = true;
@@ -2657,9 +2657,9 @@ public class ModWorker : MonoBehaviour {
             } else {
                 Vector3 standSpot;
                 float priceTagYaw;
-                if (TryFindStandSpot(st2.so, out standSpot, out priceTagYaw)) {
+                if (TryFindStandSpot(st.so, out standSpot, out priceTagYaw)) {
                     _unloadItem = null;
-                    _unloadProduct = st2.so;
+                    _unloadProduct = st.so;
                     _unloadSpot = standSpot;
                     _unloadOnStand = true;
                     _unloadInFreezer = false;
@@ -2694,9 +2694,9 @@ public class ModWorker : MonoBehaviour {
         int groundStacks = 0;
 
         // 1. 先补满已有的同种未满堆
-        ItemRegistry reg2 = ItemRegistry.Instance;
-        if (reg2 != null) {
-            var all = reg2.GetAll();
+        ItemRegistry reg = ItemRegistry.Instance;
+        if (reg != null) {
+            var all = reg.GetAll();
             // Iterating backwards lets RemoveAt drop emptied stacks without skipping the next one.
             for (int si = _inventory.Stacks.Count - 1; si >= 0; si--) {
                 WorkerInventory.Stack st = _inventory.Stacks[si];
@@ -2795,15 +2795,15 @@ public class ModWorker : MonoBehaviour {
         }
         // 箱子优先
         for (int si = 0; si < _inventory.Stacks.Count; si++) {
-            WorkerInventory.Stack cst = _inventory.Stacks[si];
-            if (cst == null || cst.so == null) continue;
-            int typeTotal = _inventory.CountOf(cst.so);
-            if (typeTotal <= 0) typeTotal = cst.amount;
-            BlockChest box = ModStorageChest.FindWorkerChest(cst.so, typeTotal, transform.position, zone);
+            WorkerInventory.Stack st = _inventory.Stacks[si];
+            if (st == null || st.so == null) continue;
+            int typeTotal = _inventory.CountOf(st.so);
+            if (typeTotal <= 0) typeTotal = st.amount;
+            BlockChest box = ModStorageChest.FindWorkerChest(st.so, typeTotal, transform.position, zone);
             if (box == null) continue;
             Vector3 anchor = ModStorageChest.FindChestDropAnchor(box, zone);
             _unloadItem = null;
-            _unloadProduct = cst.so;
+            _unloadProduct = st.so;
             _unloadChest = box;
             _unloadSpot = anchor;
             _unloadOnStand = false;
@@ -2865,11 +2865,11 @@ public class ModWorker : MonoBehaviour {
 
         // 1) 地窖里已有同种商品 -> 贴近它
         if (reg != null && so != null) {
-            var all2 = reg.GetAll();
+            var all = reg.GetAll();
             Item nearest = null;
             float bestDist = float.MaxValue;
-            for (int i = 0; i < all2.Count; i++) {
-                Item it = all2[i];
+            for (int i = 0; i < all.Count; i++) {
+                Item it = all[i];
                 if (it == null || it.itemSO != so) continue;
                 if (!it.IsInFreezer()) continue;
                 if (IsTargetSkipped(it.gameObject)) continue;
@@ -2922,14 +2922,14 @@ public class ModWorker : MonoBehaviour {
             // Finds which zone edge the door is nearest and steps 0.9 m inward from it. For
             // example, a door 0.2 m outside min.x is clamped to min.x + 0.8 and then moved to
             // min.x + 1.7.
-            float edgeDx = Mathf.Abs(door.position.x - zone.min.x);
-            float edgeDx2 = Mathf.Abs(door.position.x - zone.max.x);
-            float edgeDz = Mathf.Abs(door.position.z - zone.min.z);
-            float edgeDz2 = Mathf.Abs(door.position.z - zone.max.z);
-            float bestEdge = Mathf.Min(Mathf.Min(edgeDx, edgeDx2), Mathf.Min(edgeDz, edgeDz2));
-            if (bestEdge == edgeDx) anchor.x += 0.9f;
-            else if (bestEdge == edgeDx2) anchor.x -= 0.9f;
-            else if (bestEdge == edgeDz) anchor.z += 0.9f;
+            float toMinX = Mathf.Abs(door.position.x - zone.min.x);
+            float toMaxX = Mathf.Abs(door.position.x - zone.max.x);
+            float toMinZ = Mathf.Abs(door.position.z - zone.min.z);
+            float toMaxZ = Mathf.Abs(door.position.z - zone.max.z);
+            float bestEdge = Mathf.Min(Mathf.Min(toMinX, toMaxX), Mathf.Min(toMinZ, toMaxZ));
+            if (bestEdge == toMinX) anchor.x += 0.9f;
+            else if (bestEdge == toMaxX) anchor.x -= 0.9f;
+            else if (bestEdge == toMinZ) anchor.z += 0.9f;
             else anchor.z -= 0.9f;
             anchor.x = Mathf.Clamp(anchor.x, zone.min.x + 0.8f, zone.max.x - 0.8f);
             anchor.z = Mathf.Clamp(anchor.z, zone.min.z + 0.8f, zone.max.z - 0.8f);
