@@ -1321,9 +1321,9 @@ public class ModWorker : MonoBehaviour {
         if (gm == null || ItemRegistry.Instance == null) return;
         if (Time.time < _moneyRetryAt) {
             // 金币不够时暂停,等重试时间到了再挑活
-            float msRetry = Mathf.Max(0.05f, _moneyRetryAt - Time.time);
+            float retryDelay = Mathf.Max(0.05f, _moneyRetryAt - Time.time);
             if (_state == State.Idle) GoWaitAtSign();
-            _scanDelay = msRetry;
+            _scanDelay = retryDelay;
             return;
         }
         // 限制本轮挑选中 MoveTo 的尝试次数, 避免反复寻路
@@ -1383,8 +1383,8 @@ public class ModWorker : MonoBehaviour {
                     // Unit cost in integer steps: basePrice / pack amount / harvestAmount, at
                     // least 1. For example 120 / 4 / 5 = 6, while 10 / 4 / 5 gives 0 and is raised
                     // to 1.
-                    int totalPrice = Mathf.Max(1, seed.basePrice / Mathf.Max(1, seed.amount) / Mathf.Max(1, seed.harvestAmount));
-                    if (_inventory.CanAdd(prod, seed.harvestAmount, totalPrice)) {
+                    int unitPrice = Mathf.Max(1, seed.basePrice / Mathf.Max(1, seed.amount) / Mathf.Max(1, seed.harvestAmount));
+                    if (_inventory.CanAdd(prod, seed.harvestAmount, unitPrice)) {
                         if (dist < harvestDist) { harvestDist = dist; harvestTarget = d; }
                     }
                 }
@@ -1414,9 +1414,9 @@ public class ModWorker : MonoBehaviour {
             // started till / plant / unload
         } else if (Time.time < _moneyRetryAt) {
             // 金币不够买种子: 去等待点,到重试时间再扫描
-            float mw = Mathf.Max(0.05f, _moneyRetryAt - Time.time);
+            float retryDelay = Mathf.Max(0.05f, _moneyRetryAt - Time.time);
             GoWaitAtSign();
-            _scanDelay = mw;
+            _scanDelay = retryDelay;
         } else {
             GoWaitAtSign();
         }
@@ -1682,8 +1682,8 @@ public class ModWorker : MonoBehaviour {
                 }
                 if (current >= e.count) continue;
                 // 区内最近的空地块
-                BlockDirt loose = null;
-                float looseBest = float.MaxValue;
+                BlockDirt emptyPlot = null;
+                float emptyDist = float.MaxValue;
                 for (int j = 0; j < dirts.Length; j++) {
                     var d = dirts[j];
                     if (d == null) continue;
@@ -1693,18 +1693,18 @@ public class ModWorker : MonoBehaviour {
                     if (sNv == null) continue;
                     if (sNv.Value != -1) continue;
                     float dist = Vector3.Distance(pos, d.transform.position);
-                    if (dist < looseBest) { looseBest = dist; loose = d; }
+                    if (dist < emptyDist) { emptyDist = dist; emptyPlot = d; }
                 }
-                if (loose == null) continue;
+                if (emptyPlot == null) continue;
                 bool fromStock = HasStock(seed);
                 int price = GetSeedUnitPrice(seed);
                 if (!fromStock && ModEmployees.GetCoins(gm) < price) {
                     WarnMoney("[" + EmployeeSO.title + "] 金币不足，无法购买 " + NameOf(seed) + "（需要 " + price + " C），暂停补种。");
                     continue;
                 }
-                if (looseBest < bestDist) {
-                    bestDist = looseBest;
-                    bestDirt = loose;
+                if (emptyDist < bestDist) {
+                    bestDist = emptyDist;
+                    bestDirt = emptyPlot;
                     bestArea = a;
                     bestSpecies = e.itemId;
                 }
@@ -1847,8 +1847,8 @@ public class ModWorker : MonoBehaviour {
                         // Unit cost is basePrice / (harvestCount + 1) / product amount, at least
                         // 1. For example 200 / 2 / 4 = 25, so products get cheaper with each
                         // harvest.
-                        int totalPrice = Mathf.Max(1, so.basePrice / (hc + 1) / Mathf.Max(1, so.productSO.amount));
-                        if (!_inventory.CanAdd(so.productSO, so.productSO.amount, totalPrice)) {
+                        int unitPrice = Mathf.Max(1, so.basePrice / (hc + 1) / Mathf.Max(1, so.productSO.amount));
+                        if (!_inventory.CanAdd(so.productSO, so.productSO.amount, unitPrice)) {
                             blockedBySpace = true;
                         } else if (d < harvestD) {
                             harvestD = d;
@@ -2259,8 +2259,8 @@ public class ModWorker : MonoBehaviour {
         if (_action == 5) {
             // plant
             if (seedNv.Value != -1) return;
-            var act = _plantArea != null ? _plantArea : AutomationStore.FindAreaAt(WorkerKind.Grower, plot.transform.position);
-            if (act == null || !act.IsUnlocked(GameManager.Instance) || !AutomationStore.IsAssigned(WorkerKind.Grower, act.areaId, _plantSpecies)) return;
+            var area = _plantArea != null ? _plantArea : AutomationStore.FindAreaAt(WorkerKind.Grower, plot.transform.position);
+            if (area == null || !area.IsUnlocked(GameManager.Instance) || !AutomationStore.IsAssigned(WorkerKind.Grower, area.areaId, _plantSpecies)) return;
             var seed = GameManager.Instance.GetItemById(_plantSpecies) as SeedSO;
             if (seed == null) return;
             if (!ConsumeOrBuySeed(seed)) return;
@@ -2268,7 +2268,7 @@ public class ModWorker : MonoBehaviour {
             var dayNv = NvInt(plot, DirtDayField);
             if (dayNv != null) dayNv.Value = 0;
             InvokePrivate(plot, "PlantEffectsClientRpc");
-            Plugin.Log.LogInfo("[" + EmployeeSO.title + "] planted " + NameOf(seed) + " at " + plot.transform.position + " (area " + act.label + ")");
+            Plugin.Log.LogInfo("[" + EmployeeSO.title + "] planted " + NameOf(seed) + " at " + plot.transform.position + " (area " + area.label + ")");
         } else {
             var seed = GameManager.Instance.GetItemById(seedNv.Value) as SeedSO;
             if (seed == null) return;
@@ -2284,13 +2284,13 @@ public class ModWorker : MonoBehaviour {
                 if (!AutomationStore.Config.farmAutoHarvest) return;
                 var dayNv = NvInt(plot, DirtDayField);
                 if (dayNv == null || dayNv.Value < seed.daysToFullGrowth) return;
-                int totalPrice = Mathf.Max(1, seed.basePrice / Mathf.Max(1, seed.amount) / Mathf.Max(1, seed.harvestAmount));
+                int unitPrice = Mathf.Max(1, seed.basePrice / Mathf.Max(1, seed.amount) / Mathf.Max(1, seed.harvestAmount));
                 int total = seed.harvestAmount;
                 var prod = seed.productSO;
                 var speciesNv = NvLong(plot, DirtSeedField);
                 if (prod == null) return;
                 // 先落到工人背包,回去再卸货
-                if (!_inventory.Add(prod, total, totalPrice, 0)) {
+                if (!_inventory.Add(prod, total, unitPrice, 0)) {
                     Warn("[" + EmployeeSO.title + "] 背包已满，暂停收获 " + NameOf(prod) + "。");
                     return;
                 }
@@ -2464,14 +2464,14 @@ public class ModWorker : MonoBehaviour {
         }
 
         Vector3 spawn = pos;
-        var prefab = UnityEngine.Object.Instantiate(so.prefab, spawn, Quaternion.Euler(0f, yaw, 0f));
-        prefab.name = "OMA_Animal_" + so.itemName;
-        var nobj = prefab.GetComponent<Unity.Netcode.NetworkObject>();
-        if (nobj == null) { UnityEngine.Object.Destroy(prefab); return; }
+        var go = UnityEngine.Object.Instantiate(so.prefab, spawn, Quaternion.Euler(0f, yaw, 0f));
+        go.name = "OMA_Animal_" + so.itemName;
+        var nobj = go.GetComponent<Unity.Netcode.NetworkObject>();
+        if (nobj == null) { UnityEngine.Object.Destroy(go); return; }
         nobj.Spawn(false);
         WorldScan.Invalidate<BlockAnimal>();
-        BlockAnimal newAnimal = prefab.GetComponent<BlockAnimal>();
-        if (newAnimal == null) newAnimal = prefab.GetComponentInChildren<BlockAnimal>(true);
+        BlockAnimal newAnimal = go.GetComponent<BlockAnimal>();
+        if (newAnimal == null) newAnimal = go.GetComponentInChildren<BlockAnimal>(true);
         if (newAnimal != null) {
             newAnimal.dayCounter.Value = 0;
             newAnimal.harvestCount.Value = 0;
@@ -2913,7 +2913,7 @@ public class ModWorker : MonoBehaviour {
             return true;
         }
 
-        float doorRef;
+        float floorRefY;
         if (door != null && doorDist < 3f) {
             // 3) 门近 -> 把门坐标夹进区域, 再从门所在的边往里偏 0.9m
             anchor = door.position;
@@ -2934,18 +2934,18 @@ public class ModWorker : MonoBehaviour {
             anchor.x = Mathf.Clamp(anchor.x, zone.min.x + 0.8f, zone.max.x - 0.8f);
             anchor.z = Mathf.Clamp(anchor.z, zone.min.z + 0.8f, zone.max.z - 0.8f);
             // 取门部件渲染包围盒的最低面当地面参考
-            float doorRefY = float.MaxValue;
+            float doorBottomY = float.MaxValue;
             try {
                 var rends = door.GetComponentsInChildren<Renderer>(true);
-                for (int i = 0; i < rends.Length; i++) if (rends[i] != null) doorRefY = Mathf.Min(doorRefY, rends[i].bounds.min.y);
+                for (int i = 0; i < rends.Length; i++) if (rends[i] != null) doorBottomY = Mathf.Min(doorBottomY, rends[i].bounds.min.y);
             } catch { }
             // The door's lowest renderer edge stands in for the floor height. With no renderers,
             // the zone top is used, which lets any upward-facing hit count.
-            doorRef = doorRefY < float.MaxValue ? doorRefY : zone.max.y;
+            floorRefY = doorBottomY < float.MaxValue ? doorBottomY : zone.max.y;
         } else {
             // 4) 兜底: 冰柜区中心
             anchor = new Vector3(zone.center.x, zone.max.y, zone.center.z);
-            doorRef = zone.max.y;
+            floorRefY = zone.max.y;
         }
 
         // 从区域顶部向下射线, 取朝上法线、且不高于参考面 0.35m 的最高命中点
@@ -2956,7 +2956,7 @@ public class ModWorker : MonoBehaviour {
         float realHitY = float.NaN;
         try {
             var hits = Physics.RaycastAll(rayStart, Vector3.down, zone.size.y + 4f, ~0, QueryTriggerInteraction.Ignore);
-            float ceiling = doorRef + 0.35f;
+            float ceiling = floorRefY + 0.35f;
             for (int i = 0; i < hits.Length; i++) {
                 RaycastHit hit = hits[i];
                 if (hit.normal.y < 0.5f) continue; // 朝上的法线才算能站的地面
@@ -2972,7 +2972,7 @@ public class ModWorker : MonoBehaviour {
         anchor = new Vector3(anchor.x, realHitY, anchor.z);
         if (!_cellarEntranceLogged) {
             _cellarEntranceLogged = true;
-            Plugin.Log.LogInfo("[" + EmployeeSO.title + "] cellar entrance anchor=" + anchor + " (door=" + (door != null ? door.name : "none") + ", doorRefY=" + doorRef.ToString("0.00") + ", zoneMin=" + zone.min + ", zoneMax=" + zone.max + ")");
+            Plugin.Log.LogInfo("[" + EmployeeSO.title + "] cellar entrance anchor=" + anchor + " (door=" + (door != null ? door.name : "none") + ", doorRefY=" + floorRefY.ToString("0.00") + ", zoneMin=" + zone.min + ", zoneMax=" + zone.max + ")");
         }
         return true;
     }
@@ -3336,11 +3336,11 @@ public class ModWorker : MonoBehaviour {
             }
         }
         count = honeyTrees >= 6 ? 3 : (honeyTrees >= 3 ? 2 : 1);
-        var totalNv = NvInt(h, HiveHarvestField);
-        int total = totalNv != null ? totalNv.Value : 0;
+        var harvestNv = NvInt(h, HiveHarvestField);
+        int pastHarvests = harvestNv != null ? harvestNv.Value : 0;
         var bs = h.blockSO;
         if (bs == null) return false;
-        cost = Mathf.Max(1, bs.basePrice / (total + 1) / Mathf.Max(1, count));
+        cost = Mathf.Max(1, bs.basePrice / (pastHarvests + 1) / Mathf.Max(1, count));
         return true;
     }
 
@@ -3377,8 +3377,8 @@ public class ModWorker : MonoBehaviour {
                     int hc = harvestNv != null ? harvestNv.Value : 0;
                     // Unit cost basePrice / (harvestCount + 1) / totalHarvestAmount, at least 1.
                     // For example 120 / 1 / 10 = 12.
-                    int totalPrice = Mathf.Max(1, so.basePrice / (hc + 1) / Mathf.Max(1, so.totalHarvestAmount));
-                    if (!_inventory.CanAdd(so.productSO, so.harvestAmount, totalPrice)) {
+                    int unitPrice = Mathf.Max(1, so.basePrice / (hc + 1) / Mathf.Max(1, so.totalHarvestAmount));
+                    if (!_inventory.CanAdd(so.productSO, so.harvestAmount, unitPrice)) {
                         hasHarvestable = true;
                         continue;
                     }
@@ -3451,10 +3451,10 @@ public class ModWorker : MonoBehaviour {
             if (dayNv.Value < so.daysToHarvestAfterGrowth || totalNv.Value <= 0) return;
             var treeHarvestNv = NvInt(t, TreeHarvestField);
             int hc = treeHarvestNv != null ? treeHarvestNv.Value : 0;
-            int totalPrice = Mathf.Max(1, so.basePrice / (hc + 1) / Mathf.Max(1, so.totalHarvestAmount));
+            int unitPrice = Mathf.Max(1, so.basePrice / (hc + 1) / Mathf.Max(1, so.totalHarvestAmount));
             int amount = so.harvestAmount;
             // 先落到工人背包,回去再卸货
-            if (!_inventory.Add(so.productSO, amount, totalPrice, 0)) {
+            if (!_inventory.Add(so.productSO, amount, unitPrice, 0)) {
                 Warn("[" + EmployeeSO.title + "] 背包空间不足，暂停收获 " + NameOf(so.productSO) + "。");
                 return;
             }
@@ -3543,9 +3543,9 @@ public class ModWorker : MonoBehaviour {
             float d = Vector3.Distance(pos, f.transform.position);
             if (!_inventory.CanAdd(fishSo, amount, price)) { fishPending = true; continue; }
             if (f.harvestCount.Value >= f.maxHarvest) {
-                int mcost = GetFishTrapPrice(trapSo);
-                if (ModEmployees.GetCoins(gm) < mcost) {
-                    WarnMoney("[" + EmployeeSO.title + "] 金币不足，无法购买新鱼笼（需要 " + mcost + " C），跳过该鱼笼。");
+                int trapCost = GetFishTrapPrice(trapSo);
+                if (ModEmployees.GetCoins(gm) < trapCost) {
+                    WarnMoney("[" + EmployeeSO.title + "] 金币不足，无法购买新鱼笼（需要 " + trapCost + " C），跳过该鱼笼。");
                     continue;
                 }
             }
@@ -3586,9 +3586,9 @@ public class ModWorker : MonoBehaviour {
             return;
         }
         bool isMaxed = f.harvestCount.Value >= f.maxHarvest;
-        int machCost = isMaxed ? GetFishTrapPrice(trapSo) : 0;
-        if (isMaxed && ModEmployees.GetCoins(gm) < machCost) {
-            WarnMoney("[" + EmployeeSO.title + "] 金币不足，无法购买新鱼笼（需要 " + machCost + " C），暂停收获。");
+        int trapCost = isMaxed ? GetFishTrapPrice(trapSo) : 0;
+        if (isMaxed && ModEmployees.GetCoins(gm) < trapCost) {
+            WarnMoney("[" + EmployeeSO.title + "] 金币不足，无法购买新鱼笼（需要 " + trapCost + " C），暂停收获。");
             return;
         }
 
@@ -3636,8 +3636,8 @@ public class ModWorker : MonoBehaviour {
                 if (oldNv != null && oldNv.IsSpawned) oldNv.Despawn(true);
                 else UnityEngine.Object.Destroy(f.gameObject);
             } catch { }
-            if (machCost > 0) SpendCoins(gm, -machCost, NameOf(trapSo));
-            Plugin.Log.LogInfo("[" + EmployeeSO.title + "] bought & placed new " + NameOf(trapSo) + " for " + machCost + " C at " + at);
+            if (trapCost > 0) SpendCoins(gm, -trapCost, NameOf(trapSo));
+            Plugin.Log.LogInfo("[" + EmployeeSO.title + "] bought & placed new " + NameOf(trapSo) + " for " + trapCost + " C at " + at);
         } else {
             f.harvestCount.Value = f.harvestCount.Value + 1;
         }
