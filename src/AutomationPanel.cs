@@ -257,10 +257,10 @@ namespace OldMarketAutomation
                     // listening NetworkManager, spawned instances not owned here are skipped,
                     // while unspawned ones are still treated as local.
                     bool hasNet = nm != null && nm.IsListening;
-                    PlayerInteraction[] ints = UnityEngine.Object.FindObjectsOfType<PlayerInteraction>();
-                    for (int i = 0; i < ints.Length; i++)
+                    PlayerInteraction[] interactions = UnityEngine.Object.FindObjectsOfType<PlayerInteraction>();
+                    for (int i = 0; i < interactions.Length; i++)
                     {
-                        PlayerInteraction p = ints[i];
+                        PlayerInteraction p = interactions[i];
                         if (p == null)
                         {
                             continue;
