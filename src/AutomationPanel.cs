@@ -1300,7 +1300,7 @@ namespace OldMarketAutomation
             }
             int beeReady = 0;
             System.Reflection.FieldInfo fBee = typeof(BlockBeeHive).GetField("hasBee", BindingFlags.Instance | BindingFlags.NonPublic);
-            System.Reflection.FieldInfo fBd = typeof(BlockBeeHive).GetField("dayCounter", BindingFlags.Instance | BindingFlags.NonPublic);
+            System.Reflection.FieldInfo fHiveDay = typeof(BlockBeeHive).GetField("dayCounter", BindingFlags.Instance | BindingFlags.NonPublic);
             for (int i = 0; i < hives.Length; i++)
             {
                 BlockBeeHive h = hives[i];
@@ -1309,7 +1309,7 @@ namespace OldMarketAutomation
                     continue;
                 }
                 Unity.Netcode.NetworkVariable<bool> hasBee = fBee != null ? fBee.GetValue(h) as Unity.Netcode.NetworkVariable<bool> : null;
-                Unity.Netcode.NetworkVariable<int> d = fBd != null ? fBd.GetValue(h) as Unity.Netcode.NetworkVariable<int> : null;
+                Unity.Netcode.NetworkVariable<int> d = fHiveDay != null ? fHiveDay.GetValue(h) as Unity.Netcode.NetworkVariable<int> : null;
                 // A hive counts as ready only when it has a bee and its day counter has reached
                 // requiredDays; an unreadable field leaves it uncounted.
                 if (hasBee != null && hasBee.Value && d != null && d.Value >= h.requiredDays)
@@ -1350,8 +1350,8 @@ namespace OldMarketAutomation
                 }
                 // A currentFish value other than −1 counts as a trap holding a fish. A value of
                 // −1, or a field that cannot be read, counts as empty.
-                Unity.Netcode.NetworkVariable<long> lure = fFish != null ? fFish.GetValue(t) as Unity.Netcode.NetworkVariable<long> : null;
-                if (lure != null && lure.Value != -1)
+                Unity.Netcode.NetworkVariable<long> fish = fFish != null ? fFish.GetValue(t) as Unity.Netcode.NetworkVariable<long> : null;
+                if (fish != null && fish.Value != -1)
                 {
                     withFish++;
                 }
