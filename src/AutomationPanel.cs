@@ -1978,8 +1978,7 @@ namespace OldMarketAutomation
             if (!unlocked)
             {
                 TextMeshProUGUI t = NewText(rect, ModLoc.T("panel.locked"), 12f, new Color(0.52f, 0.50f, 0.46f, 1f), TextAlignmentOptions.MidlineLeft);
-                float lw = 214f, lh = 22f;
-                Place(t, 8f, 66f, lw, lh);
+                Place(t, 8f, 66f, 214f, 22f);
                 return;
             }
             List<SpeciesEntry> assigns = AutomationStore.GetAssignments(kind, area.areaId);
@@ -2006,7 +2005,7 @@ namespace OldMarketAutomation
                 // to 54. Cells fill in assignment order with the item's colour, grey for an
                 // unknown item, and stop at 16. Assignments A×3 then B×2 fill cells 0–2 with A and
                 // 3–4 with B, leaving 11 empty.
-                UnityEngine.UI.Image[] grids = new Image[16];
+                Image[] grids = new Image[16];
                 for (int i = 0; i < 16; i++)
                 {
                     grids[i] = NewImage(rect, 8 + (i % 8) * 15, 26 + (i / 8) * 15, 13f, 13f, empty);
