@@ -18,7 +18,7 @@ namespace OldMarketAutomation
     {
         private static readonly long[] Ids =
         {
-            EmployeeFactory.FeederId, EmployeeFactory.GrowerId, EmployeeFactory.OrchardId, EmployeeFactory.FisherId
+            ModEmployees.FeederId, ModEmployees.GrowerId, ModEmployees.OrchardId, ModEmployees.FisherId
         };
         private static readonly Dictionary<long, Vector3> _phase2Pos = new Dictionary<long, Vector3>();
 

@@ -265,8 +265,8 @@ namespace OldMarketAutomation
             {
                 // Toggles two fixed employee ids directly through the reflected RPC method. The
                 // active lists logged before and after show whether the toggles changed anything.
-                mToggle.Invoke(gm, new object[] { EmployeeFactory.FeederId });
-                mToggle.Invoke(gm, new object[] { EmployeeFactory.GrowerId });
+                mToggle.Invoke(gm, new object[] { ModEmployees.FeederId });
+                mToggle.Invoke(gm, new object[] { ModEmployees.GrowerId });
                 List<long> after = gm.GetActiveEmployees();
                 ProbeHooks.Log.LogInfo("[SelfTest] active after toggle: " + (after != null ? string.Join(",", after) : "-"));
             }
@@ -1005,7 +1005,7 @@ namespace OldMarketAutomation
             for (int i = 0; i < workers.Length; i++)
             {
                 // Prefers the grower worker and falls back to the first ModWorker found.
-                if (workers[i] != null && workers[i].EmployeeSO != null && workers[i].EmployeeSO.id == EmployeeFactory.GrowerId) { worker = workers[i]; break; }
+                if (workers[i] != null && workers[i].EmployeeSO != null && workers[i].EmployeeSO.id == ModEmployees.GrowerId) { worker = workers[i]; break; }
             }
             if (worker == null && workers.Length > 0) worker = workers[0];
             if (worker == null)
@@ -1550,10 +1550,10 @@ namespace OldMarketAutomation
             // ToggleEmployeeStatusServerRpc flips the state, so each id is toggled only when it is
             // not already active. Otherwise an active worker would be switched off.
             List<long> active = gm.GetActiveEmployees();
-            bool feederActive = active != null && active.Contains(EmployeeFactory.FeederId);
-            bool growerActive = active != null && active.Contains(EmployeeFactory.GrowerId);
-            if (!feederActive) gm.ToggleEmployeeStatusServerRpc(EmployeeFactory.FeederId);
-            if (!growerActive) gm.ToggleEmployeeStatusServerRpc(EmployeeFactory.GrowerId);
+            bool feederActive = active != null && active.Contains(ModEmployees.FeederId);
+            bool growerActive = active != null && active.Contains(ModEmployees.GrowerId);
+            if (!feederActive) gm.ToggleEmployeeStatusServerRpc(ModEmployees.FeederId);
+            if (!growerActive) gm.ToggleEmployeeStatusServerRpc(ModEmployees.GrowerId);
             try
             {
                 // CheckActiveEmployees is invoked through reflection after the toggles. A throw is
@@ -2046,16 +2046,16 @@ namespace OldMarketAutomation
                         {
                             ModWorker[] ws = UnityEngine.Object.FindObjectsOfType<ModWorker>();
                             // If several workers carry the feeder id, the last one found is kept.
-                            for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == EmployeeFactory.FeederId) feederWorker = ws[i];
+                            for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == ModEmployees.FeederId) feederWorker = ws[i];
                             if (feederWorker == null)
                             {
                                 // When no feeder exists, the feeder is toggled on and SpawnMissing
                                 // is called, then the workers are searched again. If there is
                                 // still none, only an error is logged.
-                                gm.ToggleEmployeeStatusServerRpc(EmployeeFactory.FeederId);
+                                gm.ToggleEmployeeStatusServerRpc(ModEmployees.FeederId);
                                 ModWorkerSpawner.SpawnMissing(gm);
                                 ws = UnityEngine.Object.FindObjectsOfType<ModWorker>();
-                                for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == EmployeeFactory.FeederId) feederWorker = ws[i];
+                                for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == ModEmployees.FeederId) feederWorker = ws[i];
                             }
                             if (feederWorker == null) { ProbeHooks.Log.LogError("[GroundTest] feeder worker not found"); }
                             else
@@ -2193,13 +2193,13 @@ namespace OldMarketAutomation
                         try
                         {
                             ModWorker[] ws = UnityEngine.Object.FindObjectsOfType<ModWorker>();
-                            for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == EmployeeFactory.FisherId) fisherWorker = ws[i];
+                            for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == ModEmployees.FisherId) fisherWorker = ws[i];
                             if (fisherWorker == null)
                             {
-                                gm.ToggleEmployeeStatusServerRpc(EmployeeFactory.FisherId);
+                                gm.ToggleEmployeeStatusServerRpc(ModEmployees.FisherId);
                                 ModWorkerSpawner.SpawnMissing(gm);
                                 ws = UnityEngine.Object.FindObjectsOfType<ModWorker>();
-                                for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == EmployeeFactory.FisherId) fisherWorker = ws[i];
+                                for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == ModEmployees.FisherId) fisherWorker = ws[i];
                             }
                             BlockSO trap = null;
                             ProductSO expected = null;
@@ -2409,10 +2409,10 @@ namespace OldMarketAutomation
                             // ToggleEmployeeStatusServerRpc flips the state, so the orchard employee
                             // is toggled only when it is not already active.
                             List<long> active = gm.GetActiveEmployees();
-                            if (active == null || !active.Contains(EmployeeFactory.OrchardId)) gm.ToggleEmployeeStatusServerRpc(EmployeeFactory.OrchardId);
+                            if (active == null || !active.Contains(ModEmployees.OrchardId)) gm.ToggleEmployeeStatusServerRpc(ModEmployees.OrchardId);
                             ModWorkerSpawner.SpawnMissing(gm);
                             ModWorker[] ws = UnityEngine.Object.FindObjectsOfType<ModWorker>();
-                            for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == EmployeeFactory.OrchardId) orchardWorker = ws[i];
+                            for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == ModEmployees.OrchardId) orchardWorker = ws[i];
                             if (orchardWorker == null) { ProbeHooks.Log.LogError("[OrchardTest] orchard worker not found after SpawnMissing"); }
                             else
                             {
@@ -2502,13 +2502,13 @@ namespace OldMarketAutomation
                             ModWorker[] ws = UnityEngine.Object.FindObjectsOfType<ModWorker>();
                             // The last worker with the orchard id is kept. SpawnMissing is tried
                             // only when none was found.
-                            for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == EmployeeFactory.OrchardId) { orchardWorker = ws[i]; hasOrchard = true; }
+                            for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == ModEmployees.OrchardId) { orchardWorker = ws[i]; hasOrchard = true; }
                             if (!hasOrchard)
                             {
-                                gm.ToggleEmployeeStatusServerRpc(EmployeeFactory.OrchardId);
+                                gm.ToggleEmployeeStatusServerRpc(ModEmployees.OrchardId);
                                 ModWorkerSpawner.SpawnMissing(gm);
                                 ws = UnityEngine.Object.FindObjectsOfType<ModWorker>();
-                                for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == EmployeeFactory.OrchardId) orchardWorker = ws[i];
+                                for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].EmployeeId == ModEmployees.OrchardId) orchardWorker = ws[i];
                             }
                             ProbeHooks.Log.LogInfo("[BagTest] worker=" + (orchardWorker != null) + " coins=" + ModEmployees.GetCoins(gm));
                         }
