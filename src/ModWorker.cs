@@ -2600,9 +2600,8 @@ public class ModWorker : MonoBehaviour {
         bool wantCellar = AutomationStore.EffectiveDestination == HarvestDestination.Cellar;
         if (wantCellar) return TryStartCellarUnload();
 
-        // 先找货架/冰柜上同种且未满的现成堆
+        // 先找货架上同种且未满的现成堆
         Item bestTarget = null;
-        int bestScore = int.MaxValue;
         float bestDist = float.MaxValue;
         for (int si = 0; si < _inventory.Stacks.Count; si++) {
             var st = _inventory.Stacks[si];
@@ -2617,11 +2616,9 @@ public class ModWorker : MonoBehaviour {
                 if (it.amount.Value < 0 || it.amount.Value >= cap) continue;
                 bool freezer = it.IsInFreezer();
                 bool stand = it.onStand.Value && !freezer;
-                if (wantCellar ? !freezer : !stand) continue;
-                int score = (wantCellar ? !freezer : !stand) ? 1 : 0;
+                if (!stand) continue;
                 float d = Vector3.Distance(transform.position, it.transform.position);
-                if (score < bestScore || (score == bestScore && d < bestDist)) {
-                    bestScore = score;
+                if (d < bestDist) {
                     bestDist = d;
                     bestTarget = it;
                 }
